@@ -1,0 +1,65 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Alvavan.UI.ViewModels;
+
+namespace Alvavan.UI;
+
+/// <summary>
+/// Code-behind keeps File/Folder picker UI in the view layer.
+/// </summary>
+public partial class MainWindow : Window
+        , IWindowController
+        , IFolderPicker, IFileSaver, ITextFileOpener
+{
+    private void OnDownloadsListTemplateApplied(global::System.Object? sender, global::Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
+    {
+        ScrollViewer? sv = e.NameScope.Find<ScrollViewer>("DownloadTableScroll");
+        // Templates can reapply with the same ScrollViewer; skipping it avoids subscribing
+        // BodyScrollChanged twice.
+        if (sv is null || ReferenceEquals(sv, _tableScroll))
+            return;
+        _tableScroll = sv;
+        sv.ScrollChanged += BodyScrollChanged;
+    }
+
+    private void OnDataContextChanged(object? sender, EventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vmFocus)
+        {
+            vmFocus.FocusSearchRequested += () =>
+            {
+                SearchBox.Focus();
+            };
+            // ??= keeps any opener or reader already assigned to the view model.
+            vmFocus.TextFileOpener ??= this;
+            // Without a clipboard the reader yields null text rather than failing.
+            vmFocus.ClipboardReader ??= () => Clipboard is { } cb
+                ? cb.GetTextAsync()
+                : Task.FromResult<string?>(null);
+            // Posted at Input priority so focus and selection run after the modal's visibility and
+            // text updates settle; if the box is hidden by then, nothing happens.
+            vmFocus.AddUrlPrefilledFromClipboard += () => Dispatcher.UIThread.Post(() =>
+            {
+                if (AddUrlModalTextBox.IsVisible)
+                {
+                    AddUrlModalTextBox.Focus();
+                    AddUrlModalTextBox.SelectAll();
+                }
+            }, Avalonia.Threading.DispatcherPriority.Input);
+        }
+    }
+
+    private void OnSettingsCardPropertyChanged(object? sender, global::Avalonia.AvaloniaPropertyChangedEventArgs e)
+    {
+        // Only a change to visible resets the offset; hiding leaves it untouched.
+        if (e.Property == global::Avalonia.Visual.IsVisibleProperty && e.NewValue is true
+            && SettingsOffset is { } st)
+        {
+            // Reset to the open position for every fresh presentation.
+            st.X = 0d;
+            st.Y = 0d;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace Alvavan.UI.Services;
+
+/// <summary>
+/// What the notification sink is asked to surface (plan task [5.7]).
+/// </summary>
+public enum NotificationKind
+{
+    /// <summary>A download finished.</summary>
+    Completion,
+
+    /// <summary>A download failed.</summary>
+    Failure,
+
+    /// <summary>Capture arrived while the main window was hidden.</summary>
+    ServicedInBackground,
+}
+
+/// <summary>
+/// One notification, with both the short form an in-window banner wants and the longer
+/// form an OS notification wants (plan task [5.7]).
+/// </summary>
+/// <param name="Kind">What happened.</param>
+/// <param name="Title">Short headline.</param>
+/// <param name="Message">Longer body, filename included where there is one.</param>
+/// <param name="AlwaysOs">
+/// Show an OS notification even when the window is in front — true for
+/// <see cref="NotificationKind.ServicedInBackground"/> only, since "serviced in
+/// background" is meaningless if it never happens where the user can see it.
+/// </param>
+public readonly record struct NotificationItem(
+    NotificationKind Kind,
+    string Title,
+    string Message,
+    bool AlwaysOs = false);
