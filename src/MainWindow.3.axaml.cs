@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Alvavan.UI.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Alvavan.UI;
 

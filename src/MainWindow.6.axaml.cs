@@ -10,7 +10,7 @@ namespace Alvavan.UI;
 
 public partial class MainWindow : Window, IWindowController, IFolderPicker, IFileSaver, ITextFileOpener
 {
-    private static class ItemTemplates
+    private static partial class ItemTemplates
     {
         /// <summary>Ranked file row: rank, extension badge, file name and date, with the size docked right.</summary>
         public static Control BuildRankedFileRow()
@@ -97,8 +97,6 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
 
             return root;
         }
-
-        public static Control BuildWrapItemsPanel() => new WrapPanel();
 
         /// <summary>Category chip of the "add URL" picker; marked active while its category is selected.</summary>
         public static Control BuildAddUrlCategoryChip()

@@ -2,6 +2,7 @@ using Alvavan.UI.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -10,12 +11,6 @@ namespace Alvavan.UI;
 
 public partial class MainWindow : Window, IWindowController, IFolderPicker, IFileSaver, ITextFileOpener
 {
-    // Binding that reads from the hosting window's DataContext.
-    static Binding WindowBinding(string path) => new(path)
-    {
-        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-    };
-
     /// <summary>
     /// Builds one icon button for a queue row. Enabled state and the command parameter bind to the
     /// row's own DataContext, while the command and tooltip come from the window's DataContext, so
@@ -51,11 +46,11 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         if (danger)
             btn.Classes.Add("danger");
         btn.Bind(InputElement.IsEnabledProperty, new Binding(canProperty));
-        btn.Bind(Button.CommandProperty, WindowBinding("DataContext." + commandName));
+        btn.Bind(Button.CommandProperty, WindowBinding("" + commandName));
         // An empty binding passes the row's DataContext itself, so the command receives the entry
         // to move or drop.
         btn.Bind(Button.CommandParameterProperty, new Binding());
-        btn.Bind(ToolTip.TipProperty, WindowBinding("DataContext.T." + tipKey));
+        btn.Bind(ToolTip.TipProperty, WindowBinding("T." + tipKey));
         return btn;
     }
 
@@ -157,7 +152,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         status.Bind(TextBlock.TextProperty, new MultiBinding
         {
             Converter = StatusLabelConverter.Instance,
-            Bindings = { new Binding("Row.Status"), WindowBinding("DataContext.T") }
+            Bindings = { new Binding("Row.Status"), WindowBinding("T") }
         });
         meta.Children.Add(status);
 

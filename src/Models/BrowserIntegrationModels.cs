@@ -36,3 +36,33 @@ public sealed record BrowserIntegrationResult
     public bool RequiresAdmin => Fix == RecommendedFix.RegisterMachineWide;
     public required bool RestartBrowser { get; init; }
 }
+
+/// <summary>What the browser integration check found, from the most to the least specific cause.</summary>
+public enum BrowserIntegrationHealth
+{
+    Healthy,
+    DaemonIssue,
+    RegistrationMissing,
+    HkcuBlocked,
+    Forbidden,
+    HostExited,
+    FramingCommunication,
+    ProtocolDaemon,
+}
+
+/// <summary>The one fix the check recommends.</summary>
+public enum RecommendedFix
+{
+    None,
+    RegisterForUser,
+    RegisterMachineWide,
+}
+
+/// <summary>The raw observations the health verdict is drawn from.</summary>
+public sealed record BrowserIntegrationSignals(
+    bool HkcuPresent,
+    bool HklmPresent,
+    bool ManifestValid,
+    bool ExeExists,
+    bool SelfTestPassed,
+    bool DaemonConnected);

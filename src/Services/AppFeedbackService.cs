@@ -22,3 +22,11 @@ public sealed record AppFeedbackSubmission(
     public string KindCode => Kind == FeedbackKind.Bug ? "bug" : "idea";
 
 }
+
+/// <summary>How a feedback submission ended.</summary>
+public enum FeedbackSendResult
+{
+    Sent,
+    Rejected,
+    Unavailable,
+}

@@ -50,3 +50,19 @@ public sealed class NullBrowserIconProvider : IBrowserIconProvider
 {
     public IImage? For(TargetBrowser browser) => null;
 }
+
+/// <summary>A browser the UI can open a page in; Default is the desktop's own choice.</summary>
+public enum TargetBrowser
+{
+    Default,
+    Chrome,
+    Edge,
+    Firefox,
+    Brave,
+}
+
+/// <summary>Supplies a browser's icon, or null when there is none.</summary>
+public interface IBrowserIconProvider
+{
+    IImage? For(TargetBrowser browser);
+}

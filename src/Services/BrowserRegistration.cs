@@ -11,3 +11,10 @@ public readonly record struct BrowserRegistration(
     string PolicyKey,
     string ManifestFileName,
     IReadOnlyList<string> AllowedValues);
+
+/// <summary>Which manifest family a browser reads.</summary>
+public enum BrowserKind
+{
+    Chromium,
+    Firefox,
+}

@@ -114,3 +114,12 @@ public static class LinuxPortalPermission
         public bool ForgetAnswer(string hostName, string app) => false;
     }
 }
+
+/// <summary>The desktop portal's stored answers for a native-messaging host.</summary>
+public interface ILinuxPortalStore
+{
+    /// <summary>Apps whose access the user denied.</summary>
+    IReadOnlyList<string> DeniedApps(string hostName);
+    /// <summary>Drops the stored answer so the portal asks again; false when nothing was dropped.</summary>
+    bool ForgetAnswer(string hostName, string app);
+}

@@ -25,7 +25,7 @@ public static class LinuxTrayHost
     {
         // An explicit address takes priority over the session bus address, which lets tests point
         // at a private bus.
-        string? address = sessionBusAddress ?? DBusAddress.Session;
+        string? address = sessionBusAddress ?? Address.Session;
         if (string.IsNullOrEmpty(address)) return false;
         try
         {

@@ -768,3 +768,21 @@ public sealed partial class LinuxUpdateApplier
         catch { return false; }
     }
 }
+
+/// <summary>Why a Linux update step stopped; None when it went through.</summary>
+public enum LinuxUpdateError
+{
+    None,
+    BadVersion,
+    AlreadyActive,
+    HashMismatch,
+    Io,
+    MissingFile,
+    WrongArchitecture,
+    SelfCheckFailed,
+    Busy,
+    ActivateFailed,
+    DaemonStopFailed,
+    NewUiNotReady,
+    LaunchFailed,
+}

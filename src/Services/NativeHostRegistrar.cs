@@ -148,3 +148,23 @@ public sealed class WindowsRegistrationSink : IRegistrationSink
         key.SetValue(null, manifestPath, Microsoft.Win32.RegistryValueKind.String);
     }
 }
+
+/// <summary>Where <see cref="NativeHostRegistrar.Register"/> writes a manifest and its registry key.</summary>
+public interface IRegistrationSink
+{
+    /// <summary>Writes the manifest and returns its full path.</summary>
+    string WriteManifest(string hostName, string json);
+    void WriteRegistryKey(string browserKeyRoot, string hostName, string manifestPath);
+}
+
+/// <summary>Host name and extension ids the Chromium-family manifests are written for.</summary>
+public sealed record NativeHostRegistration(
+    string HostName,
+    IReadOnlyList<string> ChromeExtensionIds,
+    IReadOnlyList<string> EdgeExtensionIds)
+{
+    public static NativeHostRegistration Default { get; } = new(
+        NativeMessagingConfig.Default.HostName,
+        new[] { NativeMessagingConfig.Default.ChromeProductionExtensionId },
+        new[] { NativeMessagingConfig.Default.EdgeProductionExtensionId });
+}

@@ -60,7 +60,7 @@ public static class NativeHostRepairService
                                : linuxResults.Any(r => r.Result != NativeHostSelfHealResult.Healthy) ? NativeHostSelfHealResult.Repaired
                                : NativeHostSelfHealResult.Healthy;
             return new RepairReport(
-                linuxAggregate == NativeHostSelfHealResult.FailedSafely ? RepairOutcome.Failed : RepairOutcome.Repaired,
+                linuxAggregate == NativeHostSelfHealResult.FailedSafely ? RepairOutcome.Failed : RepairOutcome.Succeeded,
                 linuxAggregate);
         }
         // Without an injected env, hosts that are neither Linux nor Windows are reported as
@@ -78,7 +78,7 @@ public static class NativeHostRepairService
             return new RepairReport(RepairOutcome.Failed, NativeHostSelfHealResult.FailedSafely);
         var result = NativeHostSelfHeal.Repair(cfg, hostExe, isTest, e);
         return new RepairReport(
-            result == NativeHostSelfHealResult.FailedSafely ? RepairOutcome.Failed : RepairOutcome.Repaired,
+            result == NativeHostSelfHealResult.FailedSafely ? RepairOutcome.Failed : RepairOutcome.Succeeded,
             result);
     }
 
@@ -121,7 +121,7 @@ public static class NativeHostRepairService
         }
         var rows = NativeHostSelfHeal.RepairPerBrowser(cfg, hostExe, isTest, e);
         // Same mapping as ToState. Change both together so Windows and Linux rows agree.
-        return rows.Select(r => new BrowserRepairStatus(r.Browser, r.Result switch
+        return rows.Select(r => new BrowserRepairStatus(r.BrowserName, r.Result switch
         {
             NativeHostSelfHealResult.Healthy => BrowserRepairState.Ready,
             NativeHostSelfHealResult.UnsupportedPolicy => BrowserRepairState.Unavailable,
@@ -210,4 +210,21 @@ public static class NativeHostRepairService
         return LinuxNativeHost.Inspect(config ?? NativeMessagingConfig.Default,
             LinuxSnap.ManifestHostPath(hostExe, env), distribution == DistributionKind.Test, env, fs);
     }
+}
+
+/// <summary>Overall result of a manual repair.</summary>
+public enum RepairOutcome
+{
+    Succeeded,
+    Failed,
+    PermissionMissing,
+    Unavailable,
+}
+
+/// <summary>One browser's state after the per-browser repair.</summary>
+public enum BrowserRepairState
+{
+    Ready,
+    Repaired,
+    Unavailable,
 }

@@ -326,3 +326,43 @@ public static class NativeHostSelfHeal
         NativeHostSelfHealResult a, NativeHostSelfHealResult b)
         => Array.IndexOf(Precedence, a) > Array.IndexOf(Precedence, b) ? b : a;
 }
+
+/// <summary>Outcome of one self-heal pass. The order matters: <see cref="NativeHostSelfHeal.MoreSignificant"/>
+/// keeps the later value of two.</summary>
+public enum NativeHostSelfHealResult
+{
+    Healthy,
+    Created,
+    Repaired,
+    RepairedManifest,
+    RepairedExecutablePath,
+    RepairedOrigins,
+    RepairedRegistry,
+    ReplacedStaleOccupant,
+    WrittenFresh,
+    UnsupportedPolicy,
+    FailedSafely,
+}
+
+/// <summary>Read-only verdict on the current native-messaging registration.</summary>
+public enum RegistrationInspection
+{
+    Connected,
+    RepairNeeded,
+    PolicyBlocked,
+    PermissionMissing,
+}
+
+/// <summary>File and registry surface the self-heal works through, so tests can substitute it.</summary>
+public interface INativeHostEnvironment
+{
+    string ManifestDirectory { get; }
+    bool FileExists(string path);
+    string? ReadFileText(string path);
+    bool WriteFileAtomic(string finalPath, string content);
+    void DeleteFile(string path);
+    string? ReadRegistryDefault(string keyRoot, string subKey);
+    bool WriteRegistryDefault(string keyRoot, string subKey, string value);
+    void DeleteRegistryKey(string keyRoot, string subKey);
+    bool UserLevelHostsDisabled(string browserPolicyKey);
+}

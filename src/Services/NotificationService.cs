@@ -1,5 +1,3 @@
-using Alvavan.Shared;
-
 namespace Alvavan.UI.Services;
 
 /// <summary>

@@ -13,3 +13,11 @@ public sealed class NullOsToastService : IOsToastService
     /// </summary>
     public bool TryShow(string title, string message) => false;
 }
+
+/// <summary>Shows a notification through the operating system; false when it could not.</summary>
+public interface IOsToastService
+{
+    static IOsToastService NoOp { get; } = new NullOsToastService();
+
+    bool TryShow(string title, string message);
+}

@@ -101,3 +101,9 @@ public sealed class WindowsQueueDoneAction : IQueueDoneAction
         }
     }
 }
+
+/// <summary>What runs when the queue finishes: "sleep" or "shutdown"; other kinds do nothing.</summary>
+public interface IQueueDoneAction
+{
+    void Run(string kind);
+}

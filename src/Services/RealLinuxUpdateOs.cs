@@ -179,3 +179,21 @@ public sealed class RealLinuxUpdateOs : ILinuxUpdateOs
 
     public void Sleep(TimeSpan delay) => Thread.Sleep(delay);
 }
+
+/// <summary>Every process, signal, rename and lock action of the Linux updater, so tests can substitute it.</summary>
+public interface ILinuxUpdateOs
+{
+    int CurrentProcessId { get; }
+    (bool Started, int ExitCode, string StdOut) Run(string exe, IReadOnlyList<string> args, TimeSpan timeout);
+    bool Rename(string from, string to);
+    void CreateSymlink(string linkPath, string target);
+    int? StartDetached(string exe, IReadOnlyList<string> args);
+    string? ProcessName(int pid);
+    string? ProcessExe(int pid);
+    void Kill(int pid);
+    bool IsRunning(int pid);
+    bool Terminate(int pid);
+    bool IsLockHeld(string path);
+    string? ReadUnlocked(string path);
+    void Sleep(TimeSpan delay);
+}

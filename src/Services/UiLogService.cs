@@ -135,3 +135,11 @@ public sealed class NullUiLogService : IUiLogService
 
     public string ReadRecent() => "";
 }
+
+/// <summary>The UI's diagnostic log.</summary>
+public interface IUiLogService
+{
+    void Log(string @event, string? detail = null);
+    /// <summary>The most recent log text, for bug reports.</summary>
+    string ReadRecent();
+}

@@ -28,3 +28,9 @@ public sealed class FeatureFlags
     /// </summary>
     public bool IsFeatureEnabled(string featureName) => true;
 }
+
+/// <summary>The licence state the update gate reads.</summary>
+public enum LicenseState
+{
+    Free,
+}

@@ -46,3 +46,11 @@ public sealed class Sha256PackageVerifier : IPackageVerifier
         return actual.Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 }
+
+/// <summary>Result of checking an update manifest's signature.</summary>
+public enum SignatureStatus
+{
+    NotConfigured,
+    Valid,
+    Invalid,
+}

@@ -232,3 +232,20 @@ public static class UsageReport
             .ToList();
     }
 }
+
+/// <summary>The span a usage report covers.</summary>
+public enum ReportPeriod
+{
+    ThisMonth,
+    PrevMonth,
+    Year,
+}
+
+/// <summary>Where the month's usage stands against the monthly target.</summary>
+public enum QuotaState
+{
+    Unset,
+    Ok,
+    Warn,
+    Over,
+}

@@ -343,7 +343,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private void SelectView(object? parameter) => SetView((parameter as string) ?? "all");
 
-    private void SelectRowCommand(object? parameter) => SelectRow(parameter as DownloadItemViewModel);
+    private void SelectRowFromParameter(object? parameter) => SelectRow(parameter as DownloadItemViewModel);
 
     public sealed record CorrectionTarget(string Class, string Label, string CategoryLabel);
 

@@ -103,14 +103,12 @@ public partial class MainWindowViewModel : ViewModelBase
         public string UpdateCurrentVersionPlain =>
             AppVersion.DisplayPlain;
 
-        string _updateNewVersion = "";
         public string UpdateNewVersion
         {
             get => _updateNewVersion;
             private set => Set(ref _updateNewVersion, value);
         }
 
-        bool _updateIsCritical;
         public bool UpdateIsCritical
         {
             get => _updateIsCritical;
@@ -283,60 +281,49 @@ public partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        long? _updatePublishedAtMs;
 
-        string _updatePackageBadge = "";
         public string UpdatePackageBadge
         {
             get => _updatePackageBadge;
             private set => Set(ref _updatePackageBadge, value);
         }
 
-        string _updatePackageSizeText = "";
         public string UpdatePackageSizeText
         {
             get => _updatePackageSizeText;
             private set => Set(ref _updatePackageSizeText, value);
         }
 
-        bool _updateHasSha;
         public bool UpdateHasSha
         {
             get => _updateHasSha;
             private set => Set(ref _updateHasSha, value);
         }
 
-        string _updateDownloadFilename = "";
         public string UpdateDownloadFilename
         {
             get => _updateDownloadFilename;
             private set => Set(ref _updateDownloadFilename, value);
         }
 
-        string _updatePercentText = "";
         public string UpdatePercentText
         {
             get => _updatePercentText;
             private set => Set(ref _updatePercentText, value);
         }
 
-        string _updateSpeedText = "";
         public string UpdateSpeedText
         {
             get => _updateSpeedText;
             private set => Set(ref _updateSpeedText, value);
         }
 
-        string _updateEtaText = "";
         public string UpdateEtaText
         {
             get => _updateEtaText;
             private set => Set(ref _updateEtaText, value);
         }
 
-        long _updateSpeedSampleBytes;
-        long _updateSpeedSampleTicks;
-        double _updateSpeedBps;
 
         /// <summary>
         /// Call once per new offer: it resets every field derived from the previous manifest,
@@ -439,7 +426,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
         public string WebsiteUrl => "https://downloads.example/";
 
-        RelayCommand? _openWebsiteCommand;
         public RelayCommand OpenWebsiteCommand =>
             _openWebsiteCommand ??= new RelayCommand(_ =>
             {
@@ -459,7 +445,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
         public string TelegramChannelUrl => "https://t.me/example_channel";
 
-        RelayCommand? _openTelegramCommand;
         public RelayCommand OpenTelegramCommand =>
             _openTelegramCommand ??= new RelayCommand(_ =>
             {
@@ -475,7 +460,6 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
             }, null);
 
-        RelayCommand? _openHelpTopicsCommand;
         public RelayCommand OpenHelpTopicsCommand =>
             _openHelpTopicsCommand ??= new RelayCommand(_ =>
             {
@@ -493,7 +477,6 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
             }, null);
 
-        RelayCommand? _openUpdatePageCommand;
         public RelayCommand OpenUpdatePageCommand =>
             _openUpdatePageCommand ??= new RelayCommand(_ =>
             {
@@ -515,7 +498,6 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
             }, null);
 
-        string _saveCategory = "general";
         public string SaveCategory
         {
             get => _saveCategory;
@@ -558,7 +540,6 @@ public partial class MainWindowViewModel : ViewModelBase
             SaveCategory is "compressed" or "documents" or "music" or "video"
             || (CategoryFoldersSupported && SaveCategory is "programs" or "pictures");
 
-        bool _categoryFoldersSupported;
         public bool CategoryFoldersSupported
         {
             get => _categoryFoldersSupported;
@@ -577,7 +558,6 @@ public partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        bool _editCategoryFoldersOn;
         public bool EditCategoryFoldersOn
         {
             get => _editCategoryFoldersOn;
@@ -587,9 +567,6 @@ public partial class MainWindowViewModel : ViewModelBase
         public string SmartCategoriesNote =>
             Settings.SmartCategoriesAvailable ? T.SvSmartOn : T.SvSmartOff;
 
-        readonly Dictionary<string, CategoryInfoDto> _settingsCategories = new();
-        readonly Dictionary<string, string> _catTypeEdits = new();
-        bool _loadedCategoryFoldersOn;
 
         /// <summary>
         /// Until the daemon's categories load, or for a category it didn't list, the folder falls
@@ -607,12 +584,10 @@ public partial class MainWindowViewModel : ViewModelBase
         public bool IsSaveFolderEditable =>
             CategoryFoldersSupported && SaveCategory != "general";
 
-        RelayCommand? _browseCategoryFolderCommand;
         public RelayCommand BrowseCategoryFolderCommand =>
             _browseCategoryFolderCommand ??= RelayCommand.FromAsync(
                 BrowseCategoryFolderAsync, null);
 
-        RelayCommand? _resetCategoryFolderCommand;
         public RelayCommand ResetCategoryFolderCommand =>
             _resetCategoryFolderCommand ??= RelayCommand.FromAsync(
                 () => SetCategoryFolderAsync(SaveCategory, null), null);
@@ -745,7 +720,6 @@ public partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        RelayCommand? _setSaveCategoryCommand;
         public RelayCommand SetSaveCategoryCommand =>
             _setSaveCategoryCommand ??= new RelayCommand(
                 p => SaveCategory = p as string ?? "general", null);
@@ -775,7 +749,6 @@ public partial class MainWindowViewModel : ViewModelBase
             }
         }
 
-        RelayCommand? _browseDefaultDirCommand;
         public RelayCommand BrowseDefaultDirCommand =>
             _browseDefaultDirCommand ??= RelayCommand.FromAsync(
                 BrowseDefaultDirAsync, null);
@@ -797,49 +770,42 @@ public partial class MainWindowViewModel : ViewModelBase
             }).ConfigureAwait(false);
         }
 
-        bool _editFolderFollowsLast;
         public bool EditFolderFollowsLast
         {
             get => _editFolderFollowsLast;
             set => Set(ref _editFolderFollowsLast, value);
         }
 
-        bool _editAutoStartOnAdd;
         public bool EditAutoStartOnAdd
         {
             get => _editAutoStartOnAdd;
             set => Set(ref _editAutoStartOnAdd, value);
         }
 
-        bool _editResumeEnabled;
         public bool EditResumeEnabled
         {
             get => _editResumeEnabled;
             set => Set(ref _editResumeEnabled, value);
         }
 
-        bool _editBrowserIntegration;
         public bool EditBrowserIntegration
         {
             get => _editBrowserIntegration;
             set => Set(ref _editBrowserIntegration, value);
         }
 
-        bool _editConfirmDelete;
         public bool EditConfirmDelete
         {
             get => _editConfirmDelete;
             set => Set(ref _editConfirmDelete, value);
         }
 
-        bool _editDoubleClickOpens;
         public bool EditDoubleClickOpens
         {
             get => _editDoubleClickOpens;
             set => Set(ref _editDoubleClickOpens, value);
         }
 
-        bool _editShowCompleteDialog;
         public bool EditShowCompleteDialog
         {
             get => _editShowCompleteDialog;
@@ -848,14 +814,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
         public IStartupRegistration? StartupRegistration { get; set; }
 
-        bool _editLaunchAtStartup;
         public bool EditLaunchAtStartup
         {
             get => _editLaunchAtStartup;
             set => Set(ref _editLaunchAtStartup, value);
         }
 
-        bool _editClipboardMonitor;
         public bool EditClipboardMonitor
         {
             get => _editClipboardMonitor;
@@ -870,33 +834,28 @@ public partial class MainWindowViewModel : ViewModelBase
             PrefillAddUrl(url);
         }
 
-        RelayCommand? _addBrowserInfoCommand;
         public RelayCommand AddBrowserInfoCommand =>
             _addBrowserInfoCommand ??= new RelayCommand(
                 _ => _notifications.ShowInfo(T.BrAdd, T.BrAddInfo), null);
 
-        bool _editCapChrome;
         public bool EditCapChrome
         {
             get => _editCapChrome;
             set => Set(ref _editCapChrome, value);
         }
 
-        bool _editCapEdge;
         public bool EditCapEdge
         {
             get => _editCapEdge;
             set => Set(ref _editCapEdge, value);
         }
 
-        bool _editCapFirefox;
         public bool EditCapFirefox
         {
             get => _editCapFirefox;
             set => Set(ref _editCapFirefox, value);
         }
 
-        bool _editCapBrave;
         public bool EditCapBrave
         {
             get => _editCapBrave;

@@ -814,6 +814,4 @@ public partial class MainWindowViewModel : ViewModelBase
             $"downloads_in_view: {Downloads.Count}";
         return (app, user);
     }
-
-    private string _bugReportPreview = "";
 }
