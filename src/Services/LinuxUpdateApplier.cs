@@ -1,3 +1,4 @@
+using System.Formats.Tar;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -236,6 +237,78 @@ public sealed partial class LinuxUpdateApplier
     }
 
     /// <summary>
+    /// Unpacks a gzip-compressed tar into <paramref name="dest"/>. Only folders and regular files
+    /// are taken; a link, device or any other entry, a name that could leave the folder, a
+    /// name seen twice, or more than MaxEntries entries, MaxEntryBytes in one file or
+    /// MaxTotalBytes in all rejects the package (Io), and the caller removes what was written.
+    /// A file keeps its execute bits (as 0755, else 0644). The stream is left open.
+    /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public static LinuxUpdateError ExtractPackage(Stream package, string dest)
+    {
+        try
+        {
+            using var gzip = new GZipStream(package, CompressionMode.Decompress, leaveOpen: true);
+            using var tar = new TarReader(gzip);
+            var entries = 0;
+            long total = 0;
+            while (tar.GetNextEntry() is { } entry)
+            {
+                if (++entries > MaxEntries) return LinuxUpdateError.Io;
+                var name = SafeRelativeName(entry.Name);
+                if (name is null) return LinuxUpdateError.Io;
+                var path = dest.TrimEnd('/') + "/" + name;
+                if (entry.EntryType == TarEntryType.Directory)
+                {
+                    Directory.CreateDirectory(path);
+                    continue;
+                }
+                if (entry.EntryType is not (TarEntryType.RegularFile or TarEntryType.V7RegularFile or TarEntryType.ContiguousFile))
+                    return LinuxUpdateError.Io;
+                total += entry.Length;
+                if (entry.Length > MaxEntryBytes || total > MaxTotalBytes) return LinuxUpdateError.Io;
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                // CreateNew: a second entry of the same name fails instead of replacing the first.
+                using var file = new FileStream(path, new FileStreamOptions
+                {
+                    Mode = FileMode.CreateNew,
+                    Access = FileAccess.Write,
+                    UnixCreateMode = (entry.Mode & ExecuteBits) != 0 ? Executable : Plain,
+                });
+                entry.DataStream?.CopyTo(file);
+            }
+            return LinuxUpdateError.None;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or FormatException)
+        {
+            return LinuxUpdateError.Io;
+        }
+    }
+
+    /// <summary>
+    /// The e_machine field of an ELF file (62 for x86-64, 183 for AArch64), read in the byte
+    /// order the file declares; null when the file is not ELF or cannot be read.
+    /// </summary>
+    public static ushort? ElfMachine(string path)
+    {
+        try
+        {
+            using var file = File.OpenRead(path);
+            Span<byte> header = stackalloc byte[20];
+            if (file.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length) return null;
+            if (header[0] != 0x7F || header[1] != (byte)'E' || header[2] != (byte)'L' || header[3] != (byte)'F') return null;
+            // EI_DATA: 1 little-endian, 2 big-endian.
+            return header[5] switch
+            {
+                1 => System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(header[18..]),
+                2 => System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(header[18..]),
+                _ => null,
+            };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>
     /// The entry name as a relative path that stays inside the folder, or null
     /// if it is absolute, empty, or could escape.
     /// </summary>
@@ -308,9 +381,10 @@ public sealed partial class LinuxUpdateApplier
     {
         // Only the first line is looked at; later output cannot supply the version.
         var line = FirstLine(stdout);
-        if (line is null || !line.StartsWith("ALVAVAN version: ", StringComparison.Ordinal)) return null;
-        // 13 is the length of "ALVAVAN version: ", so "ALVAVAN version: 1.2.3" gives "1.2.3".
-        return line[13..].Trim();
+        const string label = "ALVAVAN version: ";
+        if (line is null || !line.StartsWith(label, StringComparison.Ordinal)) return null;
+        // "ALVAVAN version: 1.2.3" gives "1.2.3".
+        return line[label.Length..].Trim();
     }
 
     /// <summary>

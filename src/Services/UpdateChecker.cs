@@ -128,10 +128,14 @@ public sealed class UpdateChecker
         }
     }
 
+    /// <summary>Fetches through the update channel's manifest client (its proxy and user agent);
+    /// a 404 means the feed is not there yet.</summary>
     private static async Task<string> FetchHttps(string url)
     {
-        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        return await client.GetStringAsync(url).ConfigureAwait(false);
+        using var response = await UpdateHttpClients.Manifest().GetAsync(url).ConfigureAwait(false);
+        if (response.StatusCode == System.Net.HttpStatusCode.NotFound) throw new UpdateFeedUnavailableException();
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
     }
 
     /// <summary>Reads the app-local development manifest, or returns null when it is absent or unreadable.</summary>

@@ -309,7 +309,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public DistributionKind UpdateDistribution { get; set; }
 
     /// <summary>Where "auto check at startup", the channel and the last check time are persisted.</summary>
-    public UpdateSettingsStore? UpdateSettings { get; set; }
+    public UpdateSettingsStore UpdateSettings { get; set; } = new();
 
     /// <summary>The "an update's ready" badge in the header. Fed by <see cref="RefreshUpdateBadge"/>
     /// and by offers a check found.</summary>
@@ -745,7 +745,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     // A proxy that needs credentials gets its own message rather than the
                     // generic failure.
                     SetUpdateStatus(UpdateProxy.Current.NeedsCredentialsWeCannotSupply
-                        ? t => t.UpdProxyNeedsPassword
+                        ? (Func<UiStrings, string>)(t => t.UpdProxyNeedsPassword)
                         : t => t.UpdError);
                     // The failure is recorded on the UI thread together with the status, keeping
                     // the phase and the failure count consistent.

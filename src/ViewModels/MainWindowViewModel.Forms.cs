@@ -516,7 +516,7 @@ public partial class MainWindowViewModel
         await Task.Yield();
 
         _uiLog.Log($"update_install_launch={result} verify_ms={elapsedMs}", null);
-        if (Installer.LastLinuxError != LinuxInstallError.None)
+        if (Installer.LastLinuxError != LinuxUpdateError.None)
         {
             _uiLog.Log($"update_install_linux_error={Installer.LastLinuxError}", null);
             if (Installer.LastLinuxExceptionType is { } ex)
