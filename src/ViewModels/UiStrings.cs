@@ -27,9 +27,13 @@ public sealed partial class UiStrings
     public required string DetAtStart { get; init; }
     public required string DetSaveAs { get; init; }
     public required string DetSegments { get; init; }
+    public required string DetWhy { get; init; }
     public required string Yes { get; init; }
     public required string No { get; init; }
     public required string Close { get; init; }
+    public required string Cancel { get; init; }
+    public required string Later { get; init; }
+    public required string StartNow { get; init; }
     public required string NotImplemented { get; init; }
     public required string RemoveTitle { get; init; }
     public required string RemoveMsg { get; init; }
@@ -38,13 +42,38 @@ public sealed partial class UiStrings
     public required string RemoveAlsoDelete { get; init; }
     public required string RemovePermanentWarn { get; init; }
 
+    // Properties window
+    public required string PrTitle { get; init; }
+    public required string PrType { get; init; }
+    public required string PrStatus { get; init; }
+    public required string PrSize { get; init; }
+    public required string PrBytes { get; init; }
+    public required string PrSaveTo { get; init; }
+    public required string PrMove { get; init; }
+    public required string PrAddr { get; init; }
+    public required string PrDesc { get; init; }
+    public required string PrFrom { get; init; }
+    public required string PrReferer { get; init; }
+    public required string PrLogin { get; init; }
+    public required string PrPass { get; init; }
+    public required string PrOpen { get; init; }
+    public required string PrOk { get; init; }
+
     // Context menu (Downloads view)
+    public required string CmResume { get; init; }
+    public required string CmPause { get; init; }
+    public required string CmCancel { get; init; }
+    public required string CmRaise { get; init; }
+    public required string CmLower { get; init; }
+    public required string CmChangeCategory { get; init; }
+    public required string CmDetails { get; init; }
     public required string CmOpenFile { get; init; }
     public required string CmShowInFolder { get; init; }
     public required string CmCopyLink { get; init; }
     public required string LinkCopiedOne { get; init; }
     public required string LinkCopiedManyFmt { get; init; }
     public required string OpenNotAllowedMsg { get; init; }
+    public required string OpenFileMissingMsg { get; init; }
     /// <summary>
     /// StatusLabel does not produce this label either. Unknown status strings pass through
     /// unchanged.
@@ -55,6 +84,7 @@ public sealed partial class UiStrings
     /// group.
     /// </summary>
     public required string CmRedownload { get; init; }
+    public required string RedownloadNoSourceMsg { get; init; }
 
     // Humanized file-operation daemon errors
     public required string FileErrNotFound { get; init; }
@@ -153,6 +183,18 @@ public sealed partial class UiStrings
     public required string SpAutoCopied { get; init; }
     public required string SpGuessCopiedFmt { get; init; }
 
+    // Progress window
+    public required string PgConnLabel { get; init; }
+    public required string PgPause { get; init; }
+    public required string PgResume { get; init; }
+    public required string ProgRestart { get; init; }
+    public required string ProgResumeQueue { get; init; }
+    public required string ProgStartNow { get; init; }
+    public required string ProgQueueSuspended { get; init; }
+    public required string ProgWaitingSlot { get; init; }
+    public required string ProgNoRange { get; init; }
+    public required string ProgMerging { get; init; }
+
     // Reports
     public required string RepNav { get; init; }
     public required string RepTitle { get; init; }
@@ -200,6 +242,65 @@ public sealed partial class UiStrings
         "pictures" => Pictures,
         _ => key,
     };
+
+    // Category labels
+    public required string Compressed { get; init; }
+    public required string Documents { get; init; }
+    public required string Music { get; init; }
+    public required string Programs { get; init; }
+    public required string Video { get; init; }
+    public required string Pictures { get; init; }
+
+    // Smart categories: why a file went where it did, AI classes, disguised files, learning
+    public required string AiBadge { get; init; }
+    public required string AiBadgeTip { get; init; }
+    public required string AiNoticeTitle { get; init; }
+    public required string AiNoticeBodyFmt { get; init; }
+    public required string ClsSeries { get; init; }
+    public required string ClsMovie { get; init; }
+    public required string ClsCourse { get; init; }
+    public required string ClsClip { get; init; }
+    public required string ClsMusic { get; init; }
+    public required string ClsPodcast { get; init; }
+    public required string ClsBook { get; init; }
+    public required string ClsDocument { get; init; }
+    public required string ClsSoftware { get; init; }
+    public required string ClsImage { get; init; }
+    public required string ClsSubtitle { get; init; }
+    public required string ClsArchive { get; init; }
+    public required string WhyBesideVideo { get; init; }
+    public required string WhyUserChoice { get; init; }
+    public required string WhyUserFolder { get; init; }
+    public required string WhyUserRule { get; init; }
+    public required string WhyFilename { get; init; }
+    public required string WhyMediaEngine { get; init; }
+    public required string WhyUrlExtension { get; init; }
+    public required string WhyContentType { get; init; }
+    public required string WhyAi { get; init; }
+    public required string WhyContentSniff { get; init; }
+    public required string WhyFoldersOff { get; init; }
+    public required string WhyNone { get; init; }
+    public required string WhyAiFmt { get; init; }
+    public required string WhyTitleFmt { get; init; }
+    public required string WhyDisguisedFmt { get; init; }
+    public required string DecoyVideo { get; init; }
+    public required string DecoyAudio { get; init; }
+    public required string DecoyDocument { get; init; }
+    public required string DecoyImage { get; init; }
+    public required string DecoyArchive { get; init; }
+    public required string DisguisedBadgeTip { get; init; }
+    public required string DisguisedTitle { get; init; }
+    public required string DisguisedBodyFmt { get; init; }
+    public required string CorrectDoneTitle { get; init; }
+    public required string CorrectDoneFmt { get; init; }
+    public required string RuleAskBodyFmt { get; init; }
+    public required string SvSmartOn { get; init; }
+    public required string SvSmartOff { get; init; }
+    public required string SvLearnNone { get; init; }
+    public required string SvLearnCountFmt { get; init; }
+    public required string SvLearnRuleFmt { get; init; }
+    public required string SvGeneralTypes { get; init; }
+    public required string SvOtherTypes { get; init; }
 
     public required string RenameTitle { get; init; }
     public required string RenameLabel { get; init; }
@@ -292,6 +393,86 @@ public sealed partial class UiStrings
     public required string BugReportSavedTitle { get; init; }
     public required string BugReportFailedMsg { get; init; }
 
+    // Browser integration (settings page, startup check, repair)
+    public required string BrAdd { get; init; }
+    public required string BrAddInfo { get; init; }
+    public required string BiLblUnknown { get; init; }
+    public required string BiLblDemo { get; init; }
+    public required string BiLblCheckFailed { get; init; }
+    public required string BiLblHealthy { get; init; }
+    public required string BiLblDaemonIssue { get; init; }
+    public required string BiLblRegistrationMissing { get; init; }
+    public required string BiLblHkcuBlocked { get; init; }
+    public required string BiLblForbidden { get; init; }
+    public required string BiLblHostExited { get; init; }
+    public required string BiLblFraming { get; init; }
+    public required string BiLblProtocol { get; init; }
+    public required string BiUnknown { get; init; }
+    public required string BiCheckFailedSummary { get; init; }
+    public required string BiHealthy { get; init; }
+    public required string BiDaemonIssue { get; init; }
+    public required string BiRegistrationMissing { get; init; }
+    public required string BiHkcuBlocked { get; init; }
+    public required string BiForbidden { get; init; }
+    public required string BiHostExited { get; init; }
+    public required string BiFraming { get; init; }
+    public required string BiProtocol { get; init; }
+    public required string BiRowOk { get; init; }
+    public required string BiRowHostMissing { get; init; }
+    public required string BiRowNotRegistered { get; init; }
+    public required string BiRowWindowsOnly { get; init; }
+    public required string BiRowManifestProblem { get; init; }
+    public required string BiDiagCopied { get; init; }
+    public required string StBrowserRepair { get; init; }
+    public required string StBrowserRepairOk { get; init; }
+    public required string StBrowserRepairFail { get; init; }
+    public required string StBrowserRepairUnavailable { get; init; }
+    public required string StBrowserStateReady { get; init; }
+    public required string StBrowserStateRepaired { get; init; }
+    public required string StBrowserStateUnavailable { get; init; }
+    public required string StBrowserStartupConnected { get; init; }
+    public required string StBrowserStartupConnectedSummary { get; init; }
+    public required string StBrowserStartupRepairNeeded { get; init; }
+    public required string StBrowserStartupRepairSummary { get; init; }
+    public required string StBrowserSnapPermissionLabel { get; init; }
+    public required string StBrowserSnapPermissionFmt { get; init; }
+    public required string ExtConnected { get; init; }
+    public required string ExtNeverSeen { get; init; }
+    public required string ExtUnknown { get; init; }
+    public required string ExtLastSeen { get; init; }
+
+    // First-run wizard
+    public required string FrTitle { get; init; }
+    public required string FrBack { get; init; }
+    public required string FrNext { get; init; }
+    public required string FrDone { get; init; }
+    public required string FrSkip { get; init; }
+    public required string FrStepWelcome { get; init; }
+    public required string FrStepExtension { get; init; }
+    public required string FrStepVerify { get; init; }
+    public required string FrStepFinish { get; init; }
+    public required string FrWelcomeTitle { get; init; }
+    public required string FrWelcomeBody { get; init; }
+    public required string FrWelcomeHint { get; init; }
+    public required string FrExtTitle { get; init; }
+    public required string FrExtBody { get; init; }
+    public required string FrExtInstallChrome { get; init; }
+    public required string FrExtInstallEdge { get; init; }
+    public required string FrExtInstallFirefox { get; init; }
+    public required string FrExtNeverSilent { get; init; }
+    public required string FrVerifyTitle { get; init; }
+    public required string FrVerifyBody { get; init; }
+    public required string FrVerifyRun { get; init; }
+    public required string FrVerifyRegistration { get; init; }
+    public required string FrVerifyHost { get; init; }
+    public required string FrVerifyDaemon { get; init; }
+    public required string FrVerifyPopupHint { get; init; }
+    public required string FrConnected { get; init; }
+    public required string FrPolicyBlocked { get; init; }
+    public required string FrRepairNeeded { get; init; }
+    public required string FrFinishTitle { get; init; }
+    public required string FrFinishBody { get; init; }
+
     // Scheduler
     public required string ScTime { get; init; }
     public required string ScRepeat { get; init; }
@@ -345,6 +526,13 @@ public sealed partial class UiStrings
     public required string TrayShow { get; init; }
     public required string TrayExit { get; init; }
     public required string TrayActive { get; init; }
+    public required string MAddUrl { get; init; }
+    public required string MPauseAll { get; init; }
+    public required string MResumeAll { get; init; }
+    public required string MStartQ { get; init; }
+    public required string MStopQ { get; init; }
+    public required string MLang { get; init; }
+    public required string StTitle { get; init; }
     public required string StMinTray { get; init; }
     public required string StStartMin { get; init; }
     public required string StShowTray { get; init; }
@@ -433,6 +621,65 @@ public sealed partial class UiStrings
     public required string FcFileExistsShort { get; init; }
     public required string BtnDownloadAsNew { get; init; }
     public required string BulkDeleteEligibleFmt { get; init; }
+
+    // Proxy settings and routing
+    public required string StProxyErrMissingUrl { get; init; }
+    public required string StProxyErrScheme { get; init; }
+    public required string StProxyErrPort { get; init; }
+    public required string StProxyErrNoUser { get; init; }
+    public required string StProxyErrMalformed { get; init; }
+    public required string StRoutingListFmt { get; init; }
+    public required string RouteDomestic { get; init; }
+    public required string RouteProxyNotListed { get; init; }
+    public required string RouteProxyForeign { get; init; }
+    public required string RouteProxyPoisoned { get; init; }
+    public required string RouteProxyUnresolved { get; init; }
+    public required string RouteProxyNeverRoute { get; init; }
+    public required string RouteProxyIsProxyHost { get; init; }
+
+    // Add URL
+    public required string AuTitle { get; init; }
+    public required string AuSub { get; init; }
+    public required string AuAddr { get; init; }
+    public required string AuCat { get; init; }
+    public required string AuDestination { get; init; }
+    public required string AuAuth { get; init; }
+    public required string AuUser { get; init; }
+    public required string AuPass { get; init; }
+    public required string AuQueue { get; init; }
+    public required string AuAddToQueue { get; init; }
+    public required string AuErrScheme { get; init; }
+    public required string AuErrInvalid { get; init; }
+
+    // Browser capture confirm
+    public required string CapDlgTitle { get; init; }
+    public required string CapUrl { get; init; }
+    public required string CapSizeUnknown { get; init; }
+    public required string CapPrevDone { get; init; }
+    public required string CapPrevInList { get; init; }
+    public required string CapPrevOtherLink { get; init; }
+    public required string CapPrevGone { get; init; }
+    public required string CapPrevShow { get; init; }
+    public required string FmQuality { get; init; }
+    public required string FmLoading { get; init; }
+    public required string FmDownloadDisabled { get; init; }
+    public required string CapCategory { get; init; }
+    public required string CapAuto { get; init; }
+    public required string CapSaveAs { get; init; }
+    public required string CapRememberPath { get; init; }
+    public required string CapNotes { get; init; }
+    public required string CaptureConfirm { get; init; }
+    public required string CapLater { get; init; }
+
+    // Download complete dialog
+    public required string DcTitle { get; init; }
+    public required string DcAddress { get; init; }
+    public required string DcSavedAs { get; init; }
+    public required string DcOpen { get; init; }
+    public required string DcOpenWith { get; init; }
+    public required string DcOpenFolder { get; init; }
+    public required string DcClose { get; init; }
+    public required string DcDontShowAgain { get; init; }
 
     // Batch-links add
     public required string BlTitle { get; init; }
@@ -546,6 +793,62 @@ public sealed partial class UiStrings
     /// </summary>
     public required string FcGeneric { get; init; }
 
+    // Updates
+    public required string UpdHeadline { get; init; }
+    public required string UpdChecking { get; init; }
+    public required string UpdCheckingSub { get; init; }
+    public required string UpdUpToDateTitle { get; init; }
+    public required string UpdUpToDateSub { get; init; }
+    public required string UpdNoneFmt { get; init; }
+    public required string UpdUpdatedOkTitle { get; init; }
+    public required string UpdUpdatedOkFmt { get; init; }
+    public required string UpdSnapTitle { get; init; }
+    public required string UpdSnapManaged { get; init; }
+    public required string UpdCheckFailedTitle { get; init; }
+    public required string UpdError { get; init; }
+    public required string UpdNotConfigured { get; init; }
+    public required string UpdFeedUnavailable { get; init; }
+    public required string UpdProxyNeedsPassword { get; init; }
+    public required string UpdStoreAvailable { get; init; }
+    public required string UpdStoreCheckUnavailable { get; init; }
+    public required string UpdAvailableFmt { get; init; }
+    public required string UpdAvailableBannerFmt { get; init; }
+    public required string UpdSublineFmt { get; init; }
+    public required string UpdPillTipFmt { get; init; }
+    public required string UpdToastTitle { get; init; }
+    public required string UpdToastBodyFmt { get; init; }
+    public required string UpdTagNew { get; init; }
+    public required string UpdTagImp { get; init; }
+    public required string UpdTagFix { get; init; }
+    public required string UpdTagSec { get; init; }
+    public required string UpdTagAi { get; init; }
+    public required string UpdNotesN { get; init; }
+    public required string UpdDownloading { get; init; }
+    public required string UpdEtaFmt { get; init; }
+    public required string UpdVerifying { get; init; }
+    public required string UpdCancelled { get; init; }
+    public required string UpdDownloadFailedTitle { get; init; }
+    public required string UpdDownloadNotFoundMsg { get; init; }
+    public required string UpdDownloadCorruptMsg { get; init; }
+    public required string UpdDownloadFailedMsg { get; init; }
+    public required string UpdReady { get; init; }
+    public required string UpdInstallVerifying { get; init; }
+    public required string UpdInstallStarted { get; init; }
+    public required string UpdInstallStartedLinux { get; init; }
+    public required string UpdInstallTampered { get; init; }
+    public required string UpdInstallRejectedLinux { get; init; }
+    public required string UpdInstallFailed { get; init; }
+    public required string UpdInstallFailedLinux { get; init; }
+    public required string UpdSource { get; init; }
+    public required string UpdSourceDirect { get; init; }
+    public required string UpdSourceStore { get; init; }
+    public required string UpdSourceSnap { get; init; }
+    public required string UpdSourceTest { get; init; }
+    public required string UpdChannel { get; init; }
+    public required string UpdChannelStable { get; init; }
+    public required string UpdChannelBeta { get; init; }
+    public required string UpdLastCheck { get; init; }
+
     /// <summary>Returns the string table for the given UI language.</summary>
     public static UiStrings For(UiLang lang) => lang switch
     {
@@ -568,6 +871,24 @@ public sealed partial class UiStrings
         "cancelled" => Cancelled,
         _ => status,
     };
+
+    // Status labels
+    public required string Downloading { get; init; }
+    public required string Completed { get; init; }
+    public required string Paused { get; init; }
+    public required string Queued { get; init; }
+    public required string Error { get; init; }
+    public required string Cancelled { get; init; }
+
+    // App, navigation and connection
+    public required string AppName { get; init; }
+    public required string All { get; init; }
+    public required string Unfinished { get; init; }
+    public required string Finished { get; init; }
+    public required string SmartSearchTip { get; init; }
+    public required string Preparing { get; init; }
+    public required string Reconnecting { get; init; }
+    public required string DemoActionNote { get; init; }
 
     private readonly string _stProxyModeSystemNote = "";
     private readonly string _stProxyModeDirectNote = "";
