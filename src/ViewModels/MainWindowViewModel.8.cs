@@ -580,6 +580,28 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// Hands one link to the daemon as a batch of one, tagged with where it came from; a link that
+    /// is not a downloadable URL is not sent. Daemon errors propagate to the caller's guard.
+    /// </summary>
+    private async Task<AddLinkResult> SubmitAddAsync(string url, string source)
+    {
+        if (!UrlValidation.IsDownloadableUrl(url))
+        {
+            return AddLinkResult.Invalid;
+        }
+        await _client.AddDownloadsBatchAsync([url], source).ConfigureAwait(false);
+        return AddLinkResult.Added;
+    }
+
+    /// <summary>Re-reads the daemon's snapshot into the store, as the connect loop does.</summary>
+    private async Task Reload()
+    {
+        var snapshot = await _client.GetAppSnapshotAsync().ConfigureAwait(false);
+        _store.LoadSnapshot(snapshot);
+        _dispatch(RefreshDerivedState);
+    }
+
+    /// <summary>
     /// Asks the daemon which completed downloads no longer have their file on disk.  The check is
     /// skipped when the set of completed ids has not changed since the last one; the stored marks
     /// are then reapplied to the rows.

@@ -266,7 +266,7 @@ namespace Alvavan.UI.ViewModels
         /// <remarks>The settings-page tab the General/Network/Notifications settings are shown under.</remarks>
         private string _settingsCategory = SettingsCategories.General;
         private RelayCommand? _setSettingsCategoryCommand;
-        private string _editProxyMode = ProxyModes.None;
+        private string _editProxyMode = ProxyModes.System;
         private string _editProxyUrl = "";
         private string _editProxyUser = "";
         private string _editProxyBypass = "";
@@ -342,8 +342,8 @@ namespace Alvavan.UI.ViewModels
         /// <see cref="UiStrings"/> and reaches all 10 tables (guarded by
         /// <c>I18nTests.EveryKeyIsPresentAndUsedInAllTenLocales</c>) — see the P3-2 ensure
         /// comment on <see cref="FeedbackDiagItem"/>.</remarks>
-        private readonly AppFeedbackService _feedback = new(deviceId: null);
-        private FeedbackKind _feedbackKind = FeedbackKind.Suggestion;
+        private readonly AppFeedbackService _feedback = new();
+        private FeedbackKind _feedbackKind = FeedbackKind.Idea;
         private RelayCommand? _setFeedbackKindCommand;
         /// <remarks>The submit gate's minimum body length — mirrors the site form's rule.</remarks>
         public const int FeedbackMinChars = 10;
@@ -442,11 +442,11 @@ namespace Alvavan.UI.ViewModels
         public const string UiStopTaskName = "ui-sched-stop";
         private bool _schedViewLoaded;
         private bool _schedEnabled;
-        private string _schedMode = SchedMode.Away;
+        private string _schedMode = SchedMode.Schedule;
         private int _schedStartMin;
         private int _schedStopMin;
         private int _schedDaysMask;
-        private string _schedWhenDone = SchedWhenDone.ShowDialog;
+        private string _schedWhenDone = SchedWhenDone.Nothing;
         private RelayCommand? _toggleSchedulerOnCommand;
         private RelayCommand? _setSchedModeCommand;
         private RelayCommand? _bumpSchedTimeCommand;

@@ -331,8 +331,10 @@ public sealed class UsageReportViewModel : ViewModelBase
         sb.AppendLine("filename,bytes,completed_at,category");
         foreach (var r in rows)
         {
+            // Only finished downloads have a completion time to place in a period.
+            if (r.CompletedAt is not { } completedAt) continue;
             // Converted to local time because the period bounds are local.
-            var at = DateTimeOffset.FromUnixTimeMilliseconds(r.CompletedAt.Value).ToLocalTime().DateTime;
+            var at = DateTimeOffset.FromUnixTimeMilliseconds(completedAt).ToLocalTime().DateTime;
             // The range is half-open: a download finished exactly at `to` belongs to the next
             // period.
             if (at < from || at >= to) continue;
