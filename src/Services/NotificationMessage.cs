@@ -6,10 +6,16 @@ namespace Alvavan.UI.Services;
 public enum NotificationKind
 {
     /// <summary>A download finished.</summary>
-    Completion,
+    Success,
 
     /// <summary>A download failed.</summary>
-    Failure,
+    Error,
+
+    /// <summary>Something needs attention: the daemon disconnected, a security warning.</summary>
+    Warning,
+
+    /// <summary>Plain information.</summary>
+    Info,
 
     /// <summary>Capture arrived while the main window was hidden.</summary>
     ServicedInBackground,
@@ -27,8 +33,11 @@ public enum NotificationKind
 /// <see cref="NotificationKind.ServicedInBackground"/> only, since "serviced in
 /// background" is meaningless if it never happens where the user can see it.
 /// </param>
+/// <param name="IsSecurity">A security warning, delivered whatever the user's notification
+/// preferences.</param>
 public readonly record struct NotificationItem(
     NotificationKind Kind,
     string Title,
     string Message,
-    bool AlwaysOs = false);
+    bool AlwaysOs = false,
+    bool IsSecurity = false);

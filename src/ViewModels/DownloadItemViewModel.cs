@@ -149,6 +149,8 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
     public long MaxRetries { get => _maxRetries; set => Set(ref _maxRetries, value); }
     public long? NextRetryAt { get => _nextRetryAt; set { if (Set(ref _nextRetryAt, value)) { Raise(nameof(IsWaitingForRetry)); Raise(nameof(ShowStatusText)); Raise(nameof(NextRetryStr)); } } }
     public bool AutoRetryEnabled { get => _autoRetryEnabled; set => Set(ref _autoRetryEnabled, value); }
+    /// <summary>A failed download the daemon will retry by itself at <see cref="NextRetryAt"/>.</summary>
+    public bool IsWaitingForRetry => IsFailed && NextRetryAt is not null;
     public bool ShowStatusText => !IsWaitingForRetry && !IsFileMissing;
     public bool CanRetry => IsFailed;
     public bool CanRenewLink => IsFailed || IsPaused;
@@ -258,6 +260,8 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
         : ms <= ProbeGoodMaxMs ? "good"
         : ms <= ProbeFairMaxMs ? "fair"
         : "poor";
+
+    public bool HasProbeMs => ProbeMs is not null;
 
     /// <summary>The bare probe value, e.g. "164", digit-localized.</summary>
     public string ProbeMsStr => ProbeMs is not { } ms ? "—" : UiCulture.Digits(ms.ToString());
@@ -512,6 +516,8 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
     public bool IsQueuedStatus => Status == "queued";
     public bool IsFailed => Status == "failed";
     public bool IsCancelled => Status == "cancelled";
+    /// <summary>The row names a folder rather than a file: its name ends in a path separator.</summary>
+    public bool IsDirectory => Filename.EndsWith('/') || Filename.EndsWith('\\');
 
     /// <summary>
     /// &amp;&amp; binds tighter than ||, so this reads IsPaused || IsQueuedStatus || (IsFailed

@@ -593,7 +593,7 @@ public partial class MainWindowViewModel : ViewModelBase
     });
 
     /// <summary>Runs the chosen sleep or shutdown action when the queue finishes.</summary>
-    public IQueueDoneAction QueueDoneAction { get; set; } = NoopQueueDoneAction.Instance;
+    public IQueueDoneAction QueueDoneAction { get; set; } = new NullQueueDoneAction();
 
     /// <summary>Downloads that are paused or were interrupted by the daemon.</summary>
     private int StoppedCount => Downloads.Count(d =>

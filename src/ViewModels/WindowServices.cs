@@ -1,0 +1,46 @@
+namespace Alvavan.UI.ViewModels;
+
+/// <summary>What the view models may ask of the main window.</summary>
+public interface IWindowController
+{
+    /// <summary>Shows the window if hidden, restores it and brings it to the front.</summary>
+    void ShowAndFocus();
+
+    /// <summary>Closes the interface for good (the tray's Exit).</summary>
+    void ExitUi();
+
+    bool IsWindowVisible { get; }
+}
+
+/// <summary>The system's folder chooser.</summary>
+public interface IFolderPicker
+{
+    /// <summary>The chosen folder, or null when the user cancelled.</summary>
+    Task<string?> PickFolderAsync();
+}
+
+/// <summary>The system's save dialog, writing the given bytes to the chosen file.</summary>
+public interface IFileSaver
+{
+    /// <summary>The path written, or null when the user cancelled.</summary>
+    Task<string?> SaveAsync(string suggestedName, byte[] content);
+}
+
+/// <summary>The system's open dialog for a text file.</summary>
+public interface ITextFileOpener
+{
+    /// <summary>The chosen file's path, or null when the user cancelled.</summary>
+    Task<string?> PickTextFileAsync(string title);
+}
+
+/// <summary>Stands in until a window supplies a picker: every pick is a cancel.</summary>
+public sealed class NoOpFolderPicker : IFolderPicker
+{
+    public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
+}
+
+/// <summary>Stands in until a window supplies a save dialog: every save is a cancel.</summary>
+public sealed class NoOpFileSaver : IFileSaver
+{
+    public Task<string?> SaveAsync(string suggestedName, byte[] content) => Task.FromResult<string?>(null);
+}
