@@ -159,7 +159,7 @@ public class App : Application
             {
                 var queueDoneLog = new UiLogService();
                 viewModel.QueueDoneAction = new LinuxQueueDoneAction(
-                    logger: e => queueDoneLog.Log(e));
+                    log: e => queueDoneLog.Log(e));
             }
 
             // Seed the wizard's registration state from the startup inspection (if it ran).

@@ -14,7 +14,10 @@ public sealed class SingleInstanceGuard : IDisposable
     private FileStream? _lockFile;
     private bool _owns;
 
-    public SingleInstanceGuard(string name, string? lockPath = null)
+    /// <summary>The UI's own guard name: the mutex name, and the lock file's stem.</summary>
+    public const string UiName = "alvavan-ui";
+
+    public SingleInstanceGuard(string name = UiName, string? lockPath = null)
     {
         _name = name;
         _lockPath = lockPath;

@@ -589,7 +589,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
             return;
         }
-        _dispatch(() => BeginRemove(row.Row, deleteFile: true));
+        _dispatch(() => BeginRemove(row.Row, fromQueue: true));
     });
 
     /// <summary>Runs the chosen sleep or shutdown action when the queue finishes.</summary>

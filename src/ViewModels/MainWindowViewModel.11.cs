@@ -160,12 +160,12 @@ public partial class MainWindowViewModel : ViewModelBase
     private void ShowAbout() => ActiveModal = "about";
 
     /// <summary>AddDownload Download: queue and start right away.</summary>
-    private Task SubmitAddUrlAddDownloadAsync() => SubmitAddUrlAsync(startNow: true);
+    private Task SubmitAddUrlAddDownloadAsync() => SubmitAddUrlAsync(confirm: true);
 
     private bool CanAddUrlAddDownload() => IsAddUrlSubmittable;
 
     /// <summary>AddDownload Queue: added without starting.</summary>
-    private Task SubmitAddUrlAddQueueAsync() => SubmitAddUrlAsync(startNow: false);
+    private Task SubmitAddUrlAddQueueAsync() => SubmitAddUrlAsync(confirm: false);
 
     private bool CanAddUrlAddQueue() => IsAddUrlSubmittable;
 
@@ -240,10 +240,10 @@ public partial class MainWindowViewModel : ViewModelBase
         if (HashComputedText.Length > 0) ClipboardRequested?.Invoke(HashComputedText);
     }
 
-    /// <summary>Renew Link behind the confirmation dialog; the purchase variant covers a lost entitlement.</summary>
-    private Task RenewLinkConfirmAsync() => ConfirmRenewLinkAsync(lostEntitlement: false);
+    /// <summary>Renew Link behind the confirmation dialog; the second variant downloads the new link as a new file.</summary>
+    private Task RenewLinkConfirmAsync() => ConfirmRenewLinkAsync(downloadAsNew: false);
 
-    private Task RenewLinkPurchaseAsync() => ConfirmRenewLinkAsync(lostEntitlement: true);
+    private Task RenewLinkPurchaseAsync() => ConfirmRenewLinkAsync(downloadAsNew: true);
 
     private Task BulkPauseAsync() => BulkAsync(CanBulkPause, r => _client.PauseDownloadAsync(r.Id));
 
@@ -269,7 +269,7 @@ public partial class MainWindowViewModel : ViewModelBase
             var deleteFile = DeleteFileChecked && r.Status == "completed";
             return _client.RemoveDownloadAsync(r.Id, deleteFile,
                 deleteFile ? DeletePermanent ? "permanent" : "trash" : "none");
-        }, refreshAfter: true, onlyCompleted: true);
+        }, removeOnSuccess: true, closeModal: true);
 
     private Task CreateStartQueueTaskAsync() => CreateTaskAsync("start_queue");
 

@@ -397,8 +397,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         // The modal is switched on the UI thread, since the await above continued off it.
         _dispatch(() => {
-            ActiveModal = openSettings ? "settings" : null;
-            if (openSettings) SettingsSectionId = "notifications";
+            ActiveModal = null;
+            if (openSettings) { OpenSettings(); SettingsCategory = "notify"; }
         });
     }
 

@@ -39,7 +39,7 @@ namespace Alvavan.UI.ViewModels
         private UiSettings _uiSettings;
         private readonly INotificationService _notifications;
         private readonly bool _useTimers;
-        private IFolderPicker _folderPicker = new NoOpFolderPicker();
+        private IFolderPicker? _folderPicker;
         private readonly IFileLauncher _fileLauncher = new FallbackFileLauncher();
         /// <remarks>PR-B16: last queried file-existence pair. The key captures EVERYTHING the queried
         /// subset depends on — filter, sort, and the identity+path of every downloaded row — so a key
@@ -49,7 +49,7 @@ namespace Alvavan.UI.ViewModels
         private HashSet<ulong> _missingFiles = new();
         private readonly IUiLogService _uiLog;
         private readonly BugReportService _bugReport;
-        private IFileSaver _fileSaver = new NoOpFileSaver();
+        private IFileSaver? _fileSaver;
         private readonly IBrowserIntegrationChecker _browserChecker;
         private readonly IBrowserRegistrar _browserRegistrar;
         private readonly IDaemonAutoStarter _daemonAutoStart;
