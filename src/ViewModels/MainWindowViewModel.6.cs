@@ -116,7 +116,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     // Per-language help page; the default language lives at the site root.
     public string ProxyHelpUrl
-        => Alvavan.UI.Services.UiCulture.Lang != Lang.En
+        => Alvavan.UI.Services.UiCulture.Lang != UiLang.En
             ? "https://helpdesk.example/" + Alvavan.UI.Services.UiCulture.Code(Alvavan.UI.Services.UiCulture.Lang) + "/help/proxy"
             : "https://helpdesk.example/help/proxy";
 

@@ -342,8 +342,8 @@ namespace Alvavan.UI.ViewModels
         /// <see cref="UiStrings"/> and reaches all 10 tables (guarded by
         /// <c>I18nTests.EveryKeyIsPresentAndUsedInAllTenLocales</c>) — see the P3-2 ensure
         /// comment on <see cref="FeedbackDiagItem"/>.</remarks>
-        private readonly AppFeedbackService _feedback = new(deviceId: null);
-        private FeedbackKind _feedbackKind = FeedbackKind.Suggestion;
+        private readonly AppFeedbackService _feedback = new();
+        private FeedbackKind _feedbackKind = FeedbackKind.Idea;
         private RelayCommand? _setFeedbackKindCommand;
         /// <remarks>The submit gate's minimum body length — mirrors the site form's rule.</remarks>
         public const int FeedbackMinChars = 10;
