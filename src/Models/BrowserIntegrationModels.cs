@@ -58,11 +58,12 @@ public enum RecommendedFix
     RegisterMachineWide,
 }
 
-/// <summary>The raw observations the health verdict is drawn from.</summary>
+/// <summary>The raw observations the health verdict is drawn from; nothing is observed until a
+/// check says so.</summary>
 public sealed record BrowserIntegrationSignals(
-    bool HkcuPresent,
-    bool HklmPresent,
-    bool ManifestValid,
-    bool ExeExists,
-    bool SelfTestPassed,
-    bool DaemonConnected);
+    bool HkcuPresent = false,
+    bool HklmPresent = false,
+    bool ManifestValid = false,
+    bool ExeExists = false,
+    bool SelfTestPassed = false,
+    bool DaemonConnected = false);

@@ -317,20 +317,23 @@ public sealed class RealLinuxHostFs : ILinuxHostFs
         try { File.Delete(path); } catch (Exception) { }
     }
 
-    public bool ProgramOnPath(string name) => FindOnPath(name, skipSnap: false);
+    public bool ProgramOnPath(string name) => FindOnPath(name, skipSnap: false) is not null;
 
     // Skips only the explicitly named snap bin directories on PATH; other entries are never
     // canonicalized.
-    public bool ProgramOnPathOutsideSnap(string name) => FindOnPath(name, skipSnap: true);
+    public bool ProgramOnPathOutsideSnap(string name) => FindOnPath(name, skipSnap: true) is not null;
 
-    private static bool FindOnPath(string name, bool skipSnap)
+    /// <summary>The first <c>PATH</c> entry holding the program, as a full path; null when none does.</summary>
+    internal static string? FindOnPath(string name, bool skipSnap)
     {
         var path = Environment.GetEnvironmentVariable("PATH");
         // Relative and empty PATH entries never match, so a program is found only through an
         // absolute directory.
-        return !string.IsNullOrEmpty(path) && path.Split(':').Any(dir =>
-            dir.StartsWith('/') && !(skipSnap && IsSnapBin(dir))
-            && File.Exists(Path.Combine(dir, name)));
+        if (string.IsNullOrEmpty(path)) return null;
+        return path.Split(':')
+            .Where(dir => dir.StartsWith('/') && !(skipSnap && IsSnapBin(dir)))
+            .Select(dir => Path.Combine(dir, name))
+            .FirstOrDefault(File.Exists);
     }
 
     /// <summary>

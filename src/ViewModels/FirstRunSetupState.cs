@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using Microsoft.Win32;
 using Alvavan.UI.Services;
 
 namespace Alvavan.UI.ViewModels;
@@ -51,7 +50,7 @@ public static class BrowserDetector
         ILinuxHostFs fs)
     {
         // The set collapses duplicates, so a browser found through several targets counts once.
-        var present = LinuxNativeHost.Targets(cfg, withChrome: false, env)
+        var present = LinuxNativeHost.Targets(cfg, includeDev: false, env)
             .Where(t => LinuxNativeHost.IsPresent(t, fs))
             .Select(t => t.Browser)
             .ToHashSet();
@@ -63,28 +62,5 @@ public static class BrowserDetector
     }
 
     [SupportedOSPlatform("windows")]
-    private static bool AppPathExists(string exe)
-    {
-        // User registry first (per-user installs); fall through to HKLM
-        // (machine-wide).
-        foreach (var root in new[] { Registry.CurrentUser, Registry.LocalMachine })
-        {
-            try
-            {
-                // A missing key yields null, which the null-conditional below treats as absent.
-                using var key = root.OpenSubKey(
-                    $@"Software\Microsoft\Windows\CurrentVersion\App Paths\{exe}");
-                // The key's default value holds the executable path, and the file must still
-                // exist, so a leftover App Paths entry whose file is gone doesn't count as
-                // installed.
-                if (key?.GetValue(null) is string path && File.Exists(path))
-                    return true;
-            }
-            catch
-            {
-                // Registry access failure on one hive doesn't disqualify the other.
-            }
-        }
-        return false;
-    }
+    private static bool AppPathExists(string exe) => BrowserLauncher.AppPath(exe) is not null;
 }

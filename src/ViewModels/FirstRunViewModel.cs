@@ -181,13 +181,13 @@ public sealed class FirstRunViewModel : ViewModelBase
             Steps.Add(new FirstRunStep(
                 PersianDigits.Localize(n.ToString(CultureInfo.InvariantCulture), UiLanguages.Info(_lang).UsesPersianDigits),
                 labels[i],
-                Done: done,
-                Pending: !done,
+                IsDone: done,
+                IsNotDone: !done,
                 RowBg: current ? RowCurrentBg : Transparent,
                 LabelFg: current ? AccentText : done ? Muted : Faint,
-                NumBg: done ? Green : current ? Accent : Transparent,
-                NumFg: done || current ? Brushes.White : Faint,
-                NumRing: done ? Green : current ? Accent : PendingRing));
+                CircleBg: done ? Green : current ? Accent : Transparent,
+                CircleFg: done || current ? Brushes.White : Faint,
+                CircleBorder: done ? Green : current ? Accent : PendingRing));
         }
     }
 

@@ -812,7 +812,9 @@ public partial class MainWindowViewModel : ViewModelBase
             set => Set(ref _editShowCompleteDialog, value);
         }
 
-        public IStartupRegistration? StartupRegistration { get; set; }
+        public IStartupRegistration? StartupRegistration { get; set; } = OperatingSystem.IsWindows()
+            ? new WindowsStartupRegistration()
+            : new LinuxStartupRegistration();
 
         public bool EditLaunchAtStartup
         {

@@ -84,8 +84,8 @@ public partial class MainWindowViewModel : ViewModelBase
             ? $"{T.ExtLastSeen} {Alvavan.UI.Services.LocalizedDate.Format(seen.ToUnixTimeMilliseconds())}"
             : "";
 
-    public IBrowserLauncher BrowserLauncher { get; set; } = new SystemBrowserLauncher();
-    public IBrowserIconProvider BrowserIconProvider { get; set; } = new AvaloniaBrowserIconProvider();
+    public IBrowserLauncher BrowserLauncher { get; set; } = new Alvavan.UI.Services.BrowserLauncher();
+    public IBrowserIconProvider BrowserIconProvider { get; set; } = new BrowserIcons();
     public IImage? ChromeIcon => BrowserIconProvider.For(TargetBrowser.Chrome);
     public IImage? EdgeIcon => BrowserIconProvider.For(TargetBrowser.Edge);
     public IImage? FirefoxIcon => BrowserIconProvider.For(TargetBrowser.Firefox);

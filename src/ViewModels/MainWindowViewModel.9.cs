@@ -460,9 +460,12 @@ public partial class MainWindowViewModel : ViewModelBase
         RefreshExtensionPresence();
     }
 
-    public Func<bool?> SnapBrowserPlugConnected { get; set; }
+    public Func<bool?> SnapBrowserPlugConnected { get; set; } =
+        () => LinuxSnap.IsBrowserPlugConnected(Environment.GetEnvironmentVariable);
 
-    public Func<string> SnapConnectCommand { get; set; }
+    public Func<string> SnapConnectCommand { get; set; } =
+        () => LinuxSnap.Detect(Environment.GetEnvironmentVariable)?.ConnectBrowserPlugCommand
+              ?? "";
 
     private void ApplySnapPermissionMissing()
     {
