@@ -106,7 +106,7 @@ public sealed partial class BrowserIntegrationChecker
     /// the user's folder, HKLM = one in a system folder; the user's manifest is the one judged
     /// when both exist.
     /// </summary>
-    public static RegistrationSnapshot ReadLinux(string uiBaseDir, Func<string, string?> env, ILinuxHostFs fs)
+    private static RegistrationSnapshot ReadLinux(string uiBaseDir, Func<string, string?> env, ILinuxHostFs fs)
     {
         var cfg = NativeMessagingConfig.Default;
         // The same host path the repair writes into the manifests.
