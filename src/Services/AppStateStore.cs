@@ -60,6 +60,19 @@ public sealed class AppStateStore
     }
 
     public DownloadItemViewModel? RowById(ulong id) => Find(id);
+
+    /// <summary>
+    /// Shows a finished row as fetched again from the start (queued, nothing downloaded, its file
+    /// no longer marked missing) until the engine's events and the next snapshot take over.
+    /// </summary>
+    public void BeginRedownload(DownloadItemViewModel row)
+    {
+        row.FileMissing = false;
+        row.SpeedBps = 0;
+        row.DownloadedBytes = 0;
+        row.Status = "queued";
+        DownloadsChanged?.Invoke();
+    }
     public event Action? DownloadProgressed;
 
     /// <summary>

@@ -85,7 +85,7 @@ public sealed class DownloadProgressViewModel : ViewModelBase
         // The handler can still run after Detach, for example a queued callback, so every entry
         // point checks _detached first.
         if (_detached) return;
-        if (e.PropertyName != nameof(AppStateStore.QueueSuspended)) return;
+        if (e.PropertyName != nameof(QueueStatusViewModel.QueueSuspended)) return;
         RaiseStateDerived();
     }
 

@@ -497,7 +497,7 @@ public partial class MainWindowViewModel : ViewModelBase
             Raise(nameof(SchedConcurrentStr));
             if (!IsDemoMode)
             {
-                _ = GuardAsync(() => _client.SetMaxConcurrentAsync(clamped));
+                _ = GuardAsync(() => _client.SetMaxConcurrentDownloadsAsync(clamped));
             }
         }
     }
