@@ -56,16 +56,14 @@ static class MediaTool
         var list = json.TryGetProperty("formats", out var all) && all.ValueKind == JsonValueKind.Array
             ? all.EnumerateArray().ToList()
             : [json];
+        foreach (var f in list)
         {
-            foreach (var f in list)
-            {
-                var vcodec = Text(f, "vcodec");
-                var acodec = Text(f, "acodec");
-                formats.Add(new MediaFormatOptionDto(Text(f, "format_id") ?? "", Text(f, "format_note") ?? Text(f, "resolution") ?? Text(f, "format_id") ?? "",
-                    Text(f, "ext") ?? "", Number(f, "height") is { } h ? (uint)h : null, Number(f, "fps") is { } fps ? (uint)fps : null,
-                    (Number(f, "filesize") ?? Number(f, "filesize_approx")) is { } size ? (ulong)size : null,
-                    vcodec == "none", acodec == "none"));
-            }
+            var vcodec = Text(f, "vcodec");
+            var acodec = Text(f, "acodec");
+            formats.Add(new MediaFormatOptionDto(Text(f, "format_id") ?? "", Text(f, "format_note") ?? Text(f, "resolution") ?? Text(f, "format_id") ?? "",
+                Text(f, "ext") ?? "", Number(f, "height") is { } h ? (uint)h : null, Number(f, "fps") is { } fps ? (uint)fps : null,
+                (Number(f, "filesize") ?? Number(f, "filesize_approx")) is { } size ? (ulong)size : null,
+                vcodec == "none", acodec == "none"));
         }
         var top = formats.Where(f => f.Height is not null).Select(f => f.Height).Max();
         return new MediaProbeDto(Text(json, "title") ?? "", Number(json, "duration") is { } d ? (ulong)d : null, Presets(top), formats);
