@@ -10,6 +10,11 @@ public partial class DownloadProgressWindow : Window
     public DownloadProgressWindow()
     {
         InitializeComponent();
+        // Panels and item templates of DownloadProgressWindow.2.axaml.cs for the two lists.
+        ChunksList.ItemsPanel = SegmentsPanelTemplate;
+        ChunksList.ItemTemplate = SegmentTemplate;
+        ConnectionsList.ItemsPanel = ConnectionsPanelTemplate;
+        ConnectionsList.ItemTemplate = ConnectionRowTemplate;
         ScrollBarTrackPaging.Attach(this);
         DataContextChanged += (_, _) =>
         {

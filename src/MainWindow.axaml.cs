@@ -17,6 +17,8 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
     public MainWindow()
     {
         InitializeComponent();
+        // Templates built in C# by the MainWindow pieces go on the controls the layout declares.
+        PlugTemplates();
         // Linux-only: strip native min/max so the shell is the border-less
         // caption; macOS/Windows keep native chrome.
         Alvavan.UI.Services.LinuxWindowChrome.Apply(this);
