@@ -201,6 +201,11 @@ public sealed class DaemonClient
     public Task<JsonElement> GetProxySettingsAsync(CancellationToken ct = default) =>
         CallAsync("settings.get_proxy", null, ct);
 
+    /// <summary>{host_connected, last_seen_ms}: whether the browser extension's native host has
+    /// reached the daemon lately, and when it last did (null when never).</summary>
+    public Task<JsonElement> NativeHostStatusAsync(CancellationToken ct = default) =>
+        CallAsync("native_host.status", null, ct);
+
     /// <summary>{enabled, domain_count, ipv4_prefixes, ipv6_prefixes, dataset_date}.</summary>
     public Task<JsonElement> GetDomesticRoutingAsync() => CallAsync("settings.get_domestic_routing");
 

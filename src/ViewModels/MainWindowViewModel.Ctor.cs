@@ -96,8 +96,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         UpdateSettings = new UpdateSettingsStore();
         UpdateDistribution = DistributionDetector.Detect();
-        StartupRegistration = new StartupRegistration();
-        ExtensionProbe = new ExtensionPresenceProbe();
+        ExtensionProbe = new DaemonExtensionPresenceProbe(client);
         SnapBrowserPlugConnected = () => LinuxSnap.IsBrowserPlugConnected(Environment.GetEnvironmentVariable);
         SnapConnectCommand = () =>
             LinuxSnap.Detect(Environment.GetEnvironmentVariable)?.ConnectBrowserPlugCommand ?? "";

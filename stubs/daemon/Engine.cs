@@ -30,6 +30,8 @@ sealed partial class Engine
     private string _captureSiteExclusions = "";
     private string _foldersMode = "ask";
     private string _suggestionsMode = "off";
+    // When the browser extension's native host last reached the engine (a capture it relayed).
+    private long? _hostSeenMs;
 
     private QueueStatusDto? _lastQueueStatus;
     private QueueControlStatusDto? _lastQueueControl;
@@ -48,8 +50,9 @@ sealed partial class Engine
         "downloads.search" => Sync(() => Search(p.Str("query"))),
         "batch_links.take" => Sync(TakeBatch),
         "capture.add_url" => Sync(() => AddUrl(p)),
-        "capture.browser" => Sync(() => BrowserCapture(p)),
-        "capture.batch_links" => Sync(() => BatchLinks(p)),
+        "capture.browser" => Sync(() => { _hostSeenMs = Now(); return BrowserCapture(p); }),
+        "capture.batch_links" => Sync(() => { _hostSeenMs = Now(); return BatchLinks(p); }),
+        "native_host.status" => Sync(() => new { host_connected = Now() - _hostSeenMs < 60_000, last_seen_ms = _hostSeenMs }),
         "capture.confirm" => Sync(() => Confirm(p)),
         "capture.cancel" => Sync(() => CancelCapture(p.U64("capture_id"))),
         "downloads.add_batch" => Sync(() => AddBatch(p)),
