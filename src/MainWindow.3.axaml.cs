@@ -162,9 +162,9 @@ public partial class MainWindow : Window,
         scroll.Content = presenter;
         presenter.Name = "PART_ItemsPresenter";
         scope.Register("PART_ItemsPresenter", presenter);
-        // The TemplateBinding makes the presenter use the control's ItemsPanel, the
-        // VirtualizingStackPanel from DownloadTableItemsPanel, so only rows in view are realized.
-        presenter.Bind(ItemsPresenter.ItemsPanelProperty, new TemplateBinding(ItemsControl.ItemsPanelProperty));
+        // Bound at template priority to the control's ItemsPanel, so the presenter uses the
+        // VirtualizingStackPanel from DownloadTableItemsPanel and only rows in view are realized.
+        presenter.Bind(ItemsPresenter.ItemsPanelProperty, _.GetObservable(ItemsControl.ItemsPanelProperty), BindingPriority.Template);
 
         return scroll;
     }

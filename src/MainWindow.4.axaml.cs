@@ -76,7 +76,9 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         {
             grid.ColumnDefinitions.Add(new ColumnDefinition(12, GridUnitType.Pixel));
             var column = new ColumnDefinition();
-            column.Bind(ColumnDefinition.WidthProperty, WindowBinding("Columns." + name), grid);
+            // A column definition is outside the logical tree, so the window is looked up from the grid.
+            var width = WindowBinding("Columns." + name).Initiate(grid, ColumnDefinition.WidthProperty)!;
+            BindingOperations.Apply(column, ColumnDefinition.WidthProperty, width, null);
             grid.ColumnDefinitions.Add(column);
         }
     }
