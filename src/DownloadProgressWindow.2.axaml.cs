@@ -76,13 +76,16 @@ public partial class DownloadProgressWindow : Window
             track.Bind(Border.BackgroundProperty, new DynamicResourceExtension("AlvavanTrack"));
 
             // The fill's share of the track is FillStar / (FillStar + RestStar), assuming both
-            // bind to star lengths; with 3* and 1* the fill covers 75% of the track width.
+            // bind to star lengths; with 3* and 1* the fill covers 75% of the track width. A column
+            // definition has no data context of its own, so both bind through the grid.
             var inner = new Grid();
             var fillColumn = new ColumnDefinition();
-            fillColumn.Bind(ColumnDefinition.WidthProperty, new Binding("FillStar"));
+            BindingOperations.Apply(fillColumn, ColumnDefinition.WidthProperty,
+                new Binding("FillStar").Initiate(inner, ColumnDefinition.WidthProperty)!, null);
             inner.ColumnDefinitions.Add(fillColumn);
             var restColumn = new ColumnDefinition();
-            restColumn.Bind(ColumnDefinition.WidthProperty, new Binding("RestStar"));
+            BindingOperations.Apply(restColumn, ColumnDefinition.WidthProperty,
+                new Binding("RestStar").Initiate(inner, ColumnDefinition.WidthProperty)!, null);
             inner.ColumnDefinitions.Add(restColumn);
 
             var fill = new Border

@@ -160,7 +160,10 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
                                 [!Visual.IsVisibleProperty] = new Binding("IsUnavailable"),
                                 Child = new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("$parent[ListBox].DataContext.T.PlUnavailable"),
+                                    [!TextBlock.TextProperty] = new Binding("DataContext.T.PlUnavailable")
+                                    {
+                                        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) },
+                                    },
                                     FontSize = 10.5,
                                     FontWeight = FontWeight.SemiBold,
                                     VerticalAlignment = VerticalAlignment.Center,
