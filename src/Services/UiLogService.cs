@@ -23,7 +23,7 @@ public sealed class UiLogService : IUiLogService
     }
 
     public static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "alvavan", "logs", "alvavan-ui.log");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "alvavan", "logs", "alvavan-ui.log");
 
     public void Log(string @event, string? detail = null)
     {

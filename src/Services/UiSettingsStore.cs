@@ -27,7 +27,7 @@ public sealed class UiSettingsStore : IUiSettingsStore
     }
 
     public static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "alvavan", "ui-settings.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "alvavan", "ui-settings.json");
 
     /// <summary>True once settings have been saved on this machine: the first launch seeds the
     /// language only while this is false.</summary>

@@ -148,13 +148,13 @@ public sealed class PlaylistDialogViewModel : ViewModelBase
     public bool HasSkipped => Rows.Any(r => r.IsUnavailable);
 
     /// <summary>
-    /// Set when the daemon listed only the start of the playlist: with the full count when the
-    /// daemon knows it, else the plain large-playlist note.
+    /// Set when the daemon listed only the start of the playlist: how many are shown when the
+    /// daemon knows the full count, else the plain large-playlist note.
     /// </summary>
     public string TruncatedText => _probe is not { Truncated: true } probe
         ? ""
-        : probe.TotalCount is { } total
-            ? string.Format(T.PlTruncatedFmt, Digits(_entries.Count), Digits((long)total))
+        : probe.TotalCount is not null
+            ? string.Format(T.PlTruncatedFmt, Digits(_entries.Count))
             : T.PlLarge;
 
     public bool HasTruncatedNote => _probe is { Truncated: true };

@@ -1,9 +1,13 @@
 using Alvavan.UI.Services;
 using Alvavan.UI.ViewModels;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace Alvavan.UI.Tests;
 
+/// <summary>The view model sets UiCulture.Lang and reads the running application's theme, so these
+/// run in the non-parallel collection on the headless UI thread.</summary>
+[Collection(UiCultureCollection.Name)]
 public class SchedulerRulesTests
 {
     private sealed class MemorySettings(UiSettings initial) : IUiSettingsStore
@@ -23,7 +27,7 @@ public class SchedulerRulesTests
         return (vm, settings);
     }
 
-    [Theory]
+    [AvaloniaTheory]
     [InlineData("en", 0, 31, 96)]
     [InlineData("fa", 5, 103, 24)]
     public void Day_presets_follow_the_locale_week(string language, int firstChipBit, int workweek, int weekend)
@@ -38,7 +42,7 @@ public class SchedulerRulesTests
         Assert.Equal(weekend, settings.Saved.SchedulerDaysMask);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void The_last_day_cannot_be_switched_off()
     {
         var (vm, settings) = Create("en");
@@ -53,7 +57,7 @@ public class SchedulerRulesTests
         Assert.Equal(1 << on[1].Bit, settings.Saved.SchedulerDaysMask);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Time_bumps_wrap_around_midnight_and_only_valid_typed_times_stick()
     {
         var (vm, settings) = Create("en");

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Alvavan.UI.Tests;
 
+[Collection(UiCultureCollection.Name)]
 public class UsageReportTests
 {
     [Fact]
