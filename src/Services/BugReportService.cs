@@ -137,7 +137,7 @@ public sealed class BugReportService
 public static class BugReportEmail
 {
     private static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "alvavan", "bug-report-email.txt");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "alvavan", "bug-report-email.txt");
 
     /// <summary>The remembered address, or "" when there is none or it is no longer a valid reply
     /// address.</summary>
