@@ -146,7 +146,8 @@ public sealed class MainWindowTests : IDisposable
 
         await Until(() => progressFor is not null);
         await UntilEngine(s => s.Downloads is [{ Status: "downloading" or "completed" } d] && d.Id == progressFor);
-        Assert.Null(vm.ActiveModal);
+        // Another modal (the smart-categories intro) may open on its own once connected.
+        Assert.NotEqual("addurl", vm.ActiveModal);
     }
 
     [AvaloniaFact]
@@ -174,7 +175,7 @@ public sealed class MainWindowTests : IDisposable
         vm.ConfirmRemoveCommand.Execute(null);
 
         await UntilEngine(s => s.Downloads.Count == 0);
-        await Until(() => vm.Downloads.Count == 0 && vm.ActiveModal is null);
+        await Until(() => vm.Downloads.Count == 0 && vm.ActiveModal != "removeconfirm");
     }
 
     [AvaloniaFact]
