@@ -78,11 +78,15 @@ public partial class DownloadProgressWindow : Window
             // The fill's share of the track is FillStar / (FillStar + RestStar), assuming both
             // bind to star lengths; with 3* and 1* the fill covers 75% of the track width.
             var inner = new Grid();
+            // A column definition has no data context of its own, so its width is bound through
+            // the grid's.
             var fillColumn = new ColumnDefinition();
-            fillColumn.Bind(ColumnDefinition.WidthProperty, new Binding("FillStar"));
+            BindingOperations.Apply(fillColumn, ColumnDefinition.WidthProperty,
+                new Binding("FillStar").Initiate(inner, ColumnDefinition.WidthProperty)!);
             inner.ColumnDefinitions.Add(fillColumn);
             var restColumn = new ColumnDefinition();
-            restColumn.Bind(ColumnDefinition.WidthProperty, new Binding("RestStar"));
+            BindingOperations.Apply(restColumn, ColumnDefinition.WidthProperty,
+                new Binding("RestStar").Initiate(inner, ColumnDefinition.WidthProperty)!);
             inner.ColumnDefinitions.Add(restColumn);
 
             var fill = new Border

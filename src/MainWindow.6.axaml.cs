@@ -111,8 +111,8 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
             };
             chip.BindClass("active", new Binding("IsAddUrlSelected"), null!);
             // The chip's DataContext is the category item, so the command is resolved on the
-            // window's DataContext through the $parent[Window] binding.
-            chip.Bind(Button.CommandProperty, new Binding("$parent[Window].DataContext.SelectAddUrlCatCommand"));
+            // window's DataContext.
+            chip.Bind(Button.CommandProperty, WindowBinding("SelectAddUrlCatCommand"));
             // The category Key is passed as the command parameter, so the command knows which chip
             // was clicked.
             chip.Bind(Button.CommandParameterProperty, new Binding("Key"));

@@ -15,7 +15,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
 {
     /// <summary>
     /// Builds the visual tree for one playlist row. Every binding path resolves against the row's
-    /// data context, except the badge text, which reaches up to the enclosing ListBox.
+    /// data context, except the badge text, which reaches up to the window's.
     /// </summary>
     private Control BuildPlaylistRow()
     {
@@ -160,7 +160,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
                                 [!Visual.IsVisibleProperty] = new Binding("IsUnavailable"),
                                 Child = new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("$parent[ListBox].DataContext.T.PlUnavailable"),
+                                    [!TextBlock.TextProperty] = WindowBinding("T.PlUnavailable"),
                                     FontSize = 10.5,
                                     FontWeight = FontWeight.SemiBold,
                                     VerticalAlignment = VerticalAlignment.Center,

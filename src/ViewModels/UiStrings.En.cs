@@ -52,6 +52,10 @@ public sealed partial class UiStrings
         PrType = "Type",
         PrStatus = "Status",
         PrSize = "Size",
+        // Column headers of the download list (beside PrSize and PrStatus).
+        PrName = "File name",
+        // The date the download was added or last changed.
+        PrDate = "Date",
         // Unit after the exact byte count, as in "1,048,576 bytes".
         PrBytes = "bytes",
         PrSaveTo = "Saved to",
@@ -162,6 +166,10 @@ public sealed partial class UiStrings
         ProgNoRange = "This server can't resume: pausing will restart the download from the beginning.",
         // Phase label while the downloaded video and audio are joined into one file.
         ProgMerging = "Merging…",
+        // Progress-window tab: what happens when the download completes.
+        PgTabDone = "When done",
+        // Check box on that tab: scan the finished file for viruses.
+        PgOcScan = "Scan for viruses",
 
         // Reports
         // Navigation item (short).
@@ -267,6 +275,11 @@ public sealed partial class UiStrings
         SvLearnCountFmt = "Applied {0} times",
         // {0} = site host name, {1} = category label.
         SvLearnRuleFmt = "{0} → {1}",
+        // Settings group: the corrections and site rules ALVAVAN learned.
+        StLearnGroup = "What ALVAVAN learned",
+        StLearnReset = "Forget what was learned",
+        // Inline question, answered with Cancel or Yes.
+        StLearnResetConfirm = "Forget all corrections and site rules?",
         SvGeneralTypes = "Files that fit no other category are saved here.",
         SvOtherTypes = "Programs, and every file type not listed in another category.",
 
@@ -409,6 +422,16 @@ public sealed partial class UiStrings
         StBrowserRepairOk = "Browser connection repaired.",
         StBrowserRepairFail = "The browser connection could not be fully repaired.",
         StBrowserRepairUnavailable = "Repair isn't available in this build.",
+        // Check box: browsers may hand their downloads over.
+        StBrowserIntegration = "Let browsers hand downloads to ALVAVAN",
+        // Registers the browser connector for the current user only.
+        StBrowserRegisterUser = "Register for this user",
+        // Registers it for every user of the computer; asks for administrator rights.
+        StBrowserFixAdmin = "Register for all users (administrator)",
+        StBrowserCopyDiag = "Copy diagnostics",
+        // Headings of the two lists on the file-types settings page.
+        StCaptureTypes = "File types to take from the browser",
+        StCaptureExclusions = "Sites whose downloads stay in the browser",
         // Per-browser repair result, after the browser's name and ": ".
         StBrowserStateReady = "ready",
         StBrowserStateRepaired = "repaired",
@@ -433,6 +456,8 @@ public sealed partial class UiStrings
         FrNext = "Next",
         FrDone = "Finish",
         FrSkip = "Skip setup",
+        // Button of the main window's setup banner, beside FrSkip: opens the wizard.
+        FrBannerSetup = "Start setup",
         // Step names in the wizard's side bar.
         FrStepWelcome = "Welcome",
         FrStepExtension = "Browser extension",
@@ -463,6 +488,8 @@ public sealed partial class UiStrings
         FrFinishBody = "Click a download link in your browser, or paste a link with Add URL.",
 
         // Scheduler
+        // Navigation item (short).
+        ScNav = "Scheduler",
         ScTime = "Time",
         ScRepeat = "Repeat",
         ScAddStart = "Add start time",
@@ -528,7 +555,42 @@ public sealed partial class UiStrings
         MStartQ = "Start queue",
         MStopQ = "Stop queue",
         MLang = "Language",
+        // The category list: sidebar heading, menu item that shows or hides it, settings group.
+        MCategories = "Categories",
+        // Switches between the light and the dark theme.
+        MTheme = "Switch theme",
+        MFontSize = "Text size",
+        // Text-size choices (menu items and chips).
+        MFontSmall = "Small",
+        MFontNormal = "Normal",
+        MFontLarge = "Large",
+        MHideToolbar = "Hide toolbar",
+        MShowToolbar = "Show toolbar",
+        // Removes every completed download from the list.
+        MRemoveCompleted = "Remove completed",
+        MHelp = "Help",
+        // Menu item and the title of the About box.
+        MAbout = "About ALVAVAN",
+        // About-box buttons.
+        MWebsite = "Website",
+        MTelegram = "Telegram channel",
         StTitle = "Settings",
+        // Settings pages (side list).
+        StCatGeneral = "General",
+        StCatDownload = "Downloads",
+        StCatProxy = "Proxy",
+        StCatBrowser = "Browsers",
+        StCatFileTypes = "File types",
+        // Check boxes.
+        StLaunchAtStartup = "Start ALVAVAN when you sign in",
+        StClipboardMonitor = "Watch the clipboard for links",
+        StConfirmDelete = "Ask before removing a download",
+        StDoubleClickOpens = "Double-click opens the finished file",
+        StShowCompleteDialog = "Show a window when a download completes",
+        StFolderFollowsLast = "Save new downloads to the last folder you chose",
+        StAutoStartOnAdd = "Start downloads as soon as they are added",
+        StResumeEnabled = "Resume interrupted downloads",
+        StCategoryFolders = "Save each category in its own folder",
         StMinTray = "Minimize to the tray when closed",
         StStartMin = "Start minimized",
         StShowTray = "Show the tray icon",
@@ -575,6 +637,12 @@ public sealed partial class UiStrings
         BulkDeleteEligibleFmt = "Files can be deleted for {0} of the {1} selected downloads.",
 
         // Proxy settings and routing
+        // Proxy modes (chips): the system's proxy, none, or the one entered below.
+        StProxySystem = "System proxy",
+        StProxyDirect = "No proxy",
+        StProxyManual = "Manual",
+        // Placeholder of the field listing the sites that go direct; the list is split at commas.
+        StProxyBypass = "Sites that bypass the proxy (separate with commas)",
         StProxyErrMissingUrl = "Enter the proxy address.",
         StProxyErrScheme = "The proxy address must start with http://, https://, socks5:// or socks5h://.",
         StProxyErrPort = "The proxy port is not valid.",
@@ -810,6 +878,8 @@ public sealed partial class UiStrings
         UpdDownloadCorruptMsg = "The downloaded update was damaged and has been discarded.",
         UpdDownloadFailedMsg = "The update could not be downloaded. Try again later.",
         UpdReady = "The update is ready to install.",
+        // Button once the update is downloaded.
+        UpdInstall = "Install update",
         UpdInstallVerifying = "Checking the update package…",
         UpdInstallStarted = "The installer is starting; ALVAVAN will close.",
         UpdInstallStartedLinux = "Installing the update; ALVAVAN will restart.",

@@ -47,6 +47,8 @@ public sealed partial class UiStrings
     public required string PrType { get; init; }
     public required string PrStatus { get; init; }
     public required string PrSize { get; init; }
+    public required string PrName { get; init; }
+    public required string PrDate { get; init; }
     public required string PrBytes { get; init; }
     public required string PrSaveTo { get; init; }
     public required string PrMove { get; init; }
@@ -194,6 +196,8 @@ public sealed partial class UiStrings
     public required string ProgWaitingSlot { get; init; }
     public required string ProgNoRange { get; init; }
     public required string ProgMerging { get; init; }
+    public required string PgTabDone { get; init; }
+    public required string PgOcScan { get; init; }
 
     // Reports
     public required string RepNav { get; init; }
@@ -299,6 +303,9 @@ public sealed partial class UiStrings
     public required string SvLearnNone { get; init; }
     public required string SvLearnCountFmt { get; init; }
     public required string SvLearnRuleFmt { get; init; }
+    public required string StLearnGroup { get; init; }
+    public required string StLearnReset { get; init; }
+    public required string StLearnResetConfirm { get; init; }
     public required string SvGeneralTypes { get; init; }
     public required string SvOtherTypes { get; init; }
 
@@ -427,6 +434,12 @@ public sealed partial class UiStrings
     public required string StBrowserRepairOk { get; init; }
     public required string StBrowserRepairFail { get; init; }
     public required string StBrowserRepairUnavailable { get; init; }
+    public required string StBrowserIntegration { get; init; }
+    public required string StBrowserRegisterUser { get; init; }
+    public required string StBrowserFixAdmin { get; init; }
+    public required string StBrowserCopyDiag { get; init; }
+    public required string StCaptureTypes { get; init; }
+    public required string StCaptureExclusions { get; init; }
     public required string StBrowserStateReady { get; init; }
     public required string StBrowserStateRepaired { get; init; }
     public required string StBrowserStateUnavailable { get; init; }
@@ -447,6 +460,7 @@ public sealed partial class UiStrings
     public required string FrNext { get; init; }
     public required string FrDone { get; init; }
     public required string FrSkip { get; init; }
+    public required string FrBannerSetup { get; init; }
     public required string FrStepWelcome { get; init; }
     public required string FrStepExtension { get; init; }
     public required string FrStepVerify { get; init; }
@@ -474,6 +488,7 @@ public sealed partial class UiStrings
     public required string FrFinishBody { get; init; }
 
     // Scheduler
+    public required string ScNav { get; init; }
     public required string ScTime { get; init; }
     public required string ScRepeat { get; init; }
     public required string ScAddStart { get; init; }
@@ -532,7 +547,34 @@ public sealed partial class UiStrings
     public required string MStartQ { get; init; }
     public required string MStopQ { get; init; }
     public required string MLang { get; init; }
+    public required string MCategories { get; init; }
+    public required string MTheme { get; init; }
+    public required string MFontSize { get; init; }
+    public required string MFontSmall { get; init; }
+    public required string MFontNormal { get; init; }
+    public required string MFontLarge { get; init; }
+    public required string MHideToolbar { get; init; }
+    public required string MShowToolbar { get; init; }
+    public required string MRemoveCompleted { get; init; }
+    public required string MHelp { get; init; }
+    public required string MAbout { get; init; }
+    public required string MWebsite { get; init; }
+    public required string MTelegram { get; init; }
     public required string StTitle { get; init; }
+    public required string StCatGeneral { get; init; }
+    public required string StCatDownload { get; init; }
+    public required string StCatProxy { get; init; }
+    public required string StCatBrowser { get; init; }
+    public required string StCatFileTypes { get; init; }
+    public required string StLaunchAtStartup { get; init; }
+    public required string StClipboardMonitor { get; init; }
+    public required string StConfirmDelete { get; init; }
+    public required string StDoubleClickOpens { get; init; }
+    public required string StShowCompleteDialog { get; init; }
+    public required string StFolderFollowsLast { get; init; }
+    public required string StAutoStartOnAdd { get; init; }
+    public required string StResumeEnabled { get; init; }
+    public required string StCategoryFolders { get; init; }
     public required string StMinTray { get; init; }
     public required string StStartMin { get; init; }
     public required string StShowTray { get; init; }
@@ -623,6 +665,10 @@ public sealed partial class UiStrings
     public required string BulkDeleteEligibleFmt { get; init; }
 
     // Proxy settings and routing
+    public required string StProxySystem { get; init; }
+    public required string StProxyDirect { get; init; }
+    public required string StProxyManual { get; init; }
+    public required string StProxyBypass { get; init; }
     public required string StProxyErrMissingUrl { get; init; }
     public required string StProxyErrScheme { get; init; }
     public required string StProxyErrPort { get; init; }
@@ -832,6 +878,7 @@ public sealed partial class UiStrings
     public required string UpdDownloadCorruptMsg { get; init; }
     public required string UpdDownloadFailedMsg { get; init; }
     public required string UpdReady { get; init; }
+    public required string UpdInstall { get; init; }
     public required string UpdInstallVerifying { get; init; }
     public required string UpdInstallStarted { get; init; }
     public required string UpdInstallStartedLinux { get; init; }
