@@ -54,7 +54,8 @@ public sealed class MainWindowTests : IDisposable
         _server.Dispose();
         _daemon.Dispose();
         foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        Directory.Delete(_home, recursive: true);
+        // A view model of the test may still be writing its log there.
+        try { Directory.Delete(_home, recursive: true); } catch (IOException) { }
     }
 
     /// <summary>As MainWindowViewModel() chains to the 16-argument constructor, on the test's pipe.</summary>
