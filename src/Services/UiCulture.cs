@@ -107,11 +107,8 @@ public static class UiCulture
     };
 
     /// <summary>
-    /// The interface language matching the operating system's UI culture; English when the system
-    /// language is none of the five.
+    /// The interface language matching the operating system's UI culture; the program's default,
+    /// Persian, when the system language is none of the five.
     /// </summary>
-    public static UiLang DetectSystemLanguage() =>
-        StartupOptions.NormalizeLanguage(CultureInfo.CurrentUICulture.Name) is { } code
-            ? Parse(code)
-            : UiLang.En;
+    public static UiLang DetectSystemLanguage() => Parse(CultureInfo.CurrentUICulture.Name);
 }
