@@ -248,6 +248,9 @@ public class App : Application
             // First-run setup window.
             viewModel.FirstRunWizardRequested += () =>
                 Dispatcher.UIThread.Post(() => OpenFirstRunWizard(viewModel));
+            // --first-run opens it on startup.
+            if (options.FirstRun)
+                Dispatcher.UIThread.Post(() => OpenFirstRunWizard(viewModel));
 
             if (!options.Demo)
                 viewModel.RefreshExtensionPresence();
