@@ -1,4 +1,5 @@
 using Alvavan.UI.Services;
+using Alvavan.UI.ViewModels;
 using Avalonia.Media;
 using Xunit;
 
@@ -99,5 +100,16 @@ public class UiCultureTests
         Assert.Same(Brush("MP4"), Brush("MKV"));
         Assert.NotSame(Brush("MP4"), Brush("ZIP"));
         Assert.Same(Brush("FILE"), Brush("XYZ"));
+    }
+
+    [Fact]
+    public void Status_label_converter_follows_the_table_and_passes_unknown_statuses_through()
+    {
+        string? Label(params object?[] values) => StatusLabelConverter.Instance.Convert(
+            values, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture) as string;
+        Assert.Equal(UiStrings.De.Error, Label("failed", UiStrings.De));
+        Assert.Equal(UiStrings.Fa.Completed, Label("completed", UiStrings.Fa));
+        Assert.Equal("verifying", Label("verifying", UiStrings.En));
+        Assert.Equal("paused", Label("paused"));
     }
 }
