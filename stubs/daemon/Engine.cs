@@ -91,7 +91,15 @@ sealed partial class Engine
             _captureFileTypes = p.OptStr("capture_file_types") ?? _captureFileTypes;
             _captureSiteExclusions = p.OptStr("capture_site_exclusions") ?? _captureSiteExclusions;
         })),
-        "settings.get_proxy" => Sync(() => new { mode = "system", url = "", username = "", has_password = false, bypass = Array.Empty<string>() }),
+        // The engine follows the system proxy, which on Linux is the environment's.
+        "settings.get_proxy" => Sync(() => new
+        {
+            mode = "system",
+            url = Environment.GetEnvironmentVariable("https_proxy") ?? Environment.GetEnvironmentVariable("http_proxy") ?? "",
+            username = "",
+            has_password = false,
+            bypass = (Environment.GetEnvironmentVariable("no_proxy") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+        }),
         "settings.get_domestic_routing" => Sync(() => new { enabled = false, domain_count = 0, ipv4_prefixes = 0, ipv6_prefixes = 0, dataset_date = (string?)null }),
         "settings.set_default_save_dir" => Sync(() => SetDefaultSaveDir(p.Str("path"))),
         "url.probe" => ProbeUrlAsync(p.Str("url")),
