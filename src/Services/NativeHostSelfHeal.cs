@@ -327,8 +327,8 @@ public static class NativeHostSelfHeal
         => Array.IndexOf(Precedence, a) > Array.IndexOf(Precedence, b) ? b : a;
 }
 
-/// <summary>Outcome of one self-heal pass. The order matters: <see cref="NativeHostSelfHeal.MoreSignificant"/>
-/// keeps the later value of two.</summary>
+/// <summary>Outcome of one self-heal pass; several are folded into the most significant one by
+/// NativeHostSelfHeal's precedence list.</summary>
 public enum NativeHostSelfHealResult
 {
     Healthy,

@@ -94,12 +94,8 @@ public partial class MainWindowViewModel : ViewModelBase
         Columns.Load(_uiSettings);
         Columns.Changed += PersistColumnWidths;
 
-        UpdateSettings = new UpdateSettingsStore();
         UpdateDistribution = DistributionDetector.Detect();
         ExtensionProbe = new DaemonExtensionPresenceProbe(client);
-        SnapBrowserPlugConnected = () => LinuxSnap.IsBrowserPlugConnected(Environment.GetEnvironmentVariable);
-        SnapConnectCommand = () =>
-            LinuxSnap.Detect(Environment.GetEnvironmentVariable)?.ConnectBrowserPlugCommand ?? "";
 
         // Shell, modals and add URL.
         AddUrlCommand = new RelayCommand(ShowAddUrlModal);

@@ -32,15 +32,3 @@ public interface ITextFileOpener
     /// <summary>The chosen file's path, or null when the user cancelled.</summary>
     Task<string?> PickTextFileAsync(string title);
 }
-
-/// <summary>Stands in until a window supplies a picker: every pick is a cancel.</summary>
-public sealed class NoOpFolderPicker : IFolderPicker
-{
-    public Task<string?> PickFolderAsync() => Task.FromResult<string?>(null);
-}
-
-/// <summary>Stands in until a window supplies a save dialog: every save is a cancel.</summary>
-public sealed class NoOpFileSaver : IFileSaver
-{
-    public Task<string?> SaveAsync(string suggestedName, byte[] content) => Task.FromResult<string?>(null);
-}

@@ -41,7 +41,8 @@ sealed class Download
     public Task Worker = Task.CompletedTask;
 
     public string FilePath => Path.Combine(SaveDir, Filename);
-    public string PartPath => FilePath + ".part";
+    /// <summary>Named by id, so two downloads of the same name never share one.</summary>
+    public string PartPath => Path.Combine(SaveDir, $".{Id}.{Filename}.part");
 
     public DownloadSummaryDto ToDto() => new(Id, Url, Filename, SaveDir, Status, Total, Done, CreatedAt,
         UpdatedAt, CompletedAt, Priority, ErrorCode, ErrorMessage, 1, SupportsRange, SupportsRange, false,

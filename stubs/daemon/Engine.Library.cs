@@ -474,6 +474,9 @@ sealed partial class Engine
         return null;
     }
 
+    // The downloads the last pause task stopped: the next start task puts them back in the queue.
+    private readonly HashSet<ulong> _pausedBySchedule = [];
+
     /// <summary>Runs the enabled tasks whose time has come; called with the gate held.</summary>
     private void RunDueTasks(long now)
     {
@@ -482,12 +485,19 @@ sealed partial class Engine
             if (task.Action == "start_queue")
             {
                 _suspended = false;
+                foreach (var d in _downloads.Values.Where(d => d.Status == "paused" && _pausedBySchedule.Contains(d.Id)))
+                {
+                    d.Status = "queued";
+                }
+                _pausedBySchedule.Clear();
+                Pump();
             }
             else
             {
                 foreach (var d in _downloads.Values.Where(d => d.Status == "downloading"))
                 {
                     PauseLocked(d);
+                    _pausedBySchedule.Add(d.Id);
                 }
                 _suspended = true;
             }
