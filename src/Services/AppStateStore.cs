@@ -186,6 +186,12 @@ public sealed class AppStateStore
                 return;
             }
             case "download_started":
+                // The usage report reads StartedAt and CompletedAt: a row without them takes the
+                // event's time.
+                if (Find(GetId(payload)) is { StartedAt: null } started)
+                {
+                    started.StartedAt = envelope.CreatedAt;
+                }
                 SetStatus(GetId(payload), "downloading");
                 return;
             case "download_resumed":
@@ -215,6 +221,7 @@ public sealed class AppStateStore
                     row.TotalBytes = row.DownloadedBytes;
                 }
                 row.SpeedBps = 0;
+                row.CompletedAt ??= envelope.CreatedAt;
                 row.Status = "completed";
                 DownloadsChanged?.Invoke();
                 if (wasCompleted)

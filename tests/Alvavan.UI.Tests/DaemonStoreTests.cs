@@ -43,6 +43,10 @@ public class DaemonStoreTests
         await client.ResumeDownloadNowAsync(id);
         Assert.Same(row, await completed.Task.WaitAsync(TimeSpan.FromSeconds(15)));
         Assert.Equal(server.Content.Length, row.DownloadedBytes);
+        // The usage report counts it from the started and completed events' times.
+        var report = UsageReport.Compute([.. store.Downloads.Select(d => d.ToUsageRow())], ReportPeriod.ThisMonth, DateTime.Now, jalali: false);
+        Assert.Equal(1, report.FilesCompleted);
+        Assert.True(report.AvgSpeedBps > 0);
 
         await client.RemoveDownloadAsync(id, true, "permanent");
         await events.Next("download_removed", id);
