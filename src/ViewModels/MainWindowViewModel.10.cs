@@ -548,13 +548,13 @@ public partial class MainWindowViewModel : ViewModelBase
                 order[i].Priority = want;
                 if (!IsDemoMode)
                 {
-                    await GuardAsync(() => _client.SetDownloadPriorityAsync(id, want)).ConfigureAwait(false);
+                    // Resumes on the UI thread: the next row's Priority change notifies bound
+                    // controls.
+                    await GuardAsync(() => _client.SetDownloadPriorityAsync(id, want));
                 }
             }
         }
-        // This runs after ConfigureAwait(false), so change notification is marshalled through
-        // _dispatch.
-        _dispatch(() => Raise(nameof(SchedulerQueueRows)));
+        Raise(nameof(SchedulerQueueRows));
     }
 
     public RelayCommand SchedQueueUpCommand => _schedQueueUpCommand ??= RelayCommand.FromAsync(async p =>
@@ -744,6 +744,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 _store.Downloads.Remove(row);
             }
+            RefreshDerivedState();
         });
     }
 

@@ -180,6 +180,33 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Queue_page_move_sends_each_renumbered_priority_to_the_engine_and_reorders()
+    {
+        var first = await AddAsync(hold: true);
+        var second = await AddAsync(hold: true);
+        var vm = NewViewModel();
+        var window = new MainWindow { DataContext = vm };
+        vm.AttachWindow(window);
+        vm.Start();
+        window.Show();
+        try
+        {
+            await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 2);
+            vm.SetViewCommand.Execute("scheduler");
+            // Equal priorities list by id, so the first one is on top until it moves down.
+            vm.SchedQueueDownCommand.Execute(vm.SchedulerQueueRows[0]);
+
+            await UntilEngine(s => s.Downloads.Single(d => d.Id == second).Priority == 2
+                && s.Downloads.Single(d => d.Id == first).Priority == 1);
+            Assert.Equal(new[] { second, first }, vm.SchedulerQueueRows.Select(r => r.Row.Id));
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Settings_save_sends_the_changed_setting_to_the_engine_and_keeps_the_ui_ones()
     {
         var vm = NewViewModel();
