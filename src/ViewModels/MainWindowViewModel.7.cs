@@ -660,6 +660,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Raise(nameof(BatchHiddenCount));
         Raise(nameof(BatchHasHidden));
         Raise(nameof(BatchToggleText));
+        Raise(nameof(BatchToggleVisible));
         _uiLog.Log("batch_links_dialog_opened", dto.Urls.Count.ToString());
         ActiveModal = "batchlinks";
         _window?.ShowAndFocus();
