@@ -193,13 +193,17 @@ public sealed class DaemonClient
         CallAsync("settings.set_speed_limit", new { bytes_per_second = bytesPerSecond });
 
     /// <summary>A null list is left as it is.</summary>
-    public Task SetCaptureRulesAsync(string? fileTypes, string? siteExclusions) =>
+    public Task SetCaptureRulesAsync(string? fileTypes, string? siteExclusions, string? browsers) =>
         CallAsync("settings.set_capture_rules",
-            new { capture_file_types = fileTypes, capture_site_exclusions = siteExclusions });
+            new { capture_file_types = fileTypes, capture_site_exclusions = siteExclusions, capture_browsers = browsers });
 
     /// <summary>Proxy settings as ProxyChoice.FromJson reads them: {mode, url, username, has_password, bypass}.</summary>
     public Task<JsonElement> GetProxySettingsAsync(CancellationToken ct = default) =>
         CallAsync("settings.get_proxy", null, ct);
+
+    /// <summary>The fields GetProxySettingsAsync returns; a null password keeps the stored one.</summary>
+    public Task SetProxySettingsAsync(string mode, string url, string username, string? password, IReadOnlyList<string> bypass) =>
+        CallAsync("settings.set_proxy", new { mode, url, username, password, bypass });
 
     /// <summary>{host_connected, last_seen_ms}: whether the browser extension's native host has
     /// reached the daemon lately, and when it last did (null when never).</summary>
@@ -208,6 +212,8 @@ public sealed class DaemonClient
 
     /// <summary>{enabled, domain_count, ipv4_prefixes, ipv6_prefixes, dataset_date}.</summary>
     public Task<JsonElement> GetDomesticRoutingAsync() => CallAsync("settings.get_domestic_routing");
+
+    public Task SetDomesticRoutingAsync(bool enabled) => CallAsync("settings.set_domestic_routing", new { enabled });
 
     // ── Adding downloads ──
 

@@ -370,6 +370,10 @@ public partial class MainWindowViewModel : ViewModelBase
         EditProxyBypass = "";
         EditProxyPassword = null;
         ProxyHasStoredPassword = false;
+        // Until this session's loads answer, nothing counts as loaded, so a quick Save never
+        // compares the cleared fields above with a previous session's proxy and sends them.
+        _proxyLoaded = null;
+        _routingLoaded = null;
         EditDomesticRouting = Settings.DomesticRoutingEnabled;
         RoutingListSummary = "";
         // Assumed loaded until LoadRoutingStateAsync answers, so the "not installed" message
@@ -742,25 +746,69 @@ public partial class MainWindowViewModel : ViewModelBase
         // calls.
         await GuardAsync(async () =>
         {
+            // After each call that succeeded, Settings takes the sent value, so reopening the
+            // form (and the scheduler's slider) shows it.
             if (maxChanged)
+            {
                 await _client.SetMaxConcurrentDownloadsAsync((uint)EditMaxConcurrent);
+                _dispatch(() => Settings.MaxConcurrentDownloads = (uint)EditMaxConcurrent);
+            }
 
             if (connectionsChanged)
+            {
                 await _client.SetMaxConnectionsPerDownloadAsync((uint)EditMaxConnections);
+                _dispatch(() => Settings.MaxConnectionsPerDownload = (uint)EditMaxConnections);
+            }
 
-            if (typesChanged || sitesChanged)
-                await _client.SetCaptureRulesAsync(typesChanged ? editedTypes : null, sitesChanged ? editedSites : null);
+            if (typesChanged || sitesChanged || browsersChanged)
+            {
+                await _client.SetCaptureRulesAsync(typesChanged ? editedTypes : null, sitesChanged ? editedSites : null,
+                    browsersChanged ? editedBrowsers : null);
+                _dispatch(() =>
+                {
+                    if (typesChanged) Settings.CaptureFileTypes = editedTypes;
+                    if (sitesChanged) Settings.CaptureSiteExclusions = editedSites;
+                    if (browsersChanged) Settings.CaptureBrowsers = editedBrowsers;
+                });
+            }
 
             // An unchanged "no limit" is never sent, and a change that lands on 0 is only sent
             // when a limit was set before.
             if (speedChanged && (newSpeedBytes > 0 || Settings.SpeedLimitBytes > 0))
+            {
                 await _client.SetSpeedLimitAsync(newSpeedBytes);
+                _dispatch(() => Settings.SpeedLimitBytes = newSpeedBytes);
+            }
 
             if (suspendChanged)
+            {
                 await _client.SetQueueSuspendedAsync(EditQueueSuspended);
+                _dispatch(() => Settings.QueueSuspended = EditQueueSuspended);
+            }
 
             if (retryDefaultsChanged)
+            {
                 await _client.SetRetryDefaultsAsync(EditDefaultAutoRetry, EditDefaultMaxRetries);
+                _dispatch(() =>
+                {
+                    Settings.DefaultAutoRetryEnabled = EditDefaultAutoRetry;
+                    Settings.DefaultMaxRetries = EditDefaultMaxRetries;
+                });
+            }
+
+            // An empty password field, like a null one, keeps the stored password.
+            if (ProxyChanged())
+                await _client.SetProxySettingsAsync(EditProxyMode, EditProxyUrl.Trim(), EditProxyUser.Trim(),
+                    string.IsNullOrEmpty(EditProxyPassword) ? null : EditProxyPassword,
+                    EditProxyBypass.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
+            if (EditDomesticRouting != (_routingLoaded ?? Settings.DomesticRoutingEnabled))
+            {
+                await _client.SetDomesticRoutingAsync(EditDomesticRouting);
+                _dispatch(() => Settings.DomesticRoutingEnabled = EditDomesticRouting);
+            }
+
+            await SaveSettingsCategoriesAsync();
         }).ConfigureAwait(false);
 
         // The modal closes after the guarded block, whether or not a daemon call failed.

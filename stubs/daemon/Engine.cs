@@ -28,6 +28,14 @@ sealed partial class Engine
     private uint _maxConnections;
     private string _captureFileTypes = "";
     private string _captureSiteExclusions = "";
+    private string _captureBrowsers = "";
+    // The proxy starts as the system one, which on Linux is the environment's.
+    private string _proxyMode = "system";
+    private string _proxyUrl = Environment.GetEnvironmentVariable("https_proxy") ?? Environment.GetEnvironmentVariable("http_proxy") ?? "";
+    private string _proxyUser = "";
+    private string? _proxyPassword;
+    private string[] _proxyBypass = (Environment.GetEnvironmentVariable("no_proxy") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    private bool _domesticRouting;
     private string _foldersMode = "ask";
     private string _suggestionsMode = "off";
     // When the browser extension's native host last reached the engine (a capture it relayed).
@@ -90,17 +98,28 @@ sealed partial class Engine
         {
             _captureFileTypes = p.OptStr("capture_file_types") ?? _captureFileTypes;
             _captureSiteExclusions = p.OptStr("capture_site_exclusions") ?? _captureSiteExclusions;
+            _captureBrowsers = p.OptStr("capture_browsers") ?? _captureBrowsers;
         })),
-        // The engine follows the system proxy, which on Linux is the environment's.
         "settings.get_proxy" => Sync(() => new
         {
-            mode = "system",
-            url = Environment.GetEnvironmentVariable("https_proxy") ?? Environment.GetEnvironmentVariable("http_proxy") ?? "",
-            username = "",
-            has_password = false,
-            bypass = (Environment.GetEnvironmentVariable("no_proxy") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            mode = _proxyMode,
+            url = _proxyUrl,
+            username = _proxyUser,
+            has_password = !string.IsNullOrEmpty(_proxyPassword),
+            bypass = _proxyBypass,
         }),
-        "settings.get_domestic_routing" => Sync(() => new { enabled = false, domain_count = 0, ipv4_prefixes = 0, ipv6_prefixes = 0, dataset_date = (string?)null }),
+        // A null password keeps the stored one.
+        "settings.set_proxy" => Sync(() => Set(() =>
+        {
+            _proxyMode = p.Str("mode");
+            _proxyUrl = p.OptStr("url") ?? "";
+            _proxyUser = p.OptStr("username") ?? "";
+            _proxyPassword = p.OptStr("password") ?? _proxyPassword;
+            _proxyBypass = p.TryGetProperty("bypass", out var b) && b.ValueKind == JsonValueKind.Array
+                ? b.EnumerateArray().Select(e => e.GetString() ?? "").ToArray() : [];
+        })),
+        "settings.get_domestic_routing" => Sync(() => new { enabled = _domesticRouting, domain_count = 0, ipv4_prefixes = 0, ipv6_prefixes = 0, dataset_date = (string?)null }),
+        "settings.set_domestic_routing" => Sync(() => Set(() => _domesticRouting = p.Bool("enabled"))),
         "settings.set_default_save_dir" => Sync(() => SetDefaultSaveDir(p.Str("path"))),
         "url.probe" => ProbeUrlAsync(p.Str("url")),
         "media.probe" => MediaTool.ProbeMediaAsync(p.Str("url")),
@@ -159,7 +178,7 @@ sealed partial class Engine
                 _tasks.Values.OrderBy(t => t.Id).Select(t => t.ToDto()).ToList(),
                 ActiveCapture()!,
                 new AppSettingsDto(_defaultSaveDir, _maxConcurrent, _suspended, _globalLimit, _defaultAutoRetry,
-                    _defaultMaxRetries, _maxConnections, _captureFileTypes, _captureSiteExclusions, "", false,
+                    _defaultMaxRetries, _maxConnections, _captureFileTypes, _captureSiteExclusions, _captureBrowsers, _domesticRouting,
                     _foldersMode, true));
         }
     }

@@ -187,11 +187,38 @@ public sealed class MainWindowTests : IDisposable
         await Until(() => vm.Connection == ConnectionState.Connected);
 
         vm.OpenSettingsCommand.Execute(null);
+        // The categories, then the proxy and routing (no lists in the stand-in) load into the open form.
+        await Until(() => vm.CategoryFoldersSupported && !vm.RoutingListsLoaded);
         vm.EditMaxConcurrent = 5;
         vm.EditConfirmDelete = false;
+        vm.EditCategoryFoldersOn = true;
+        vm.SaveCategory = "music";
+        vm.SaveCategoryTypesText = "mp3, flac";
+        vm.EditCapBrave = false;
+        (vm.EditProxyMode, vm.EditProxyUrl, vm.EditProxyUser, vm.EditProxyPassword, vm.EditProxyBypass) =
+            ("manual", "http://127.0.0.1:3128", "me", "secret", "localhost, example.com");
+        vm.EditDomesticRouting = true;
         vm.SaveSettingsCommand.Execute(null);
+        await Until(() => vm.ActiveModal == null);
 
-        await UntilEngine(s => s.Settings.MaxConcurrentDownloads == 5);
+        var client = _daemon.Client();
+        var engine = (await client.GetAppSnapshotAsync()).Settings;
+        Assert.Equal((5u, "on", "chrome edge firefox safari", true),
+            (engine.MaxConcurrentDownloads, engine.CategoryFoldersMode, engine.CaptureBrowsers, engine.DomesticRoutingEnabled));
+        Assert.Equal(["MP3", "FLAC"], (await client.ListCategoriesAsync()).Categories.Single(c => c.Key == "music").Extensions);
+        Assert.Equal(new ProxyChoice("manual", "http://127.0.0.1:3128", ["localhost", "example.com"], true).Signature,
+            ProxyChoice.FromJson(await client.GetProxySettingsAsync()).Signature);
         Assert.False(new UiSettingsStore(Path.Combine(_home, ".config", "alvavan", "ui-settings.json")).Load().ConfirmBeforeDelete);
+
+        // Reopened, the form shows what was saved; a blank password keeps the stored one.
+        vm.OpenSettingsCommand.Execute(null);
+        Assert.Equal((5, 5, false), (vm.EditMaxConcurrent, vm.SchedConcurrent, vm.EditCapBrave));
+        await Until(() => vm.CategoryFoldersSupported && !vm.RoutingListsLoaded);
+        Assert.Equal(("me", true, true, true), (vm.EditProxyUser, vm.ProxyHasStoredPassword, vm.EditDomesticRouting, vm.EditCategoryFoldersOn));
+        vm.EditProxyBypass = "localhost";
+        vm.SaveSettingsCommand.Execute(null);
+        await Until(() => vm.ActiveModal == null);
+        Assert.Equal(new ProxyChoice("manual", "http://127.0.0.1:3128", ["localhost"], true).Signature,
+            ProxyChoice.FromJson(await client.GetProxySettingsAsync()).Signature);
     }
 }
