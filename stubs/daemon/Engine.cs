@@ -355,7 +355,7 @@ static class Payload
         p.OptI64(name) ?? throw new EngineError("invalid_request", $"missing {name}");
 
     public static long? OptI64(this JsonElement p, string name) =>
-        p.TryGetProperty(name, out var v) && v.TryGetInt64(out var x) ? x : null;
+        p.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var x) ? x : null;
 
     public static bool Bool(this JsonElement p, string name) =>
         p.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;

@@ -18,6 +18,11 @@ public class DaemonConnectionTests
         var capture = await client.AddUrlAsync(server.Url);
         var confirmed = await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64());
         var id = confirmed.GetProperty("download_id").GetUInt64();
+        // Turning retries off sends no count, a JSON null, which keeps the download's own.
+        await client.SetDownloadRetryPolicyAsync(id, false, null);
+        var policy = await client.GetDownloadRetryPolicyAsync(id);
+        Assert.False(policy.GetProperty("auto_retry_enabled").GetBoolean());
+        Assert.Equal(3, policy.GetProperty("max_retries").GetInt64());
         await events.Next("download_created", id);
         await events.Next("download_started", id);
         var progress = await events.Next("download_progress", id);
