@@ -162,6 +162,11 @@ sealed partial class Engine
             _pendingBatch = new BatchLinksDto(urls, p.OptStr("page_title"), p.OptStr("source") ?? "chrome",
                 p.OptStr("mode") ?? "page", urls.Count);
             Emit("batch_links_captured", _pendingBatch);
+            // A subscriber received it; only a batch no UI saw waits to be taken at connect.
+            if (_subscribers.Count > 0)
+            {
+                _pendingBatch = null;
+            }
         }
         return null;
     }
