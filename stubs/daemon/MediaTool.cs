@@ -24,7 +24,7 @@ static class MediaTool
             presets.Add(new("best", "Best quality", "bv*+ba/b", false));
             foreach (var h in new uint[] { 2160, 1080, 720, 480 }.Where(h => h <= top))
             {
-                presets.Add(new($"{h}p", $"{h}p", $"bv*[height<={h}]+ba/b[height<={h}]", false));
+                presets.Add(new($"{h}p", $"{h}p", $"bv*[height<=?{h}]+ba/b[height<=?{h}]", false));
             }
         }
         presets.Add(new("audio", "Audio only", "ba/b", true));
