@@ -98,8 +98,11 @@ public sealed class AppFeedbackService
                 ["distribution"] = submission.Distribution,
                 ["diagnostics"] = submission.Diagnostics,
             };
+            // ALVAVAN_FEEDBACK_URL points the post at another server, such as stubs/feedback here.
+            var endpoint = Environment.GetEnvironmentVariable("ALVAVAN_FEEDBACK_URL") is { Length: > 0 } url
+                ? url : Endpoint;
             using var response = await client
-                .PostAsJsonAsync(Endpoint, body, ct).ConfigureAwait(false);
+                .PostAsJsonAsync(endpoint, body, ct).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
                 return FeedbackSendResult.Sent;
