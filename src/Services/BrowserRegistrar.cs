@@ -31,6 +31,9 @@ public sealed class BrowserRegistrar : IBrowserRegistrar
 
     private static BrowserRegistrationOutcome Register(string extensionId, bool machineWide)
     {
+        // The id goes into the Chrome-type manifests only, so it must be one they accept.
+        if (!NativeMessagingConfig.IsValidExtensionId(extensionId))
+            return new(false, "The extension id is not well formed: 32 letters from a to p.");
         var uiBaseDir = LinuxInstallLayout.UiBaseDirForRegistration();
         if (OperatingSystem.IsWindows())
         {

@@ -84,6 +84,35 @@ public class BrowserIntegrationTests : IDisposable
         Assert.False(Program.TryRunMaintenanceMode(["--demo"], out _));
     }
 
+    [Fact]
+    public async Task Registering_refuses_an_empty_extension_id_and_writes_nothing()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        // Chrome in a scratch home; the host beside the test's own program for this test only.
+        var home = Path.Combine(_root, "home");
+        Touch(Path.Combine(home, ".config", "google-chrome", "Local State"));
+        SetEnv("HOME", home);
+        SetEnv("XDG_CONFIG_HOME", null);
+        SetEnv("SNAP", null);
+        SetEnv("TMPDIR", Path.Combine(_root, "tmp"));
+        var chrome = Path.Combine(home, ".config/google-chrome/NativeMessagingHosts/com.alvavan.native_host.json");
+        var host = Path.Combine(AppContext.BaseDirectory, "alvavan-native-host");
+        Touch(host);
+        try
+        {
+            Assert.False((await new BrowserRegistrar().RegisterForUserAsync("")).Success);
+            Assert.False(File.Exists(chrome));
+
+            var id = new string('a', 32);
+            Assert.True((await new BrowserRegistrar().RegisterForUserAsync(id)).Success);
+            Assert.Contains($"chrome-extension://{id}/", File.ReadAllText(chrome));
+        }
+        finally
+        {
+            File.Delete(host);
+        }
+    }
+
     [Theory]
     [InlineData(true, true, true, true, true, true, BrowserIntegrationHealth.Healthy, RecommendedFix.None)]
     [InlineData(true, false, true, true, false, false, BrowserIntegrationHealth.DaemonIssue, RecommendedFix.None)]
