@@ -6,6 +6,10 @@ public static class BrowserStoreLinks
     /// <summary>Tokens that mark a link still waiting for its real id.</summary>
     private static readonly string[] PlaceholderTokens = { "EXTENSION_ID", "ADDON_ID", "PLACEHOLDER" };
 
+    /// <summary>The extension's Chrome Web Store page (Edge installs from it too), and its Firefox Add-ons page.</summary>
+    public const string Chrome = "https://chromewebstore.google.com/detail/alvavan-%E2%80%94-persian-download-ma/jgcmilbdelagejplnjmmhbbiafklnbam";
+    public const string Firefox = "https://addons.mozilla.org/en-GB/firefox/addon/perisandownloadmanager/";
+
     /// <summary>
     /// Whether a link is a real install URL: an absolute https address that carries no
     /// placeholder token. Anything else is "not configured" and is never handed to a browser.

@@ -233,14 +233,16 @@ public sealed class FirstRunViewModel : ViewModelBase
     public bool NoBrowserDetected => !Browsers.Any;
 
     public RelayCommand OpenChromeStoreCommand => _openChrome ??= new RelayCommand(
-        _ => OpenStore("https://chromewebstore.google.com/detail/EXTENSION_ID", TargetBrowser.Chrome, "chrome"));
+        _ => OpenStore(BrowserStoreLinks.Chrome, TargetBrowser.Chrome, "chrome"));
     public RelayCommand OpenEdgeStoreCommand => _openEdge ??= new RelayCommand(
-        _ => OpenStore("https://chromewebstore.google.com/detail/EXTENSION_ID", TargetBrowser.Edge, "edge"));
+        _ => OpenStore(BrowserStoreLinks.Chrome, TargetBrowser.Edge, "edge"));
     public RelayCommand OpenFirefoxStoreCommand => _openFirefox ??= new RelayCommand(
-        _ => OpenStore("https://addons.mozilla.org/en-GB/firefox/addon/ADDON_ID/", TargetBrowser.Firefox, "firefox"));
+        _ => OpenStore(BrowserStoreLinks.Firefox, TargetBrowser.Firefox, "firefox"));
 
     private void OpenStore(string url, TargetBrowser browser, string label)
     {
+        // A URL that is not configured does nothing, as in Settings.
+        if (!BrowserStoreLinks.IsConfigured(url)) return;
         // The launcher reports which browser actually opened, so a fallback to the default is logged.
         var opened = _launcher.Open(url, browser);
         // A label such as "edge fell_back_to_default" is logged when the launcher opened a browser

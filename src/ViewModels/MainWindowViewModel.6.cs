@@ -93,12 +93,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public RelayCommand OpenChromeStoreCommand
         => _openChromeStore ??= new RelayCommand(_ => OpenStoreLink(
-            "https://chromewebstore.google.com/detail/alvavan-%E2%80%94-persian-download-ma/jgcmilbdelagejplnjmmhbbiafklnbam",
+            BrowserStoreLinks.Chrome,
             TargetBrowser.Chrome, "chrome"));
 
     public RelayCommand OpenFirefoxStoreCommand
         => _openFirefoxStore ??= new RelayCommand(_ => OpenStoreLink(
-            "https://addons.mozilla.org/en-GB/firefox/addon/perisandownloadmanager/",
+            BrowserStoreLinks.Firefox,
             TargetBrowser.Firefox, "firefox"));
 
     // Anything that is not a real install URL is treated as "not configured"
