@@ -501,7 +501,7 @@ public partial class MainWindowViewModel
 
         // Verify-then-launch off the UI thread.
         var started = DateTime.UtcNow;
-        var result = await Task.Run(() => Installer.Launch(path, sha, type, lang, version)).ConfigureAwait(false);
+        var result = await Task.Run(() => Installer.Launch(path, sha, type, lang, version));
         // On the Linux flow the pending version is written before launch, and the old value is put
         // back if the launch did not start. This keeps a failed launch from triggering the success
         // notice on the next start.
@@ -511,9 +511,6 @@ public partial class MainWindowViewModel
             catch { }
         }
         int elapsedMs = (int)(DateTime.UtcNow - started).TotalMilliseconds;
-        // The await above used ConfigureAwait(false), so the code below can run on a pool thread;
-        // the status and command updates that follow rely on that context.
-        await Task.Yield();
 
         _uiLog.Log($"update_install_launch={result} verify_ms={elapsedMs}", null);
         if (Installer.LastLinuxError != LinuxUpdateError.None)
