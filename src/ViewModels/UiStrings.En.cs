@@ -426,6 +426,7 @@ public sealed partial class UiStrings
         StBrowserIntegration = "Let browsers hand downloads to ALVAVAN",
         // Registers the browser connector for the current user only.
         StBrowserRegisterUser = "Register for this user",
+        StBrowserExtId = "Extension id (32 letters a–p)",
         // Registers it for every user of the computer; asks for administrator rights.
         StBrowserFixAdmin = "Register for all users (administrator)",
         StBrowserCopyDiag = "Copy diagnostics",
@@ -591,7 +592,7 @@ public sealed partial class UiStrings
         StAutoStartOnAdd = "Start downloads as soon as they are added",
         StResumeEnabled = "Resume interrupted downloads",
         StCategoryFolders = "Save each category in its own folder",
-        StMinTray = "Minimize to the tray when closed",
+        StMinTray = "Hide in the tray when minimized",
         StStartMin = "Start minimized",
         StShowTray = "Show the tray icon",
         StTrayGroup = "Tray",
@@ -880,6 +881,7 @@ public sealed partial class UiStrings
         UpdReady = "The update is ready to install.",
         // Button once the update is downloaded.
         UpdInstall = "Install update",
+        UpdOpenInBrowser = "Open in browser",
         UpdInstallVerifying = "Checking the update package…",
         UpdInstallStarted = "The installer is starting; ALVAVAN will close.",
         UpdInstallStartedLinux = "Installing the update; ALVAVAN will restart.",

@@ -436,6 +436,7 @@ public sealed partial class UiStrings
     public required string StBrowserRepairUnavailable { get; init; }
     public required string StBrowserIntegration { get; init; }
     public required string StBrowserRegisterUser { get; init; }
+    public required string StBrowserExtId { get; init; }
     public required string StBrowserFixAdmin { get; init; }
     public required string StBrowserCopyDiag { get; init; }
     public required string StCaptureTypes { get; init; }
@@ -879,6 +880,7 @@ public sealed partial class UiStrings
     public required string UpdDownloadFailedMsg { get; init; }
     public required string UpdReady { get; init; }
     public required string UpdInstall { get; init; }
+    public required string UpdOpenInBrowser { get; init; }
     public required string UpdInstallVerifying { get; init; }
     public required string UpdInstallStarted { get; init; }
     public required string UpdInstallStartedLinux { get; init; }
