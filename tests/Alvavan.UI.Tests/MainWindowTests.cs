@@ -66,6 +66,17 @@ public sealed class MainWindowTests : IDisposable
         null, null, new UiLogService(null), null, null, null, null, null, null, null,
         () => new EventStreamClient(_daemon.Pipe));
 
+    /// <summary>A started view model in its shown main window, as App opens them.</summary>
+    private (MainWindowViewModel Vm, MainWindow Window) OpenWindow()
+    {
+        var vm = NewViewModel();
+        var window = new MainWindow { DataContext = vm };
+        vm.AttachWindow(window);
+        vm.Start();
+        window.Show();
+        return (vm, window);
+    }
+
     /// <summary>Adds the served file to the engine directly; <paramref name="hold"/> keeps it paused.</summary>
     private async Task<ulong> AddAsync(bool hold)
     {
@@ -111,11 +122,7 @@ public sealed class MainWindowTests : IDisposable
     {
         _server.Slow = false;
         await AddAsync(hold: false);
-        var vm = NewViewModel();
-        var window = new MainWindow { DataContext = vm };
-        vm.AttachWindow(window);
-        vm.Start();
-        window.Show();
+        var (vm, window) = OpenWindow();
         try
         {
             await Until(() => vm.Connection == ConnectionState.Connected && vm.VisibleDownloads.Count == 1);
@@ -184,11 +191,7 @@ public sealed class MainWindowTests : IDisposable
     {
         var first = await AddAsync(hold: true);
         var second = await AddAsync(hold: true);
-        var vm = NewViewModel();
-        var window = new MainWindow { DataContext = vm };
-        vm.AttachWindow(window);
-        vm.Start();
-        window.Show();
+        var (vm, window) = OpenWindow();
         try
         {
             await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 2);
