@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
@@ -26,97 +25,10 @@ public static class HeadlessApp
             .LogToTrace(LogEventLevel.Warning);
 }
 
-/// <summary>
-/// The main window and its view model built as App builds them, against the engine stand-in on a
-/// pipe of its own. The view model writes its settings and log under a scratch HOME, and sets
-/// UiCulture.Lang, so these tests run in the non-parallel collection.
-/// </summary>
+/// <summary>The main window and its view model against the engine stand-in.</summary>
 [Collection(UiCultureCollection.Name)]
-public sealed class MainWindowTests : IDisposable
+public sealed class MainWindowTests : EngineViewModelTests
 {
-    private readonly string _home = Directory.CreateTempSubdirectory("alvavan-home-").FullName;
-    private readonly Dictionary<string, string?> _saved = new();
-    private readonly StandInDaemon _daemon;
-    private readonly FileServer _server = new();
-
-    public MainWindowTests()
-    {
-        foreach (var (name, value) in new[] { ("HOME", _home), ("XDG_CONFIG_HOME", null), ("XDG_DATA_HOME", null) })
-        {
-            _saved[name] = Environment.GetEnvironmentVariable(name);
-            Environment.SetEnvironmentVariable(name, value);
-        }
-        _daemon = new StandInDaemon();
-    }
-
-    public void Dispose()
-    {
-        _server.Dispose();
-        _daemon.Dispose();
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        // A view model of the test may still be writing its log there.
-        try { Directory.Delete(_home, recursive: true); } catch (IOException) { }
-    }
-
-    /// <summary>As MainWindowViewModel() chains to the 16-argument constructor, on the test's pipe.</summary>
-    private MainWindowViewModel NewViewModel() => new(
-        _daemon.Client(),
-        new AppStateStore(a => Dispatcher.UIThread.Post(a)), true,
-        a => Dispatcher.UIThread.Post(a), new UiSettingsStore(),
-        null, null, new UiLogService(null), null, null, null, null, null, null, null,
-        () => new EventStreamClient(_daemon.Pipe));
-
-    /// <summary>A started view model in its shown main window, as App opens them.</summary>
-    private (MainWindowViewModel Vm, MainWindow Window) OpenWindow()
-    {
-        var vm = NewViewModel();
-        var window = new MainWindow { DataContext = vm };
-        vm.AttachWindow(window);
-        vm.Start();
-        window.Show();
-        return (vm, window);
-    }
-
-    /// <summary>Adds the served file to the engine directly; <paramref name="hold"/> keeps it paused.</summary>
-    private async Task<ulong> AddAsync(bool hold)
-    {
-        var client = _daemon.Client();
-        var capture = await client.AddUrlAsync(_server.Url);
-        var confirmed = await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64(), queuesOnly: hold);
-        return confirmed.GetProperty("download_id").GetUInt64();
-    }
-
-    /// <summary>A started view model once it lists the engine's one download.</summary>
-    private async Task<(MainWindowViewModel Vm, DownloadItemViewModel Row)> ConnectAsync()
-    {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 1);
-        return (vm, vm.Downloads[0]);
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
-    /// <summary>Polls the engine until its state passes <paramref name="check"/>.</summary>
-    private async Task UntilEngine(Func<Models.AppSnapshotDto, bool> check)
-    {
-        var client = _daemon.Client();
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!check(await client.GetAppSnapshotAsync()))
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     [AvaloniaFact]
     public async Task Main_window_opens_on_the_view_model_and_lists_the_engines_download()
     {

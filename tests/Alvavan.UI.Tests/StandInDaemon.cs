@@ -10,7 +10,7 @@ namespace Alvavan.UI.Tests;
 
 /// <summary>The engine stand-in (stubs/daemon) run from its build output on a pipe of its own,
 /// saving into a temp folder.</summary>
-sealed class StandInDaemon : IDisposable
+public sealed class StandInDaemon : IDisposable
 {
     private readonly Process _process;
 
@@ -85,7 +85,7 @@ sealed class EventLog
 /// A local HTTP server for one file that honours Range requests. While <see cref="Slow"/> is set
 /// it trickles the body, so a download stays in flight long enough to be paused.
 /// </summary>
-sealed class FileServer : IDisposable
+public sealed class FileServer : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
 
