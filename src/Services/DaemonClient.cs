@@ -154,7 +154,7 @@ public sealed class DaemonClient
         return result.GetProperty("bytes_per_second").GetUInt64();
     }
 
-    /// <summary>{auto_retry_enabled, max_retries}.</summary>
+    /// <summary>{auto_retry_enabled, max_retries, retry_count, next_retry_at}.</summary>
     public Task<JsonElement> GetDownloadRetryPolicyAsync(ulong id) => CallAsync("download.get_retry_policy", Id(id));
 
     /// <summary>A null <paramref name="maxRetries"/> keeps the download's current count.</summary>

@@ -1026,7 +1026,8 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
                 media: media,
                 title: title,
                 categoryToken: ExplicitCategoryKey,
-                contentType: _probedContentType).ConfigureAwait(false);
+                contentType: _probedContentType,
+                queuesOnly: true).ConfigureAwait(false);
             // Later confirms but starts nothing and raises no DownloadStarted; the daemon keeps
             // the row for later.
             PersistRememberedFolder();

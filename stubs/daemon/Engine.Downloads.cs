@@ -491,7 +491,7 @@ sealed partial class Engine
         lock (_gate)
         {
             var d = Get(id);
-            return new { auto_retry_enabled = d.AutoRetry, max_retries = d.MaxRetries };
+            return new { auto_retry_enabled = d.AutoRetry, max_retries = d.MaxRetries, retry_count = d.RetryCount, next_retry_at = d.NextRetryAt };
         }
     }
 

@@ -140,13 +140,19 @@ public sealed class MainWindowTests : EngineViewModelTests
         (vm.EditProxyMode, vm.EditProxyUrl, vm.EditProxyUser, vm.EditProxyPassword, vm.EditProxyBypass) =
             ("manual", "http://127.0.0.1:3128", "me", "secret", "localhost, example.com");
         vm.EditDomesticRouting = true;
+        // A retry count past 10 is refused before anything reaches the engine.
+        vm.EditDefaultMaxRetries = 11;
+        vm.SaveSettingsCommand.Execute(null);
+        await Until(() => vm.ActionError == vm.T.RetryDefaultsInvalidMsg);
+        var client = _daemon.Client();
+        Assert.Equal(("settings", 3u), (vm.ActiveModal, (await client.GetAppSnapshotAsync()).Settings.MaxConcurrentDownloads));
+        vm.EditDefaultMaxRetries = 7;
         vm.SaveSettingsCommand.Execute(null);
         await Until(() => vm.ActiveModal == null);
 
-        var client = _daemon.Client();
         var engine = (await client.GetAppSnapshotAsync()).Settings;
-        Assert.Equal((5u, "on", "chrome edge firefox safari", true),
-            (engine.MaxConcurrentDownloads, engine.CategoryFoldersMode, engine.CaptureBrowsers, engine.DomesticRoutingEnabled));
+        Assert.Equal((5u, "on", "chrome edge firefox safari", true, 7L),
+            (engine.MaxConcurrentDownloads, engine.CategoryFoldersMode, engine.CaptureBrowsers, engine.DomesticRoutingEnabled, engine.DefaultMaxRetries));
         Assert.Equal(["MP3", "FLAC"], (await client.ListCategoriesAsync()).Categories.Single(c => c.Key == "music").Extensions);
         Assert.Equal(new ProxyChoice("manual", "http://127.0.0.1:3128", ["localhost", "example.com"], true).Signature,
             ProxyChoice.FromJson(await client.GetProxySettingsAsync()).Signature);

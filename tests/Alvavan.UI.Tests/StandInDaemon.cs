@@ -43,6 +43,14 @@ public sealed class StandInDaemon : IDisposable
 
     public DaemonClient Client() => new(Pipe);
 
+    /// <summary>Sends what the browser extension's native host sends (capture.browser, capture.batch_links).</summary>
+    public async Task<System.Text.Json.JsonElement> SendAsHostAsync(string method, object payload)
+    {
+        await using var pipe = await DaemonClient.ConnectAsync(Pipe, default);
+        using var reader = new StreamReader(pipe, leaveOpen: true);
+        return await DaemonClient.ExchangeAsync(pipe, reader, method, payload, default);
+    }
+
     public void Kill() => _process.Kill(entireProcessTree: true);
 
     public void Dispose()
