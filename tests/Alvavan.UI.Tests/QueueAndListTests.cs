@@ -1,0 +1,82 @@
+using Alvavan.UI.Services;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace Alvavan.UI.Tests;
+
+/// <summary>The whole queue, selection and search in the list, font size and demo mode.</summary>
+[Collection(UiCultureCollection.Name)]
+public sealed class QueueAndListTests : EngineViewModelTests
+{
+    [AvaloniaFact]
+    public async Task Stop_and_start_queue_commands_suspend_and_resume_the_engines_queue()
+    {
+        var vm = NewViewModel();
+        vm.Start();
+        await Until(() => vm.Connection == ConnectionState.Connected && vm.SuspendQueueCommand.CanExecute(null));
+
+        vm.SuspendQueueCommand.Execute(null);
+        await UntilEngine(s => s.Settings.QueueSuspended);
+        await Until(() => vm.ResumeQueueCommand.CanExecute(null));
+        vm.ResumeQueueCommand.Execute(null);
+        await UntilEngine(s => !s.Settings.QueueSuspended);
+    }
+
+    [AvaloniaFact]
+    public async Task Bulk_cancel_cancels_both_selected_downloads_in_the_engine()
+    {
+        await AddAsync(hold: true);
+        await AddAsync(hold: true);
+        var vm = NewViewModel();
+        vm.Start();
+        await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 2);
+
+        foreach (var row in vm.Downloads.ToList()) vm.ToggleRowSelectionCommand.Execute(row);
+        Assert.Equal(2, vm.SelectedCount);
+        vm.BulkCancelCommand.Execute(null);
+
+        await UntilEngine(s => s.Downloads.Count == 2 && s.Downloads.All(d => d.Status == "cancelled"));
+    }
+
+    [AvaloniaFact]
+    public async Task Search_by_a_word_of_the_link_shows_only_the_download_the_engine_finds()
+    {
+        await AddAsync(hold: true);
+        var client = _daemon.Client();
+        var capture = await client.AddUrlAsync(_server.Url.Replace("data.bin", "papers/notes.bin"));
+        await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64(), queuesOnly: true);
+        var vm = NewViewModel();
+        vm.Start();
+        await Until(() => vm.Connection == ConnectionState.Connected && vm.VisibleDownloads.Count == 2);
+
+        // No file name holds the word: only the engine's smart search, after the debounce, finds it.
+        vm.SearchQuery = "papers";
+        await Until(() => vm.VisibleDownloads.Count == 1);
+        Assert.Equal("notes.bin", vm.VisibleDownloads[0].Filename);
+    }
+
+    [AvaloniaFact]
+    public void Font_size_choice_scales_the_window_and_is_kept_for_the_next_start()
+    {
+        var vm = NewViewModel();
+        Assert.Equal(1.0, vm.FontScaleFactor);
+
+        vm.SetFontScaleCommand.Execute("large");
+
+        Assert.Equal(1.1, vm.FontScaleFactor);
+        Assert.Equal(1.1, NewViewModel().FontScaleFactor);
+    }
+
+    [AvaloniaFact]
+    public async Task Demo_mode_lists_the_demo_downloads_and_daemon_actions_answer_with_the_demo_note()
+    {
+        var vm = NewViewModel();
+        vm.StartDemo();
+        await Until(() => vm.VisibleDownloads.Count == 6);
+        Assert.Equal(DemoData.CreateSnapshot().Downloads.Select(d => d.Filename).Order(),
+            vm.VisibleDownloads.Select(r => r.Filename).Order());
+
+        vm.PauseAllCommand.Execute(null);
+        Assert.Equal(vm.T.DemoActionNote, vm.ActionError);
+    }
+}
