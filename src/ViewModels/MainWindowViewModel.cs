@@ -822,15 +822,19 @@ namespace Alvavan.UI.ViewModels
             var snapshot = DemoData.CreateSnapshot();
             _store.LoadSnapshot(snapshot);
             SetTasks(snapshot.SchedulerTasks);
-            foreach (var d in Downloads)
-            {
-                // Only downloads that have an entry in the demo speed table get a speed; the
-                // others keep the speed from the snapshot.
-                if (DemoData.ActiveSpeeds.TryGetValue(d.Id, out var spd))
-                    d.SpeedBps = spd;
-            }
             Connection = ConnectionState.Connected;
-            RefreshDerivedState();
+            // After the store's own dispatch has filled the rows.
+            _dispatch(() =>
+            {
+                foreach (var d in Downloads)
+                {
+                    // Only downloads that have an entry in the demo speed table get a speed; the
+                    // others keep the speed from the snapshot.
+                    if (DemoData.ActiveSpeeds.TryGetValue(d.Id, out var spd))
+                        d.SpeedBps = spd;
+                }
+                RefreshDerivedState();
+            });
         }
 
         private void EnsureConnectLoop()

@@ -72,7 +72,8 @@ public sealed class QueueAndListTests : EngineViewModelTests
     {
         var vm = NewViewModel();
         vm.StartDemo();
-        await Until(() => vm.VisibleDownloads.Count == 6);
+        // The downloading demo rows also get their speeds.
+        await Until(() => vm.VisibleDownloads.Count == 6 && vm.VisibleDownloads.Any(r => r.SpeedBps > 0));
         Assert.Equal(DemoData.CreateSnapshot().Downloads.Select(d => d.Filename).Order(),
             vm.VisibleDownloads.Select(r => r.Filename).Order());
 
