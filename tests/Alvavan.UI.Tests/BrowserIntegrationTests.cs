@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Alvavan.UI.Models;
 using Alvavan.UI.Services;
+using Alvavan.UI.ViewModels;
 using Xunit;
 
 namespace Alvavan.UI.Tests;
@@ -33,23 +34,31 @@ public class BrowserIntegrationTests : IDisposable
         File.WriteAllText(path, "");
     }
 
-    [Fact]
-    public void Repair_writes_the_manifests_in_home_the_check_reads_them_and_unregister_removes_them()
+    /// <summary>An installed layout (the host beside pdmd, the UI in ui/) and a scratch HOME with
+    /// Chrome in it; returns the UI's folder.</summary>
+    private string InstalledLayout()
     {
-        if (!OperatingSystem.IsLinux()) return;
-        // An installed layout: the host beside pdmd, the UI in ui/; outside the temp root.
         var app = Path.Combine(_root, "app");
         var home = Path.Combine(_root, "home");
         Touch(Path.Combine(app, "alvavan-native-host"));
         Touch(Path.Combine(app, "pdmd"));
         Touch(Path.Combine(app, "ui", "alvavan-ui"));
         Touch(Path.Combine(home, ".config", "google-chrome", "Local State"));
-        Touch(Path.Combine(home, ".mozilla", "firefox", "profiles.ini"));
         SetEnv("HOME", home);
         SetEnv("XDG_CONFIG_HOME", null);
         SetEnv("SNAP", null);
+        return Path.Combine(app, "ui") + "/";
+    }
+
+    [Fact]
+    public void Repair_writes_the_manifests_in_home_the_check_reads_them_and_unregister_removes_them()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        var ui = InstalledLayout();
+        var (app, home) = (Path.Combine(_root, "app"), Path.Combine(_root, "home"));
+        Touch(Path.Combine(home, ".mozilla", "firefox", "profiles.ini"));
+        // The layout then lies outside the temp root.
         SetEnv("TMPDIR", Path.Combine(_root, "tmp"));
-        var ui = Path.Combine(app, "ui") + "/";
         var chrome = Path.Combine(home, ".config/google-chrome/NativeMessagingHosts/com.alvavan.native_host.json");
         var firefox = Path.Combine(home, ".mozilla/native-messaging-hosts/com.alvavan.native_host.json");
 
@@ -111,6 +120,46 @@ public class BrowserIntegrationTests : IDisposable
         {
             File.Delete(host);
         }
+    }
+
+    [Fact]
+    public async Task Wizard_verify_finds_no_registration_and_after_repair_finds_it_with_the_engine_running()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        using var daemon = new StandInDaemon();
+        var ui = InstalledLayout();
+
+        // The checks App.OpenFirstRunWizard gives the wizard, on this layout and the test's engine.
+        // TMPDIR stays: the process's pipes are found under it. The repair is told another temp root.
+        async Task<BrowserIntegrationSignals> Check() =>
+            (await new BrowserIntegrationChecker(daemon.Client()).CheckAsync(new BrowserIntegrationSignals())).Signals;
+        var vm = new FirstRunViewModel(BrowserDetector.Detect(),
+            () => Task.Run(() => NativeHostRepairService.InspectLinux(DistributionKind.Test, ui)),
+            async () => (await Check()).SelfTestPassed,
+            async () => (await Check()).DaemonConnected,
+            () => Task.Run(() => NativeHostRepairService.Repair(DistributionKind.Test, ui, null, null, Path.Combine(_root, "tmp")).Outcome
+                == RepairOutcome.Succeeded),
+            isPersian: false);
+        async Task UntilMarks(string marks)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (string.Concat(vm.VerifyRows.Select(r => r.Mark)) != marks)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out: " + string.Concat(vm.VerifyRows.Select(r => r.Mark)));
+                await Task.Delay(20);
+            }
+        }
+
+        Assert.True(vm.Browsers.Chrome);
+        // Rows: registration, connector (the engine has not heard from it), engine.
+        vm.VerifyCommand.Execute(null);
+        await UntilMarks("✗✗✓");
+        Assert.True(vm.ShowRepair);
+
+        vm.RepairCommand.Execute(null);
+        await UntilMarks("✓✗✓");
+        Assert.False(vm.IsConnected);
+        vm.Detach();
     }
 
     [Theory]
