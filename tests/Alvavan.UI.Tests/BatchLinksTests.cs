@@ -17,12 +17,7 @@ public sealed class BatchLinksTests : EngineViewModelTests
         var page = _server.Url.Replace("data.bin", "about.html");
 
         // As the extension's native host sends them to the engine.
-        await using (var pipe = await DaemonClient.ConnectAsync(_daemon.Pipe, default))
-        using (var reader = new StreamReader(pipe, leaveOpen: true))
-        {
-            await DaemonClient.ExchangeAsync(pipe, reader, "capture.batch_links",
-                new { urls = new[] { page, _server.Url }, page_title = "Files", mode = "page" }, default);
-        }
+        await _daemon.SendAsHostAsync("capture.batch_links", new { urls = new[] { page, _server.Url }, page_title = "Files", mode = "page" });
 
         await Until(() => vm.ActiveModal == "batchlinks");
         // A page batch checks only the links of file types the browser captures.
