@@ -11,9 +11,7 @@ public sealed class BatchLinksTests : EngineViewModelTests
     [AvaloniaFact]
     public async Task Page_links_open_the_batch_dialog_and_add_puts_the_checked_file_links_in_the_engine()
     {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected);
+        var vm = await StartedAsync();
         var page = _server.Url.Replace("data.bin", "about.html");
 
         // As the extension's native host sends them to the engine.

@@ -57,9 +57,7 @@ public sealed class CategoryAndSchedulerTests : EngineViewModelTests
     [AvaloniaFact]
     public async Task Start_queue_task_is_created_switched_off_and_deleted_in_the_engine()
     {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected);
+        var vm = await StartedAsync();
 
         vm.CreateStartQueueTaskCommand.Execute(null);
         await Until(() => vm.SchedulerTasks.Count == 1);

@@ -68,10 +68,17 @@ public abstract class EngineViewModelTests : IDisposable
     /// <summary>A started view model once it lists the engine's one download.</summary>
     protected async Task<(MainWindowViewModel Vm, DownloadItemViewModel Row)> ConnectAsync()
     {
+        var vm = await StartedAsync(vm => vm.Downloads.Count == 1);
+        return (vm, vm.Downloads[0]);
+    }
+
+    /// <summary>A started view model once it is connected and <paramref name="ready"/> holds.</summary>
+    protected async Task<MainWindowViewModel> StartedAsync(Func<MainWindowViewModel, bool>? ready = null)
+    {
         var vm = NewViewModel();
         vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 1);
-        return (vm, vm.Downloads[0]);
+        await Until(() => vm.Connection == ConnectionState.Connected && (ready?.Invoke(vm) ?? true));
+        return vm;
     }
 
     protected static async Task Until(Func<bool> condition)

@@ -52,9 +52,7 @@ public sealed class MainWindowTests : EngineViewModelTests
     [AvaloniaFact]
     public async Task Add_url_command_adds_and_starts_the_download_in_the_engine()
     {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected);
+        var vm = await StartedAsync();
         ulong? progressFor = null;
         vm.ProgressWindowRequested += id => progressFor = id;
 
@@ -124,9 +122,7 @@ public sealed class MainWindowTests : EngineViewModelTests
     [AvaloniaFact]
     public async Task Settings_save_sends_the_changed_setting_to_the_engine_and_keeps_the_ui_ones()
     {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected);
+        var vm = await StartedAsync();
 
         vm.OpenSettingsCommand.Execute(null);
         // The categories, then the proxy and routing (no lists in the stand-in) load into the open form.

@@ -11,9 +11,7 @@ public sealed class QueueAndListTests : EngineViewModelTests
     [AvaloniaFact]
     public async Task Stop_and_start_queue_commands_suspend_and_resume_the_engines_queue()
     {
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected && vm.SuspendQueueCommand.CanExecute(null));
+        var vm = await StartedAsync(vm => vm.SuspendQueueCommand.CanExecute(null));
 
         vm.SuspendQueueCommand.Execute(null);
         await UntilEngine(s => s.Settings.QueueSuspended);
@@ -27,9 +25,7 @@ public sealed class QueueAndListTests : EngineViewModelTests
     {
         await AddAsync(hold: true);
         await AddAsync(hold: true);
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected && vm.Downloads.Count == 2);
+        var vm = await StartedAsync(vm => vm.Downloads.Count == 2);
 
         foreach (var row in vm.Downloads.ToList()) vm.ToggleRowSelectionCommand.Execute(row);
         Assert.Equal(2, vm.SelectedCount);
@@ -45,9 +41,7 @@ public sealed class QueueAndListTests : EngineViewModelTests
         var client = _daemon.Client();
         var capture = await client.AddUrlAsync(_server.Url.Replace("data.bin", "papers/notes.bin"));
         await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64(), queuesOnly: true);
-        var vm = NewViewModel();
-        vm.Start();
-        await Until(() => vm.Connection == ConnectionState.Connected && vm.VisibleDownloads.Count == 2);
+        var vm = await StartedAsync(vm => vm.VisibleDownloads.Count == 2);
 
         // No file name holds the word: only the engine's smart search, after the debounce, finds it.
         vm.SearchQuery = "papers";
