@@ -29,6 +29,16 @@ public partial class TrayMenuWindow : Window
     private bool _buttonsReleased;
     private nint _mouseHook;
 
+    public TrayMenuWindow()
+    {
+        InitializeComponent();
+        _mouseHookProc = OnMouseHook;
+        _clickAwayTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+        _clickAwayTimer.Tick += OnClickAwayTick;
+        Closed += OnClosed;
+        KeyDown += OnKeyDown;
+    }
+
     public void ShowAt(PixelPoint cursor, MainWindowViewModel viewModel)
     {
         DataContext = viewModel;

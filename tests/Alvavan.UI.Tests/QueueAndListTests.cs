@@ -1,10 +1,15 @@
 using Alvavan.UI.Services;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Alvavan.UI.Tests;
 
-/// <summary>The whole queue, selection and search in the list, font size and demo mode.</summary>
+/// <summary>The tray menu, the whole queue, selection and search in the list, font size and demo mode.</summary>
 [Collection(UiCultureCollection.Name)]
 public sealed class QueueAndListTests : EngineViewModelTests
 {
@@ -18,6 +23,27 @@ public sealed class QueueAndListTests : EngineViewModelTests
         await Until(() => vm.ResumeQueueCommand.CanExecute(null));
         vm.ResumeQueueCommand.Execute(null);
         await UntilEngine(s => !s.Settings.QueueSuspended);
+    }
+
+    [AvaloniaFact]
+    public async Task Tray_menu_resume_all_resumes_the_engines_paused_download_and_closes_the_menu()
+    {
+        await AddAsync(hold: true);
+        var (vm, _) = await ConnectAsync();
+        // The tray menu App opens on a right click; ShowAt adds only its placement and Windows hooks.
+        var menu = new TrayMenuWindow { DataContext = vm };
+        var closed = false;
+        menu.Closed += (_, _) => closed = true;
+        menu.Show();
+        var item = menu.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == vm.T.MResumeAll));
+        await Until(() => item.IsEffectivelyEnabled);
+
+        var at = item.TranslatePoint(new Point(4, 4), menu)!.Value;
+        menu.MouseDown(at, MouseButton.Left);
+        menu.MouseUp(at, MouseButton.Left);
+        await UntilEngine(s => s.Downloads[0].Status == "downloading");
+        await Until(() => closed);
     }
 
     [AvaloniaFact]
