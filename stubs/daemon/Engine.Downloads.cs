@@ -219,7 +219,7 @@ sealed partial class Engine
                     : capture.SuggestedFilename,
                 p.OptStr("save_dir") ?? capture.SaveDir, p.OptStr("category"), p.OptStr("content_type"),
                 hold: p.Bool("queues_only"));
-            d.Overwrite = p.TryGetProperty("overwrite", out var o) && o.ValueKind == JsonValueKind.True;
+            d.Overwrite = p.Bool("overwrite");
             if (quality is not null)
             {
                 d.Kind = "media";
@@ -334,8 +334,9 @@ sealed partial class Engine
         return null;
     }
 
-    /// <summary>Starts the download at once, whatever the queue's limit and suspension.</summary>
-    private object StartNow(ulong id)
+    /// <summary>Puts the download in the queue, or with <paramref name="now"/> starts it at once
+    /// whatever the queue's limit and suspension; answers whether it started or why it waits.</summary>
+    private object Start(ulong id, bool now)
     {
         lock (_gate)
         {
@@ -346,26 +347,14 @@ sealed partial class Engine
             }
             if (d.Status != "downloading")
             {
-                StartTransfer(d);
-                Pump();
-            }
-            return new { status = "started" };
-        }
-    }
-
-    /// <summary>Puts the download in the queue; answers whether it started or why it waits.</summary>
-    private object Enqueue(ulong id)
-    {
-        lock (_gate)
-        {
-            var d = Get(id);
-            if (d.Status is "completed" or "cancelled")
-            {
-                throw new EngineError("download_not_startable");
-            }
-            if (d.Status != "downloading")
-            {
-                d.Status = "queued";
+                if (now)
+                {
+                    StartTransfer(d);
+                }
+                else
+                {
+                    d.Status = "queued";
+                }
                 Pump();
             }
             return d.Status == "downloading"

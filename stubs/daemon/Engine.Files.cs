@@ -177,11 +177,7 @@ sealed partial class Engine
         var info = Path.Combine(data, "Trash", "info");
         Directory.CreateDirectory(files);
         Directory.CreateDirectory(info);
-        var name = Path.GetFileName(path);
-        if (File.Exists(Path.Combine(files, name)))
-        {
-            name = FreeName(files, name);
-        }
+        var name = FreeNameIfTaken(files, Path.GetFileName(path));
         File.WriteAllText(Path.Combine(info, name + ".trashinfo"),
             $"[Trash Info]\nPath={Uri.EscapeDataString(path).Replace("%2F", "/")}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
         File.Move(path, Path.Combine(files, name));

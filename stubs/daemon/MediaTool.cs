@@ -58,33 +58,33 @@ static class MediaTool
             : [json];
         foreach (var f in list)
         {
-            var vcodec = Text(f, "vcodec");
-            var acodec = Text(f, "acodec");
-            formats.Add(new MediaFormatOptionDto(Text(f, "format_id") ?? "", Text(f, "format_note") ?? Text(f, "resolution") ?? Text(f, "format_id") ?? "",
-                Text(f, "ext") ?? "", Number(f, "height") is { } h ? (uint)h : null, Number(f, "fps") is { } fps ? (uint)fps : null,
+            var vcodec = f.OptStr("vcodec");
+            var acodec = f.OptStr("acodec");
+            formats.Add(new MediaFormatOptionDto(f.OptStr("format_id") ?? "", f.OptStr("format_note") ?? f.OptStr("resolution") ?? f.OptStr("format_id") ?? "",
+                f.OptStr("ext") ?? "", Number(f, "height") is { } h ? (uint)h : null, Number(f, "fps") is { } fps ? (uint)fps : null,
                 (Number(f, "filesize") ?? Number(f, "filesize_approx")) is { } size ? (ulong)size : null,
                 vcodec == "none", acodec == "none"));
         }
         var top = formats.Where(f => f.Height is not null).Select(f => f.Height).Max();
-        return new MediaProbeDto(Text(json, "title") ?? "", Number(json, "duration") is { } d ? (ulong)d : null, Presets(top), formats);
+        return new MediaProbeDto(json.OptStr("title") ?? "", Number(json, "duration") is { } d ? (ulong)d : null, Presets(top), formats);
     }
 
     public static async Task<object?> ProbePlaylistAsync(string url)
     {
         var json = await RunJsonAsync("-J", "--flat-playlist", "--", url) ?? throw new EngineError("playlist_probe_failed");
-        if (Text(json, "_type") != "playlist" || !json.TryGetProperty("entries", out var entries) || entries.ValueKind != JsonValueKind.Array)
+        if (json.OptStr("_type") != "playlist" || !json.TryGetProperty("entries", out var entries) || entries.ValueKind != JsonValueKind.Array)
         {
             throw new EngineError("not_a_playlist");
         }
         var items = new List<PlaylistEntryDto>();
         foreach (var e in entries.EnumerateArray())
         {
-            var title = Text(e, "title") ?? "";
-            items.Add(new PlaylistEntryDto((uint)items.Count + 1, Text(e, "url") ?? Text(e, "webpage_url") ?? "", title,
+            var title = e.OptStr("title") ?? "";
+            items.Add(new PlaylistEntryDto((uint)items.Count + 1, e.OptStr("url") ?? e.OptStr("webpage_url") ?? "", title,
                 Number(e, "duration") is { } d ? (ulong)d : null,
                 title is not ("[Private video]" or "[Deleted video]")));
         }
-        return new PlaylistProbeDto(Text(json, "title") ?? "", Text(json, "uploader") ?? Text(json, "channel") ?? "",
+        return new PlaylistProbeDto(json.OptStr("title") ?? "", json.OptStr("uploader") ?? json.OptStr("channel") ?? "",
             Number(json, "playlist_count") is { } n ? (ulong)n : (ulong)items.Count, false, Presets(1080), items);
     }
 
@@ -187,9 +187,6 @@ static class MediaTool
             return new Run(process.ExitCode, output.ToString(), await errors);
         }
     }
-
-    private static string? Text(JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     private static double? Number(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;

@@ -2,9 +2,10 @@
 using Alvavan.Pdmd;
 using Alvavan.UI.Services;
 
+// The update's self-check wants the bare version of the set it ships in, as the first line.
 if (args.Contains("--version"))
 {
-    Console.WriteLine("pdmd 0.1.0 (stand-in)");
+    Console.WriteLine(AppVersion.Canonical);
     return 0;
 }
 
