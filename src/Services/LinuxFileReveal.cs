@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Tmds.DBus.Protocol;
 
 namespace Alvavan.UI.Services;
@@ -26,17 +25,7 @@ public static class LinuxFileReveal
         }
         var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
         if (string.IsNullOrEmpty(folder)) return false;
-        try
-        {
-            var psi = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
-            psi.ArgumentList.Add(folder);
-            using var p = Process.Start(psi);
-            return p is not null;
-        }
-        catch (Exception)
-        {
-            return false;
-        }
+        return new FallbackFileLauncher().TryOpen(folder);
     }
 
     private static async Task ShowItemsAsync(string path)
