@@ -1,4 +1,3 @@
-using Alvavan.UI.Services;
 using Avalonia.Headless.XUnit;
 using Xunit;
 

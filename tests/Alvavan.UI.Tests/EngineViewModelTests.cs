@@ -1,6 +1,5 @@
 using Alvavan.UI.Services;
 using Alvavan.UI.ViewModels;
-using Avalonia.Controls;
 using Avalonia.Threading;
 using Xunit;
 
@@ -56,11 +55,11 @@ public abstract class EngineViewModelTests : IDisposable
         return (vm, window);
     }
 
-    /// <summary>Adds the served file to the engine directly; <paramref name="hold"/> keeps it paused.</summary>
-    protected async Task<ulong> AddAsync(bool hold)
+    /// <summary>Adds the served file (or <paramref name="url"/>) to the engine directly; <paramref name="hold"/> keeps it paused.</summary>
+    protected async Task<ulong> AddAsync(bool hold, string? url = null)
     {
         var client = _daemon.Client();
-        var capture = await client.AddUrlAsync(_server.Url);
+        var capture = await client.AddUrlAsync(url ?? _server.Url);
         var confirmed = await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64(), queuesOnly: hold);
         return confirmed.GetProperty("download_id").GetUInt64();
     }

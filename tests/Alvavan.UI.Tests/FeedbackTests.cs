@@ -79,7 +79,7 @@ public class FeedbackTests
 
     /// <summary>An HTTP server on a free local port that answers every request with one status
     /// and records what it received.</summary>
-    private sealed class LocalServer : IDisposable
+    internal sealed class LocalServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly int _port = FreePort();

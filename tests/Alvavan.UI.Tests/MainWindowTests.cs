@@ -1,5 +1,4 @@
 using Alvavan.UI.Services;
-using Alvavan.UI.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;

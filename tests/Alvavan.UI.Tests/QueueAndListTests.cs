@@ -64,9 +64,7 @@ public sealed class QueueAndListTests : EngineViewModelTests
     public async Task Search_by_a_word_of_the_link_shows_only_the_download_the_engine_finds()
     {
         await AddAsync(hold: true);
-        var client = _daemon.Client();
-        var capture = await client.AddUrlAsync(_server.Url.Replace("data.bin", "papers/notes.bin"));
-        await client.ConfirmDownloadAsync(capture.GetProperty("capture_id").GetUInt64(), queuesOnly: true);
+        await AddAsync(hold: true, _server.Url.Replace("data.bin", "papers/notes.bin"));
         var vm = await StartedAsync(vm => vm.VisibleDownloads.Count == 2);
 
         // No file name holds the word: only the engine's smart search, after the debounce, finds it.

@@ -10,7 +10,7 @@ namespace Alvavan.UI.Tests;
 [Collection(UiCultureCollection.Name)]
 public class SchedulerRulesTests
 {
-    private sealed class MemorySettings(UiSettings initial) : IUiSettingsStore
+    internal sealed class MemorySettings(UiSettings initial) : IUiSettingsStore
     {
         public UiSettings Saved { get; private set; } = initial;
         public UiSettings Load() => Saved;

@@ -1,7 +1,6 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Alvavan.UI.Services;
 using Xunit;
@@ -164,11 +163,7 @@ public sealed class UpdateDownloadTests : IDisposable
 
     public UpdateDownloadTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _base = $"http://127.0.0.1:{port}/";
+        _base = $"http://127.0.0.1:{FeedbackTests.LocalServer.FreePort()}/";
         _server.Prefixes.Add(_base);
         _server.Start();
         _ = Task.Run(async () =>

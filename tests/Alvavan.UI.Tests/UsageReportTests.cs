@@ -26,13 +26,6 @@ public class UsageReportTests
             UsageReport.PeriodBounds(ReportPeriod.PrevMonth, farvardin, jalali: true));
     }
 
-    private sealed class MemorySettings : IUiSettingsStore
-    {
-        public UiSettings Saved { get; private set; } = UiSettings.Default;
-        public UiSettings Load() => Saved;
-        public void Save(UiSettings settings) => Saved = settings;
-    }
-
     private sealed class MemorySaver : IFileSaver
     {
         public string Name = "";
@@ -61,7 +54,7 @@ public class UsageReportTests
         store.Downloads.Add(Row(1, "this \"one\".zip", "completed", 5_000, new DateTime(2025, 3, 2, 9, 0, 0)));
         store.Downloads.Add(Row(2, "before.zip", "completed", 7_000, new DateTime(2025, 2, 20, 9, 0, 0)));
         store.Downloads.Add(Row(3, "running.zip", "downloading", 1_000, null));
-        var settings = new MemorySettings();
+        var settings = new SchedulerRulesTests.MemorySettings(UiSettings.Default);
         var report = new UsageReportViewModel(store, settings, new NullUiLogService()) { Now = () => new DateTime(2025, 3, 10, 12, 0, 0) };
         report.Refresh();
         var saver = new MemorySaver();
