@@ -74,7 +74,6 @@ public sealed class SchedulerTaskItemViewModel
     public SchedulerTaskItemViewModel(SchedulerTaskDto task)
     {
         Id = task.Id;
-        Name = task.Name;
         Action = task.Action;
         Enabled = task.Enabled;
         RepeatDaily = task.RepeatDaily;
@@ -85,8 +84,6 @@ public sealed class SchedulerTaskItemViewModel
     }
 
     public ulong Id { get; }
-
-    public string Name { get; }
 
     /// <summary>"start_queue" or "pause_active".</summary>
     public string Action { get; }
