@@ -27,6 +27,7 @@ public class App : Application
     private TrayIcon? _trayIcon;
     private WindowsTrayIcon? _windowsTrayIcon;
     private TrayMenuWindow? _trayMenuWindow;
+    private System.ComponentModel.PropertyChangedEventHandler? _trayIconHandler;
     private AddUrlWindow? _addUrlWindow;
     private MainWindowViewModel? _viewModel;
     private SingleInstanceGuard? _instanceGuard;
@@ -757,9 +758,9 @@ public class App : Application
                     _trayMenuWindow.ShowAt(point, vm);
                 }, TimeSpan.FromMilliseconds(120));
             };
-            // This handler reads the field rather than the local, so it does nothing after
-            // RemoveTrayIcon clears it.
-            vm.PropertyChanged += (_, args) =>
+            // The handler is kept so RemoveTrayIcon can detach it; it reads the field rather than
+            // the local, so it does nothing once the field is cleared.
+            vm.PropertyChanged += _trayIconHandler = (_, args) =>
             {
                 // An empty or null PropertyName means all properties changed, so it refreshes too.
                 if (string.IsNullOrEmpty(args.PropertyName) || args.PropertyName == nameof(vm.TrayStatusText))
@@ -788,7 +789,7 @@ public class App : Application
         };
         // A plain left-click opens the main window; the menu stays on right-click.
         tray.Clicked += (_, _) => vm.ShowAlvavanCommand.Execute(null);
-        vm.PropertyChanged += (_, args) =>
+        vm.PropertyChanged += _trayIconHandler = (_, args) =>
         {
             if (string.IsNullOrEmpty(args.PropertyName) || args.PropertyName == nameof(vm.TrayStatusText))
             {
@@ -815,6 +816,9 @@ public class App : Application
         // Close the floating menu before hiding the host icon.
         _trayMenuWindow?.Close();
         _trayMenuWindow = null;
+        // The icon's view-model handler goes with it, so a reinstall does not add a second one.
+        if (_viewModel is not null) _viewModel.PropertyChanged -= _trayIconHandler;
+        _trayIconHandler = null;
 
         if (_windowsTrayIcon is not null)
         {

@@ -68,15 +68,16 @@ public static class LinuxPortalPermission
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi);
             if (p == null) return null;
-            // Stdout is read before waiting, so a full pipe cannot block the child; stderr is
-            // redirected but never read, so heavy error output could stall it until the timeout.
-            var stdout = p.StandardOutput.ReadToEnd(); // ends at EOF even on nonzero exit
+            // Both pipes are drained while waiting, so a full pipe cannot block the child and a
+            // hung gdbus is killed at the timeout.
+            var stdout = p.StandardOutput.ReadToEndAsync(); // ends at EOF even on nonzero exit
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(5000))
             {
                 try { p.Kill(); } catch (Exception) { /* raced the exit */ }
                 return null;
             }
-            return (p.ExitCode, stdout);
+            return (p.ExitCode, stdout.Result);
         }
         catch (Exception)
         {

@@ -87,11 +87,11 @@ public sealed class WindowsQueueDoneAction : IQueueDoneAction
             {
                 case "sleep":
                     Process.Start(new ProcessStartInfo("rundll32.exe", "powrprof.dll,SetSuspendState 0,1,0")
-                        { UseShellExecute = false, CreateNoWindow = true });
+                        { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
                     break;
                 case "shutdown":
                     Process.Start(new ProcessStartInfo("shutdown.exe", "/s /t 60")
-                        { UseShellExecute = false, CreateNoWindow = true });
+                        { UseShellExecute = false, CreateNoWindow = true })?.Dispose();
                     break;
             }
         }

@@ -23,13 +23,14 @@ public sealed class WindowsNativeHostEnvironment : INativeHostEnvironment
 
     public bool WriteFileAtomic(string finalPath, string content)
     {
+        string? tmp = null;
         try
         {
             var dir = Path.GetDirectoryName(finalPath)!;
             Directory.CreateDirectory(dir);
             // The temporary file is written in the target folder so that Replace and Move stay on
             // the same volume; the random suffix keeps concurrent writers from colliding.
-            var tmp = Path.Combine(dir, "." + Path.GetFileName(finalPath) + ".tmp-" + Guid.NewGuid().ToString("N"));
+            tmp = Path.Combine(dir, "." + Path.GetFileName(finalPath) + ".tmp-" + Guid.NewGuid().ToString("N"));
             // UTF-8 without a byte-order mark, so the manifest file does not start with a BOM.
             var bytes = new UTF8Encoding(false).GetBytes(content);
             using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -47,7 +48,12 @@ public sealed class WindowsNativeHostEnvironment : INativeHostEnvironment
                 File.Move(tmp, finalPath);
             return true;
         }
-        catch { return false; }
+        catch
+        {
+            // A failed swap leaves no stray temporary file behind.
+            if (tmp != null) try { File.Delete(tmp); } catch { }
+            return false;
+        }
     }
 
     public void DeleteFile(string path)
