@@ -222,7 +222,7 @@ public class App : Application
 
                     // Tell the update handoff that this process is up and owns the guard.
                     Dispatcher.UIThread.Post(
-                        () => LinuxUpdateHandoff.SignalReady(LocalEndpoints.RuntimeDir(), "3.5"),
+                        () => LinuxUpdateHandoff.SignalReady(LocalEndpoints.RuntimeDir(), AppVersion.Canonical),
                         DispatcherPriority.Background);
                 }
             }
@@ -266,7 +266,7 @@ public class App : Application
                 // Fire-and-forget on the thread pool. Linux waits
                 // LinuxUpdateApplier.StagingSweepDelay first; other platforms sweep at once. The
                 // pending version is passed along with the sweep.
-                _ = Task.Run(() => UpdateStagingMaintenance.SweepAfterAsync(sweepDelay, "3.5", pending));
+                _ = Task.Run(() => UpdateStagingMaintenance.SweepAfterAsync(sweepDelay, AppVersion.Canonical, pending));
 
                 // One check after StartupDelay, then a repeating check every TickInterval for the
                 // life of the app.

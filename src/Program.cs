@@ -15,7 +15,7 @@ static class Program
         if (OperatingSystem.IsLinux() &&
             Services.LinuxUpdateHandoff.IsVersionRequest(args))
         {
-            Console.Out.WriteLine("3.5");
+            Console.Out.WriteLine(Services.AppVersion.Canonical);
             // Flush before Environment.Exit so the reading process receives the output.
             Console.Out.Flush();
             Environment.Exit(0);

@@ -38,16 +38,16 @@ public sealed class UpdateChecker
 
     /// <summary>Test seam: manifest retrieval for URLs goes through <paramref name="fetch"/>
     /// and the app-local manifest is read through <paramref name="localManifest"/>.
-    /// A blank <paramref name="currentVersion"/> falls back to "3.5".</summary>
+    /// A blank <paramref name="currentVersion"/> falls back to the installed version, <see cref="AppVersion.Canonical"/>.</summary>
     public UpdateChecker(Func<string, Task<string>>? fetch, Func<string?>? localManifest, string? compiledUrl = null, bool allowOverrides = true, string? currentVersion = null)
     {
         _fetch = fetch;
         _localManifest = localManifest;
         _compiledUrl = compiledUrl;
         _allowOverrides = allowOverrides;
-        // A null or blank version becomes "3.5". Any other version is trimmed before use in
+        // A null or blank version becomes the installed version. Any other version is trimmed before use in
         // comparisons.
-        _currentVersion = string.IsNullOrWhiteSpace(currentVersion) ? "3.5" : currentVersion!.Trim();
+        _currentVersion = string.IsNullOrWhiteSpace(currentVersion) ? AppVersion.Canonical : currentVersion!.Trim();
     }
 
     /// <summary>Resolves the manifest, parses it and compares it against the running version;
