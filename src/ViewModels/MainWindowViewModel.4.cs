@@ -351,7 +351,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         // Only a strictly newer version keeps the badge; an equal or older one is treated as
         // already reached.
-        if (!VersionCompare.IsNewer(normalized, "3.5"))
+        if (!VersionCompare.IsNewer(normalized, AppVersion.Canonical))
         {
             // The pending version is not strictly newer than what is running: the offer is
             // moot, so clear it rather than badging a version the user is already on.
@@ -684,13 +684,15 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
         _lastCheckWasManual = userInitiated;
+        // Set before the proxy refresh's await, so a second request arriving during it sees a
+        // check in flight.
+        _updateCheckInFlight = true;
         // The proxy is refreshed before the check so the check uses the daemon's current proxy; a
         // refresh failure keeps the previous one.
         await RefreshUpdateProxyAsync().ConfigureAwait(false);
         _updateFailureIsDownload = false;
         _updatedOkNotice = false;
 
-        _updateCheckInFlight = true;
         // The old token source is disposed only once no check is in flight, so no running check
         // loses its token.
         _updateCheckCts?.Dispose();

@@ -208,6 +208,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 Raise(nameof(IsRoutingRelevant));
                 Raise(nameof(ProxyValidationMessage));
                 Raise(nameof(IsProxyValid));
+                Raise(nameof(HasProxyValidationMessage));
             }
         }
     }

@@ -604,15 +604,15 @@ public partial class MainWindowViewModel : ViewModelBase
         BrowserRegistrationOutcome outcome = await _browserRegistrar
             .RegisterForUserAsync(BrowserExtensionId.Trim())
             .ConfigureAwait(false);
-        // Shows the registrar's own message without going through the string table, so it does not
-        // change with the UI language.
-        _dispatch(() => SetBrowserActionMsg(_ => outcome.Message));
         // A recheck runs only after a successful registration, so the status reflects the new
         // registration. Failures leave the last report as it was.
         if (outcome.Success)
         {
             await CheckBrowserIntegrationAsync().ConfigureAwait(false);
         }
+        // Shows the registrar's own message without going through the string table, so it does not
+        // change with the UI language. It comes after the recheck, which clears the message.
+        _dispatch(() => SetBrowserActionMsg(_ => outcome.Message));
     }
 
     private async Task FixWithAdminAsync()

@@ -652,6 +652,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool IsSitePassVisible => string.Equals(ActiveModal, "sitepass", StringComparison.Ordinal);
 
+    // The download the open site-password dialog was opened for.
+    private ulong SitePassDownloadId { get; set; }
+
     private void BeginSitePassword(object? parameter)
     {
         var row = Resolve(parameter);
@@ -661,6 +664,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // The dash placeholder means no host is known, so the field starts empty instead.
         SitePassHost = row.ProbeHostDisplay == "—" ? "" : row.ProbeHostDisplay;
         SitePassText = "";
+        SitePassDownloadId = row.Id;
         ActiveModal = "sitepass";
         _uiLog.Log("site_password_dialog_opened");
         _ = PrefillSitePasswordAsync(row.Id);
@@ -696,8 +700,8 @@ public partial class MainWindowViewModel : ViewModelBase
             _dispatch(() =>
             {
                 // The response may arrive after the dialog was closed or replaced. It is applied
-                // only while the site-password modal is still open.
-                if (!Equals(ActiveModal, "sitepass"))
+                // only while the site-password modal is still open for the same download.
+                if (!Equals(ActiveModal, "sitepass") || SitePassDownloadId != downloadId)
                     return;
                 if (siteHost is { Length: > 0 })
                     SitePassHost = siteHost;

@@ -268,9 +268,9 @@ public partial class MainWindowViewModel
         }
         catch { return; }
 
-        // The notice is shown only when the stored pending version equals this exact literal,
+        // The notice is shown only when the stored pending version equals the running version,
         // compared ordinally. Any other value has already been cleared above and is only logged.
-        if (!string.Equals(pending, "3.5", StringComparison.Ordinal))
+        if (!string.Equals(pending, AppVersion.Canonical, StringComparison.Ordinal))
         {
             _uiLog.Log("update_success_notice_skipped_version_mismatch", null);
             return;
@@ -313,10 +313,10 @@ public partial class MainWindowViewModel
     {
         foreach (var ch in text)
         {
-            // Matches the Arabic block, the Arabic Supplement block and the Arabic
-            // presentation-form ranges only. Hebrew and other right-to-left scripts return false.
-            if ((ch >= '\u0600' && ch <= '\u06FF') || (ch >= '\u0750' && ch <= '\u077F')
-                || (ch >= 0xFB50 && ch <= 0xFDFF) || (ch >= 0xFE70 && ch <= 0xFEFF))
+            // Matches the right-to-left blocks from Hebrew to Arabic Extended-A (Hebrew, Arabic,
+            // Syriac, Thaana, NKo and the rest) and the Hebrew and Arabic presentation forms.
+            if ((ch >= '\u0590' && ch <= '\u08FF')
+                || (ch >= 0xFB1D && ch <= 0xFDFF) || (ch >= 0xFE70 && ch <= 0xFEFF))
                 return true;
         }
         return false;
