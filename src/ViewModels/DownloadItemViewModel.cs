@@ -544,6 +544,9 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
         Filename = newFilename;
         Raise(nameof(ExtBadge));
         Raise(nameof(Category));
+        Raise(nameof(IsArchiveFile));
+        Raise(nameof(TypeLabel));
+        Raise(nameof(SaveFullPath));
         Raise(nameof(FileIcon));
         Raise(nameof(HasFileIcon));
     }
@@ -602,13 +605,14 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
     private void RaiseDerived()
     {
         Raise(nameof(ProgressPercent)); Raise(nameof(PctStr)); Raise(nameof(SizeStr)); Raise(nameof(DownloadedStr));
+        Raise(nameof(SizeExactStr));
         Raise(nameof(SpeedStr)); Raise(nameof(EtaStr)); Raise(nameof(IsUnfinished)); Raise(nameof(IsDownloading));
         Raise(nameof(ShowSpeedLimitChip)); Raise(nameof(ShowSpeedValue));
         Raise(nameof(IsCompleted)); Raise(nameof(IsPaused)); Raise(nameof(IsQueuedStatus));
         Raise(nameof(IsFailed)); Raise(nameof(IsCancelled)); Raise(nameof(IsFileMissing));
         Raise(nameof(ShowsCompleted));
         Raise(nameof(HasFileOnDisk)); Raise(nameof(CanRedownload)); Raise(nameof(CanContinue));
-        Raise(nameof(ExtBadge)); Raise(nameof(Category));
+        Raise(nameof(ExtBadge)); Raise(nameof(Category)); Raise(nameof(IsArchiveFile));
         Raise(nameof(IsWaitingForRetry)); Raise(nameof(ShowStatusText));
         Raise(nameof(CanRetry)); Raise(nameof(CanRenewLink)); Raise(nameof(FailureCategoryDisplay));
         Raise(nameof(NextRetryStr)); Raise(nameof(HasProbeMs)); Raise(nameof(ProbeMsStr));
@@ -632,6 +636,8 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
         Raise(nameof(PctStr)); Raise(nameof(SizeStr)); Raise(nameof(DownloadedStr));
         Raise(nameof(SpeedStr)); Raise(nameof(EtaStr)); Raise(nameof(SizeExactStr));
         Raise(nameof(SpeedLimitStr)); Raise(nameof(SpeedLimitDetailStr));
+        Raise(nameof(RouteText)); Raise(nameof(ProbeMsStr)); Raise(nameof(ProbeLatencyText));
+        Raise(nameof(ErrorMessageToast)); Raise(nameof(ErrorCodeToast));
     }
 
     /// <summary>Priority label, e.g. "prio +3"; empty at priority 0.</summary>

@@ -1101,6 +1101,8 @@ public sealed class DownloadProgressViewModel : ViewModelBase
     }
 
     private bool _transitionPending;
+    // Counts primary clicks, so a recovery timer only clears the flag its own click set.
+    private int _transitionClick;
 
     /// <summary>
     /// True while no transition is in flight. Bound by the primary button so a
@@ -1197,13 +1199,14 @@ public sealed class DownloadProgressViewModel : ViewModelBase
         }
         // The flag is set before any await, so a second click on the UI thread sees it at once.
         _transitionPending = true;
+        var click = ++_transitionClick;
         PrimaryCommand.RaiseCanExecuteChanged();
         // Property-change-driven recovery can miss a transition the daemon
         // redirects (the running item ignores the resume and the row ends up
         // back in paused via its worker redispatch loop); the button has to
-        // come back regardless.
+        // come back regardless. A later click's flag is left to its own timer.
         _ = Task.Delay(TransitionRecovery)
-            .ContinueWith(_ => _dispatch(ClearTransitionPending), TaskScheduler.Default);
+            .ContinueWith(_ => _dispatch(() => { if (click == _transitionClick) ClearTransitionPending(); }), TaskScheduler.Default);
         // The action string is only logged. The call actually made is chosen by the status again
         // below.
         var action = IsFileMissing ? "redownload" : row.Status switch

@@ -261,7 +261,16 @@ public sealed class FirstRunViewModel : ViewModelBase
     public bool VerifyRunning
     {
         get => _verifyRunning;
-        private set => Set(ref _verifyRunning, value);
+        private set
+        {
+            // Both commands' can-execute reads this flag, so they are re-queried whenever a run
+            // starts or ends.
+            if (Set(ref _verifyRunning, value))
+            {
+                VerifyCommand.RaiseCanExecuteChanged();
+                RepairCommand.RaiseCanExecuteChanged();
+            }
+        }
     }
 
     private bool _verifyRan;
@@ -385,7 +394,7 @@ public sealed class FirstRunViewModel : ViewModelBase
             _dispatch(() =>
             {
                 VerifyRunning = false;
-                // The command's enabled state follows VerifyRunning only after this notification.
+                // The setter has already re-queried both commands; this repeats it for Verify.
                 VerifyCommand.RaiseCanExecuteChanged();
             });
         }
@@ -420,8 +429,9 @@ public sealed class FirstRunViewModel : ViewModelBase
             _dispatch(() => VerifyRunning = false);
         }
         // Runs whether repair succeeded, failed or threw, so the screen always shows fresh
-        // results.
-        await VerifyAsync().ConfigureAwait(false);
+        // results. Started through the dispatcher, after the reset above, because the repair's
+        // await may have resumed off the UI thread.
+        _dispatch(() => _ = VerifyAsync());
     }
 
     // -------------------------------------------------------------------------

@@ -2,6 +2,8 @@ using System.Text.Json;
 using Alvavan.UI.Models;
 using Alvavan.UI.Services;
 using Alvavan.UI.ViewModels;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Xunit;
 
 namespace Alvavan.UI.Tests;
@@ -159,6 +161,33 @@ public class BrowserIntegrationTests : IDisposable
         vm.RepairCommand.Execute(null);
         await UntilMarks("✓✗✓");
         Assert.False(vm.IsConnected);
+        vm.Detach();
+    }
+
+    [AvaloniaFact]
+    public async Task Wizard_repair_checks_again_on_the_ui_thread_and_stays_busy_until_the_check_ends()
+    {
+        // The repair and the check end on a worker thread, as App's Task.Run does, when the test
+        // lets them; their awaits then go on on that thread.
+        var repaired = new TaskCompletionSource<bool>();
+        var inspected = new TaskCompletionSource<RegistrationInspection>();
+        var offUiThread = new List<string?>();
+        var vm = new FirstRunViewModel(new DetectedBrowsers(true, false, false), () => inspected.Task,
+            () => Task.FromResult(true), () => Task.FromResult(true), () => repaired.Task,
+            dispatch: a => Dispatcher.UIThread.Post(a), isPersian: false);
+        vm.PropertyChanged += (_, e) => { if (!Dispatcher.UIThread.CheckAccess()) lock (offUiThread) offUiThread.Add(e.PropertyName); };
+
+        vm.RepairCommand.Execute(null);
+        await Task.Run(() => repaired.SetResult(true));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.VerifyRunning);
+        Assert.False(vm.VerifyCommand.CanExecute(null));
+
+        await Task.Run(() => inspected.SetResult(RegistrationInspection.Connected));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(vm.VerifyRunning);
+        Assert.True(vm.IsConnected);
+        Assert.Empty(offUiThread);
         vm.Detach();
     }
 
