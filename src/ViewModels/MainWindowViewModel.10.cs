@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Alvavan.UI.Models;
 using Alvavan.UI.Services;
@@ -379,8 +380,10 @@ public partial class MainWindowViewModel : ViewModelBase
         EnsureSchedulerViewState();
         // The done-action is carried out locally, not by daemon tasks, so no
         // ApplySchedulerTasksAsync is needed. It is armed only when work is pending at the moment
-        // of choosing.
+        // of choosing, and arming here takes the stopped-download baseline as
+        // MaybeRunQueueDoneAction does.
         _schedWhenDone = p is string w && w is "sleep" or "shutdown" ? w : "nothing";
+        if (!_queueDoneArmed) _queueDonePausedAtArm = StoppedCount;
         _queueDoneArmed = ActiveCount > 0 || QueuedCount > 0;
         PersistSchedulerViewState();
         RaiseSchedulerViewState();
@@ -401,6 +404,10 @@ public partial class MainWindowViewModel : ViewModelBase
         return new DateTimeOffset(at).ToUnixTimeMilliseconds();
     }
 
+    /// <summary>One apply at a time: each lists the tasks only after the previous one has
+    /// changed them.</summary>
+    private readonly SemaphoreSlim _schedApplyGate = new(1, 1);
+
     /// <summary>Keeps the two managed daily tasks (start and stop) in step with
     /// the settings, and removes them when the scheduler is off or set to
     /// start now.</summary>
@@ -410,6 +417,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             return;
         }
+        await _schedApplyGate.WaitAsync().ConfigureAwait(false);
         try
         {
             var all = await _client.ListSchedulerTasksAsync().ConfigureAwait(false);
@@ -436,11 +444,17 @@ public partial class MainWindowViewModel : ViewModelBase
             await SyncTaskAsync(existing, UiStopTaskName, "pause_active", _schedStopMin, utcOffsetMinutes).ConfigureAwait(false);
             _uiLog.Log($"scheduler_view_applied enabled={_schedEnabled} mode={_schedMode}");
         }
-        catch (DaemonUnavailableException)
+        catch (DaemonUnavailableException e)
         {
+            _dispatch(() => SetActionError(_ => e.Message));
         }
-        catch (DaemonErrorException)
+        catch (DaemonErrorException e)
         {
+            _dispatch(() => SetActionError(t => t.FileOpMessage(e.Message)));
+        }
+        finally
+        {
+            _schedApplyGate.Release();
         }
     }
 

@@ -34,19 +34,20 @@ public partial class MainWindowViewModel : ViewModelBase
             while (true)
             {
                 Dispatcher.UIThread.Post(() => Connection = ConnectionState.Connecting);
+                EventStreamClient? events = null;
                 try
                 {
                     // Subscribe the transport first, connect, snapshot, then mark the store connected.
-                    var events = _eventStreamFactory();
+                    events = _eventStreamFactory();
                     // Handlers are attached before ConnectAsync so that no event or disconnect
                     // raised during connect is lost.
-                    events.EventReceived += e => _store.ApplyEvent(e);
+                    events.EventReceived += _store.ApplyEvent;
                     events.Disconnected += OnEventStreamDisconnected;
                     await events.ConnectAsync().ConfigureAwait(false);
                     var snapshot = await _client.GetAppSnapshotAsync().ConfigureAwait(false);
                     // The stream is stored only after the snapshot has loaded; if the snapshot
-                    // fails, the exception skips this line and the loop builds a fresh stream on
-                    // the next pass.
+                    // fails, the exception skips this line, the failed stream's handlers are
+                    // detached and the loop builds a fresh stream on the next pass.
                     _events = events;
                     _store.LoadSnapshot(snapshot);
                     _store.SetConnected(true);
@@ -63,6 +64,12 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
                 catch (Exception ex)
                 {
+                    // A stream left from a failed pass must not apply events or report its end.
+                    if (events is not null)
+                    {
+                        events.EventReceived -= _store.ApplyEvent;
+                        events.Disconnected -= OnEventStreamDisconnected;
+                    }
                     _store.SetConnected(false);
                     if (uiLinux) _uiLog.Log("connect_loop_retry", ex.GetType().Name);
                     if (ex is not DaemonUnavailableException) _uiLog.Log("connect_loop_error", ex.GetType().Name);
@@ -495,9 +502,9 @@ public partial class MainWindowViewModel : ViewModelBase
             PromoteSelectionToChecked();
             row.IsSelected = !row.IsSelected;
             row.IsChecked = row.IsSelected;
-            // When a row is unselected, Selected keeps its previous value, which may be the row
-            // just unselected.
-            Selected = row.IsSelected ? row : Selected;
+            // When a row is unselected, Selected keeps its previous value, unless that was the row
+            // just unselected: then the first remaining selection takes its place.
+            Selected = row.IsSelected ? row : ReferenceEquals(Selected, row) ? SelectedRows.FirstOrDefault() : Selected;
             _selectionAnchor = row;
             RaiseSelectionState();
             return;

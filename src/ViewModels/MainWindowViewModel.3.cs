@@ -659,7 +659,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task DebouncedAddUrlDestinationAsync() {
         // Each edit claims a version; only the edit still newest after 400 ms requests a preview.
         int version = ++_addUrlPreviewVersion;
-        await Task.Delay(400).ConfigureAwait(false);
+        // Resumes on the UI thread, where the edits bump the version and the preview line is bound.
+        await Task.Delay(400);
         if (version != _addUrlPreviewVersion) return;  // a newer edit won
         // This bumps the version again, which is harmless because only this call's continuation
         // compares against it afterwards.

@@ -606,11 +606,13 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // In demo mode there is no daemon to change, so the user gets a notice instead of a
             // silent no-op.
-            if (IsDemoMode || !IsSaveFolderEditable)
+            if (IsDemoMode)
             {
                 SetActionError(t => t.DemoActionNote);
                 return;
             }
+            // A category whose folder can't be edited is left alone, as the browse command does.
+            if (!IsSaveFolderEditable) return;
             await GuardAsync(async () =>
             {
                 // A null path resets the category to its default folder.

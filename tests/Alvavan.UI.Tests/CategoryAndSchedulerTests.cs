@@ -71,4 +71,18 @@ public sealed class CategoryAndSchedulerTests : EngineViewModelTests
         await UntilEngine(s => s.SchedulerTasks.Count == 0);
         await Until(() => vm.HasNoTasks);
     }
+
+    [AvaloniaFact]
+    public async Task Quick_schedule_edits_leave_one_start_and_one_stop_task_in_the_engine()
+    {
+        var vm = await StartedAsync();
+
+        vm.BumpSchedTimeCommand.Execute("start+");
+        vm.BumpSchedTimeCommand.Execute("start+");
+        vm.BumpSchedTimeCommand.Execute("stop-");
+        await vm.ApplySchedulerTasksAsync();
+
+        var tasks = (await _daemon.Client().GetAppSnapshotAsync()).SchedulerTasks;
+        Assert.Equal(["pause_active", "start_queue"], tasks.Select(t => t.Action).Order());
+    }
 }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Xunit;
 
@@ -65,6 +66,51 @@ public sealed class MainWindowTests : EngineViewModelTests
         await UntilEngine(s => s.Downloads is [{ Status: "downloading" or "completed" } d] && d.Id == progressFor);
         // Another modal (the smart-categories intro) may open on its own once connected.
         Assert.NotEqual("addurl", vm.ActiveModal);
+    }
+
+    [AvaloniaFact]
+    public async Task Add_url_preview_line_changes_on_the_ui_thread_when_the_link_turns_invalid()
+    {
+        var vm = await StartedAsync();
+        vm.AddUrlCommand.Execute(null);
+        vm.AddUrlText = _server.Url;
+        await Until(() => vm.HasAddUrlDestination);
+        bool? onUiThread = null;
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(vm.AddUrlDestinationText)) onUiThread = Dispatcher.UIThread.CheckAccess();
+        };
+
+        vm.AddUrlText = "not a link";
+        await Until(() => onUiThread is not null);
+        Assert.True(onUiThread);
+        Assert.False(vm.HasAddUrlDestination);
+    }
+
+    private sealed class NoAutoStart : IDaemonAutoStarter
+    {
+        public Task<bool> TryStartAsync() => Task.FromResult(false);
+    }
+
+    [AvaloniaFact]
+    public async Task Engine_events_are_not_applied_from_a_connect_attempt_whose_snapshot_failed()
+    {
+        // The event stream reaches the engine, but the snapshot is asked where no engine answers.
+        var vm = new ViewModels.MainWindowViewModel(
+            new DaemonClient("pdmd-test-nobody-" + Guid.NewGuid().ToString("N")),
+            new AppStateStore(a => Dispatcher.UIThread.Post(a)), true,
+            a => Dispatcher.UIThread.Post(a), new UiSettingsStore(),
+            null, null, new UiLogService(null), null, null, null, null, null, null, new NoAutoStart(),
+            () => new EventStreamClient(_daemon.Pipe));
+        vm.Start();
+        await Until(() => vm.Connection == ConnectionState.Disconnected);
+        var stream = new EventStreamClient(_daemon.Pipe);
+        var events = new EventLog(stream);
+        await stream.ConnectAsync();
+
+        await events.Next("download_created", await AddAsync(hold: true));
+        await Task.Delay(300);
+        Assert.Empty(vm.Downloads);
     }
 
     [AvaloniaFact]

@@ -61,6 +61,23 @@ public sealed class QueueAndListTests : EngineViewModelTests
     }
 
     [AvaloniaFact]
+    public async Task Ctrl_click_unselecting_the_selected_row_moves_the_selection_to_what_is_left()
+    {
+        await AddAsync(hold: true);
+        await AddAsync(hold: true);
+        var vm = await StartedAsync(vm => vm.Downloads.Count == 2);
+        var (a, b) = (vm.Downloads[0], vm.Downloads[1]);
+
+        vm.HandleRowClick(a, ctrl: false, shift: false);
+        vm.HandleRowClick(b, ctrl: true, shift: false);
+        vm.HandleRowClick(b, ctrl: true, shift: false);
+        Assert.Same(a, vm.Selected);
+        vm.HandleRowClick(a, ctrl: true, shift: false);
+        Assert.False(vm.HasSelection);
+        Assert.False(vm.RemoveSelectedCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
     public async Task Search_by_a_word_of_the_link_shows_only_the_download_the_engine_finds()
     {
         await AddAsync(hold: true);
