@@ -18,9 +18,10 @@ public enum ConnectionState
 /// "events.subscribe" request, on which the engine then writes one <see cref="EventEnvelopeDto"/>
 /// per line. Events and the disconnect are raised on the reading thread.
 /// </summary>
-public sealed class EventStreamClient
+public sealed class EventStreamClient : IDisposable
 {
     private readonly string _pipeName;
+    private Stream? _pipe;
 
     /// <summary>A stream from the engine on <see cref="LocalEndpoints.PipeName"/>, or on another
     /// pipe when one is named.</summary>
@@ -58,8 +59,12 @@ public sealed class EventStreamClient
             throw;
         }
         Trace?.Invoke("event_stream_connected");
+        _pipe = pipe;
         _ = Task.Run(() => ReadLoopAsync(pipe, reader));
     }
+
+    /// <summary>Closes the connection, which ends the stream.</summary>
+    public void Dispose() => _pipe?.Dispose();
 
     private async Task ReadLoopAsync(Stream pipe, StreamReader reader)
     {

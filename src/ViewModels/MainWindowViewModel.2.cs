@@ -46,8 +46,8 @@ public partial class MainWindowViewModel : ViewModelBase
                     await events.ConnectAsync().ConfigureAwait(false);
                     var snapshot = await _client.GetAppSnapshotAsync().ConfigureAwait(false);
                     // The stream is stored only after the snapshot has loaded; if the snapshot
-                    // fails, the exception skips this line, the failed stream's handlers are
-                    // detached and the loop builds a fresh stream on the next pass.
+                    // fails, the exception skips this line, the failed stream is detached and
+                    // closed, and the loop builds a fresh stream on the next pass.
                     _events = events;
                     _store.LoadSnapshot(snapshot);
                     _store.SetConnected(true);
@@ -64,11 +64,13 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
                 catch (Exception ex)
                 {
-                    // A stream left from a failed pass must not apply events or report its end.
+                    // A stream left from a failed pass must not apply events or report its end,
+                    // and its connection is closed.
                     if (events is not null)
                     {
                         events.EventReceived -= _store.ApplyEvent;
                         events.Disconnected -= OnEventStreamDisconnected;
+                        events.Dispose();
                     }
                     _store.SetConnected(false);
                     if (uiLinux) _uiLog.Log("connect_loop_retry", ex.GetType().Name);
