@@ -93,7 +93,6 @@ public sealed class BatchLinkItemViewModel : ViewModelBase
 
     // Filter-box match: filename (probed-name first) or host.
     public bool Matches(string? filter) => string.IsNullOrWhiteSpace(filter)
-        || DisplayName.Contains(filter, StringComparison.OrdinalIgnoreCase)
         || ShownName.Contains(filter, StringComparison.OrdinalIgnoreCase)
         || DisplayHost.Contains(filter, StringComparison.OrdinalIgnoreCase);
 

@@ -186,8 +186,9 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     public string Filename
     {
         get => _filename;
-        // DisplayFilename is derived from Filename, so it is raised alongside it.
-        private set { if (Set(ref _filename, value)) Raise(nameof(DisplayFilename)); }
+        // DisplayFilename and SavePathDisplay are derived from Filename, so they are raised
+        // alongside it.
+        private set { if (Set(ref _filename, value)) { Raise(nameof(DisplayFilename)); Raise(nameof(SavePathDisplay)); } }
     }
 
     /// <summary>The filename's display form — a middle ellipsis when long (the full name is in
@@ -432,8 +433,10 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }
         catch (Exception ex) when (ex is DaemonErrorException or DaemonUnavailableException)
         {
-            // The file is gone after all: refresh the row's meta to say so in place.
-            _dispatch(() => SetPrevious(previous with { FilePresent = false }));
+            // The daemon's error says the file is gone after all: refresh the row's meta to say so
+            // in place. An unreachable daemon says nothing about the file, so the row stays.
+            if (ex is DaemonErrorException)
+                _dispatch(() => SetPrevious(previous with { FilePresent = false }));
         }
     }
 
@@ -698,6 +701,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         string? etag = null;
         string? finalUrl = null;
         string? serverName = null;
+        string? contentType = null;
         // The URL that was actually probed, for the history lookup below: its
         // redirect-followed final URL and the server-reported name matter for the
         // "already downloaded" check (docs/downloads.md §6.1 keys a captured download on
@@ -720,7 +724,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             if (response.TryGetProperty("content_type", out var ct) &&
                 ct.ValueKind == JsonValueKind.String &&
                 !string.IsNullOrWhiteSpace(ct.GetString()))
-                _probedContentType = ct.GetString();
+                contentType = ct.GetString();
         }
         catch (Exception ex) when (ex is DaemonErrorException or DaemonUnavailableException)
         {
@@ -731,6 +735,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         {
             if (_captureId != forCaptureId)
                 return; // the user has moved to another capture; don't stomp it
+            _probedContentType = contentType;
             _log.Log("capture_size_known", total is not null ? "yes" : "no");
             // A known size is the first content signal: re-check "previous download"
             // with it — the ETag, the redirect-followed final URL, and the server
@@ -971,14 +976,14 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             {
                 downloadId = idProp.GetUInt64();
                 _log.Log("explicit_start_requested", null);
-                // A rejected explicit start is logged but not shown: the confirm already created
-                // the download, so the dialog still closes.
+                // A rejected or unreachable explicit start is logged but not shown: the confirm
+                // already created the download, so the dialog still closes.
                 try
                 {
                     var start = await _client.StartDownloadNowAsync(downloadId.Value).ConfigureAwait(false);
                     _log.Log("explicit_start_result", StartResultCode(start));
                 }
-                catch (DaemonErrorException)
+                catch (Exception ex) when (ex is DaemonErrorException or DaemonUnavailableException)
                 {
                     _log.Log("explicit_start_result", "rejected");
                 }

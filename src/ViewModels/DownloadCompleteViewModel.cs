@@ -151,10 +151,10 @@ public sealed class DownloadCompleteViewModel : ViewModelBase
         }
         catch (Exception error) when (error is DaemonErrorException or DaemonUnavailableException)
         {
-            // Only daemon errors mark the row as missing; other exceptions propagate to the
-            // command.
+            // Only a daemon error marks the row as missing; an unreachable daemon says nothing of
+            // the file, and other exceptions propagate to the command.
             var row = Target;
-            if (row is not null)
+            if (row is not null && error is DaemonErrorException)
                 _dispatch(() => row.FileMissing = true);
             return null;
         }

@@ -286,8 +286,9 @@ public sealed class UsageReportViewModel : ViewModelBase
     /// ASCII digit so fa-IR typing can be the number; empty/invalid clears to no-quota (0).</summary>
     public string QuotaGbText
     {
-        // At most two decimals, so 12.345 shows "12.35"; no quota shows an empty box.
-        get => QuotaGb > 0 ? QuotaGb.ToString("0.##") : "";
+        // At most two decimals, so 12.345 shows "12.35"; no quota shows an empty box. Invariant
+        // culture, as the setter parses it.
+        get => QuotaGb > 0 ? QuotaGb.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
         set
         {
             var latin = new string(

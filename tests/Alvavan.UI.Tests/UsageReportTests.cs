@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Alvavan.UI.Models;
 using Alvavan.UI.Services;
@@ -72,5 +73,25 @@ public class UsageReportTests
         report.QuotaGbText = "0.000006";
         Assert.Equal(0.000006, settings.Saved.ReportQuotaGb);
         Assert.Equal("over", report.QuotaTone);
+    }
+
+    [Fact]
+    public void A_fractional_quota_shown_back_in_a_comma_decimal_culture_stays_when_edited()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var report = new UsageReportViewModel(new AppStateStore(a => a()),
+                new SchedulerRulesTests.MemorySettings(UiSettings.Default), new NullUiLogService());
+            report.QuotaGbText = "2.5";
+            // The box shows the quota back; the user types one more digit after it.
+            report.QuotaGbText += "5";
+            Assert.Equal(2.55, report.QuotaGb);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
