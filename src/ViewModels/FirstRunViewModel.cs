@@ -391,12 +391,8 @@ public sealed class FirstRunViewModel : ViewModelBase
         }
         finally
         {
-            _dispatch(() =>
-            {
-                VerifyRunning = false;
-                // The setter has already re-queried both commands; this repeats it for Verify.
-                VerifyCommand.RaiseCanExecuteChanged();
-            });
+            // The setter re-queries both commands.
+            _dispatch(() => VerifyRunning = false);
         }
     }
 
