@@ -26,14 +26,13 @@ namespace Alvavan.UI.ViewModels
         /// before any retry delay — would fire RefreshRequested/GetSnapshotAsync while an
         /// unrelated later test was still in flight on the same client).</summary>
         private readonly Func<EventStreamClient> _eventStreamFactory;
-        /// <remarks>Manual-refresh signal (Issue 430): when an await-count-observable refresh
-        /// trigger (OnEventStreamFailed) gives up and flips back to Connecting, it also sets
-        /// this and waits on it instead of the fixed 3-second Task.Delay — see RequestRefresh.</remarks>
+        /// <remarks>Manual-retry signal: between failed attempts the connect loop waits on this
+        /// as well as its 5-second delay, so RetryConnection can wake it early — see ConnectLoopAsync.</remarks>
         private TaskCompletionSource? _retrySignal;
         private int _connectLoopRunning;
         private readonly DispatcherTimer _graphTimer;
         private readonly List<double> _speedHistory = new();
-        // G1: window control (start-hidden-to-tray, close-to-tray, unified exit path).
+        // Window control (start-hidden-to-tray, close-to-tray, unified exit path).
         private IWindowController? _window;
         private bool _exitRequested;
         private UiSettings _uiSettings;
@@ -41,7 +40,7 @@ namespace Alvavan.UI.ViewModels
         private readonly bool _useTimers;
         private IFolderPicker? _folderPicker;
         private readonly IFileLauncher _fileLauncher = new FallbackFileLauncher();
-        /// <remarks>PR-B16: last queried file-existence pair. The key captures EVERYTHING the queried
+        /// <remarks>Last queried file-existence pair. The key captures EVERYTHING the queried
         /// subset depends on — filter, sort, and the identity+path of every downloaded row — so a key
         /// mismatch always means the on-screen subset changed and the set must refresh. Including keys is
         /// belt-and-braces against any future filter that reads properties the count+path key misses.</remarks>
@@ -64,10 +63,10 @@ namespace Alvavan.UI.ViewModels
         private bool _isDemoMode;
         private string _currentView = "all";
         private string _searchQuery = "";
-        // Clears when the user continues typing during the debounce window (PR-SR).
+        // Clears when the user continues typing during the debounce window.
         private System.Threading.CancellationTokenSource? _smartSearchCts;
         private DownloadItemViewModel? _selected;
-        // Anchor for ctrl+Space / shift+Space (PR-B9).
+        // Anchor for ctrl+Space / shift+Space.
         private DownloadItemViewModel? _selectionAnchor;
         private bool _isEmpty;
         private string _totalSpeedStr = "";
@@ -82,35 +81,34 @@ namespace Alvavan.UI.ViewModels
         private string? _activeModal;
         private bool _isStandaloneAddUrlVisible;
         private bool _isPropsWindowVisible;
-        // R6 (Issue 198): per-download Smart-Mode badge seen-set, session only (a restart
+        // Per-download Smart-Mode badge seen-set, session only (a restart
         // intentionally re-announces). Tracks download ids whose "connection now reshaping"
         // notice already fired, so it fires exactly once per id.
         private HashSet<string> _aiBadgeSeen = new();
-        /// <remarks>BUG-027: PR-UX1 showed this intro once per launch; PR-SD1 wrongly reset the flag to false on
-        /// a Repeat-mode switch, re-opening a Window for a download that belongs to no window. The UI already
-        /// persists SmartDlIntroDismissed; one flag PER APP to never be nagged again. Never reset.</remarks>
+        /// <remarks>Shows the smart-categories intro at most once per launch, even before the saved
+        /// SmartIntroSeen setting persists; that setting is the one flag PER APP to never be nagged again. Never reset.</remarks>
         private bool _smartIntroShownThisSession;
         private RelayCommand? _smartIntroOkCommand;
         private RelayCommand? _smartIntroSettingsCommand;
         private DownloadItemViewModel? _correctTarget;
         private RelayCommand? _changeCategoryCommand;
         private RelayCommand? _applyCorrectionCommand;
-        /// <remarks>R7 (Issue 204): the rule offered by <see cref="ApplyCorrectionAsync"/> after a
+        /// <remarks>The rule offered by <see cref="ApplyCorrectionAsync"/> after a
         /// "This site always → X" correction, awaiting the 5-second askRule card. Null when no
-        /// card is pending. Not persisted, not localized — matches R6's discard-on-close contract.</remarks>
+        /// card is pending. Not persisted, not localized — discarded on close.</remarks>
         private SiteRuleDto? _pendingRule;
         private RelayCommand? _siteRuleYesCommand;
         private RelayCommand? _siteRuleNoCommand;
-        /// <remarks>PR-H3: whether the connected daemon supports the automatic self-learning
+        /// <remarks>Whether the connected daemon supports the automatic self-learning
         /// model. False for a daemon predating build 123 (no get_learning response); the
-        /// learned-corrections UI below stays hidden in that case, matching R7's silent
+        /// learned-corrections UI below stays hidden in that case, matching the site rules' silent
         /// degradation (its site-rule list already hides itself the same way).</remarks>
         private bool _learningSupported;
-        /// <remarks>PR-H3: how many host-pattern corrections this device has learned. Refreshed
-        /// on Settings-section load (RefreshUsageReport), not pushed live — matches R7's
+        /// <remarks>How many host-pattern corrections this device has learned. Refreshed
+        /// on Settings-section load (LoadLearningAsync), not pushed live — matches the
         /// OpenSettings-triggered site_rules fetch.</remarks>
         private long _learnedCorrections;
-        /// <remarks>PR-H3 two-click confirmation state for "Reset all default categories" —
+        /// <remarks>Two-click confirmation state for "Reset all default categories" —
         /// flips the inline empty-state from the normal message to an Are-you-sure warning
         /// with Cancel/Confirm buttons on the first click. Plain state, no timer: confirming
         /// commits immediately (the action is reversible via the Recycle Bin), cancel or
@@ -186,7 +184,7 @@ namespace Alvavan.UI.ViewModels
         private string _readyPackageType = "";
         private RelayCommand? _installUpdateCommand;
         private bool _installLaunched;
-        // PR-R2: the two LastCheckStatus card timestamps are UTC (Model 4) — auto-check
+        // The two LastCheckStatus card timestamps are UTC — auto-check
         // cadence decisions, including the cached offer's TTL, need a clock that can't jump
         // with the user's. Nullable rather than DateTime.MinValue so "haven't checked yet"
         // is the type itself, and plain nullable arithmetic in the cadence helper.
@@ -221,21 +219,21 @@ namespace Alvavan.UI.ViewModels
         /// them, but every category's cached Folder is preserved verbatim when saving, its toggle
         /// included, so editing one toggle never clobbers a category's other fields.</remarks>
         private readonly Dictionary<string, CategoryInfoDto> _settingsCategories = new(StringComparer.Ordinal);
-        // PR-J9: per-category folder rules, applied by the daemon on EVERY add path — the
+        // Per-category folder rules, applied by the daemon on EVERY add path — the
         // extension and the +URL dialog included (LinkFirst clears a requested destination).
         private bool _categoryFoldersSupported;
         private bool _editCategoryFoldersOn;
         /// <remarks>The toggle's persisted value — the UI shows the EFFECTIVE state (also ON when
         /// download_dir is empty, nothing to route into), so clicking it while it shows ON off an
-        /// empty folder must still count as a change (Gemini review on PR #260).</remarks>
+        /// empty folder must still count as a change.</remarks>
         private bool _loadedCategoryFoldersOn;
         private RelayCommand? _browseCategoryFolderCommand;
         private RelayCommand? _resetCategoryFolderCommand;
         private RelayCommand? _setSaveCategoryCommand;
         private readonly Dictionary<string, string> _catTypeEdits = new(StringComparer.Ordinal);
         private RelayCommand? _browseDefaultDirCommand;
-        /// <remarks>Defaults match PR-SET. DefaultCaptureBrowsers is the canonical chromium-family set
-        /// every add-browser button in Settings writes into (#178 folded into this extension surface).</remarks>
+        /// <remarks>DefaultCaptureBrowsers is the canonical chromium-family set
+        /// every add-browser button in Settings writes into.</remarks>
         private bool _editFolderFollowsLast;
         private bool _editAutoStartOnAdd = true;
         private bool _editResumeEnabled = true;
@@ -270,7 +268,7 @@ namespace Alvavan.UI.ViewModels
         private string _editProxyUrl = "";
         private string _editProxyUser = "";
         private string _editProxyBypass = "";
-        /// <remarks>BUG-036: the daemon reports whether credentials are stored but never returns
+        /// <remarks>The daemon reports whether credentials are stored but never returns
         /// the password itself, so the box takes only what the user types into it. Null means
         /// "leave the stored password untouched"; an empty string is an explicit clear.</remarks>
         private bool _proxyHasStoredPassword;
@@ -279,69 +277,67 @@ namespace Alvavan.UI.ViewModels
         private string _routingListSummary = "";
         private bool _routingListsLoaded;
         private RelayCommand? _setProxyModeCommand;
-        /// <remarks>BUG-078: what the settings page currently SHOWS for the two panels that read
+        /// <remarks>What the settings page currently SHOWS for the two panels that read
         /// their config outside the snapshot — domestic routing from get_session_intelligence,
         /// the proxy config from get_network_config. Null before any resolution.</remarks>
         private bool? _routingLoaded;
         private (string Mode, bool HasPassword)? _proxyLoaded;
-        // #182: the bug-report dialog's capture, taken when it opens and frozen until Close. Never
+        // The bug-report dialog's capture, taken when it opens and frozen until Close. Never
         // repopulated — no UI is wired to a live source, so the dialog is a view of that snapshot.
         private string _bugReportPreview = "";
         private IReadOnlyDictionary<string, string> _bugReportEntries = new Dictionary<string, string>();
         private DownloadItemViewModel? _removeTarget;
         private bool _deleteFileChecked;
-        // Issue #199 P3-10: unchecking "remove partial file" offers an honest trash-vs-purge
+        // Unchecking "remove partial file" offers an honest trash-vs-purge
         // choice instead of silently permanent-deleting.
         private bool _deletePermanent;
-        // Issue #265: the separate checkbox that also clears the item from the queue.
+        // The separate checkbox that also clears the item from the queue.
         private bool _removeFromQueue;
-        // PR-B23: rename-in-place and the SHA-256 verifier, like RemoveTarget this modal's subject.
+        // Rename-in-place and the SHA-256 verifier, like RemoveTarget this modal's subject.
         private DownloadItemViewModel? _renameTarget;
         private string _renameText = "";
         private DownloadItemViewModel? _hashTarget;
         private string _hashExpectedText = "";
         private string _hashComputedText = "";
-        // B43: the dialog's algorithm cell is relabelled whenever a fresh
+        // The dialog's algorithm cell is relabelled whenever a fresh
         // capture lands, so it can never disagree with the digest beneath it
         // (the frozen top item decides the dialog's algorithm — see StartHashDialogAsync).
         private string _hashAlgorithmLabel = "SHA-256";
-        // B43: "Matches"/"Does not match" once an Expected hash and the
+        // "Matches"/"Does not match" once an Expected hash and the
         // corresponding lane's Computed hash are both present.
         private string _hashVerdict = "";
-        /// PR-R4 (Issue 196 P3-13): drives the inline "Computing hash…" state
+        /// Drives the inline "Computing hash…" state
         /// while the dialog computes off-thread.
         private bool _isHashComputing;
         /// Full inline SHA-256 failure copy shown inside the dialog. The matching
         /// user-flow row remains the durable audit entry.
         private string _hashDialogError = "";
-        /// PR-R5 (Issue 192): renew-link target — the item whose subprocess/legacy-YouTube
+        /// Renew-link target — the item whose subprocess/legacy-YouTube
         /// download the dialog is renewing, plus its in-flight/error/destination-conflict state.
         private DownloadItemViewModel? _renewLinkTarget;
         private string _renewLinkText = "";
         private bool _isRenewLinkBusy;
         private Func<UiStrings, string>? _renewLinkErrorText;
         private bool _isRenewDestConflict;
-        // PR-S6: site-rule password prompt state (this modal's subject is the host being granted
+        // Site-rule password prompt state (this modal's subject is the host being granted
         // the rule) and input. Never shown after a content rejection — see CanSavePasswordRule.
         private string _sitePassHost = "";
         private string _sitePassText = "";
-        /// <remarks>PR-B24: per-download bandwidth cap, bytes/sec. PR-B25 adds the list-row dropdown beside the
+        /// <remarks>Per-download bandwidth cap, bytes/sec. A list-row dropdown sits beside the
         /// settings dialog; the cap and its kb/MB unit are both durable per user decisions (KB default).</remarks>
         private DownloadItemViewModel? _speedLimitTarget;
         private string _speedLimitText = "";
         /// False (default) = the field is in KB and the commit value is KB*1024; true = MB*1048576. The
         /// daemon's column stores raw bytes/sec with no unit, so this is purely a UI-only choice now.
         private bool _speedLimitUnitIsMb;
-        // PR-F10: the marquee select-all checkbox header (visible-filtered-set semantics).
+        // The marquee select-all checkbox header (visible-filtered-set semantics).
         private RelayCommand? _toggleSelectAllCommand;
 
-        // B13 column picker is coordinated by DownloadListView.
+        // The column picker is coordinated by DownloadListView.
 
-        // --- Help → Feedback & support (#181) ------------------------------------------------
+        // --- Help → Feedback & support ------------------------------------------------
         /// <remarks>Every user-visible string the feature shows goes through
-        /// <see cref="UiStrings"/> and reaches all 10 tables (guarded by
-        /// <c>I18nTests.EveryKeyIsPresentAndUsedInAllTenLocales</c>) — see the P3-2 ensure
-        /// comment on <see cref="FeedbackDiagItem"/>.</remarks>
+        /// <see cref="UiStrings"/> and reaches all 10 tables.</remarks>
         private readonly AppFeedbackService _feedback = new();
         private FeedbackKind _feedbackKind = FeedbackKind.Idea;
         private RelayCommand? _setFeedbackKindCommand;
@@ -365,15 +361,15 @@ namespace Alvavan.UI.ViewModels
         private PlaylistDialogViewModel? _playlist;
         private RelayCommand? _addUrlWholePlaylist;
 
-        /// <remarks>PR-YT2: set (and restored in <see cref="OpenAddUrlAsync"/>) when the user picks
+        /// <remarks>Set (and restored in <see cref="OpenAddUrlAsync"/>) when the user picks
         /// "just this video" — inference only reads the text box, so without this the probe below
         /// would still see the playlist hint, and re-running inference would clobber the user's
         /// explicit choice. We compare against the EXACT URL probed, not a boolean: a plain `= null`
-        /// on navigation reproduces Copilot review #2 on PR #286 (reopening the dialog later would
+        /// on navigation would bring back a bug (reopening the dialog later would
         /// wrongly bypass the hint for a genuinely different URL).</remarks>
         private string? _suppressPlaylistRouting;
 
-        // --- PR-YT3 close-out B2: paste-many-links intake ------------------------------------
+        // --- Paste-many-links intake ------------------------------------
         /// <remarks>Empty string means a plain (unfiltered) import — the raw textbox contents
         /// typed in are accepted as the page title too, matching the old behavior of storing
         /// whatever the user typed as the job's title.</remarks>
@@ -394,16 +390,16 @@ namespace Alvavan.UI.ViewModels
         private RelayCommand? _browseBatchFolderCommand;
         private bool _batchSaveDirChosen;
         
-        // --- Retry-this-download dialog (host-lint P2-1) --------------------------------------
-        /// <remarks>PR-B17's daemon retried only its original 5-attempt, ~17-hour run; the dialog lets the user
-        /// widen the window, switch mode/condition, or renew the failure cap — the PR-SJ generalization of PR-B4.</remarks>
+        // --- Retry-this-download dialog --------------------------------------
+        /// <remarks>The daemon retries only its original 5-attempt, ~17-hour run; the dialog lets the user
+        /// widen the window, switch mode/condition, or renew the failure cap.</remarks>
         private DownloadItemViewModel? _retryPolicyTarget;
         private bool _retryPolicyEnabled;
         private long _retryPolicyMaxRetries;
         private long _retryPolicyRetryCount;
         private string _retryPolicyNextRetryStr = "";
-        // --- Move-to-folder picker (host-lint P1-1) -------------------------------------------
-        /// <remarks>PR-J6/PR-J6.1: table-scoped actions against named folders, the PR-J14.1 delete pattern applied
+        // --- Move-to-folder picker -------------------------------------------
+        /// <remarks>Table-scoped actions against named folders, the delete pattern applied
         /// to the table, where the remove dialog's "delete file + queue" isn't enough: the library's point is
         /// organizing files, and per-file drag-and-drop/Properties renames base-row by base-row.</remarks>
         private DownloadItemViewModel? _moveTarget;
@@ -411,12 +407,12 @@ namespace Alvavan.UI.ViewModels
         private bool _moveIsBulk;
         private Func<UiStrings, string>? _folderActionMsgText;
         
-        // --- Browser-setup first-launch wizard (host-lint P2-3) ----------------------------------
-        /// <remarks>PR-W4 (PR-W1–W4); BUG-029-driven decision: an unsigned-install trip through Chrome's
-        /// Manage-extensions page needs enabling a toggle on the row — closing the PR page and losing
+        // --- Browser-setup first-launch wizard ----------------------------------
+        /// <remarks>An unsigned-install trip through Chrome's
+        /// Manage-extensions page needs enabling a toggle on the row — closing the page and losing
         /// your place. So it's a modal, not a long dismissed-marker-only checklist, even though a per-device
         /// fingerprint marker still governs the AUTO-DISPLAY (the wizard re-opens automatically once after a
-        /// MANIFEST version change, BUG-029) without re-nagging an already-dismissed device.</remarks>
+        /// MANIFEST version change) without re-nagging an already-dismissed device.</remarks>
         private string _browserExtensionId = BrowserExtensionIdentity.ResolveDevelopmentId();
         private bool _browserChecking;
         private bool _browserHealthy;
@@ -425,7 +421,7 @@ namespace Alvavan.UI.ViewModels
         private RelayCommand? _runSetupWizard;
         private RelayCommand? _onbSetup;
         private RelayCommand? _onbDismiss;
-        /// <remarks>BLK-08: a localization-resource KEY resolved against <see cref="T"/> at display time, not
+        /// <remarks>A localization-resource KEY resolved against <see cref="T"/> at display time, not
         /// the resolved string itself. A VM property is set once per state change and stored; calling T here
         /// at assignment time would freeze that moment's language forever — every other status label in this
         /// file already follows the "key + Func" shape for exactly this reason.</remarks>
@@ -435,7 +431,7 @@ namespace Alvavan.UI.ViewModels
         private bool _requiresAdminFix;
         private BrowserIntegrationReport? _lastReport;
         private bool _browserSnapPermissionMissing;
-        /// <remarks>PR-J4.2 scheduler card: 2-hour presets + custom HH:mm, orphan-process cleanup on startup</remarks>
+        /// <remarks>Scheduler card: 2-hour presets + custom HH:mm, orphan-process cleanup on startup</remarks>
         private string _scheduleTimeText = "";
         private bool _scheduleRepeatDaily = true;
         public const string UiStartTaskName = "ui-sched-start";
@@ -459,13 +455,13 @@ namespace Alvavan.UI.ViewModels
         private RelayCommand? _schedQueueDropCommand;
         private bool _queueDoneArmed;
         private int _queueDonePausedAtArm;
-        /// <summary>Shared with the bug-report dialog (B63) so it can batch-write ONE file.</summary>
+        /// <summary>Shared with the bug-report dialog so it can batch-write ONE file.</summary>
         public IUiSettingsStore UiSettingsStore => _uiSettingsStore;
         /// <summary>The same launcher used for direct row activation, reused for the terminal dialog's
         /// Open / folder actions so all three launch paths resolve the same platform implementation.</summary>
         public IFileLauncher FileLauncher => _fileLauncher;
         /// <summary>Re-reads the shared settings file — the one the Preferences panel reaches,
-        /// so a bug report opened right after a preference change reflects it (B63).</summary>
+        /// so a bug report opened right after a preference change reflects it.</summary>
         public void ReloadUiSettings() => _uiSettings = _uiSettingsStore.Load();
         /// <summary>
         /// Each row's flag is written from the current set, so a row not in the set is cleared
@@ -525,7 +521,7 @@ namespace Alvavan.UI.ViewModels
 
             // Re-render the localized relative-time text of rows already shown (the daemon
             // sends finished_at pre-formatted in one language). A language change is rare,
-            // so a full pass over the list is acceptable — BUG-064.
+            // so a full pass over the list is acceptable.
             foreach (var download in Downloads)
                 download.RefreshLocalizedDates();
             // Sidebar counts/totals likewise carry one language each.
@@ -594,9 +590,9 @@ namespace Alvavan.UI.ViewModels
         public bool IsEn => _lang == UiLang.En;
         public bool IsAr => _lang == UiLang.Ar;
         public bool IsDe => _lang == UiLang.De;
-        /// <remarks>Issue #254 gap 2: drive the colon-region selected state
+        /// <remarks>Drives the colon-region selected state
         /// (Language popover + Settings → Preferences) off the actual current
-        /// language, same family as IsFa/IsEn/IsAr/IsDe above and PR rtl-switch-bugs's fix.</remarks>
+        /// language, same family as IsFa/IsEn/IsAr/IsDe above.</remarks>
         public bool IsTr => _lang == UiLang.Tr;
         public bool IsRtlUi => _isRtl;
         public RelayCommand SetFontScaleCommand { get; }
@@ -657,7 +653,7 @@ namespace Alvavan.UI.ViewModels
             _uiSettingsStore.Save(_uiSettings);
             Raise(nameof(HideCategories));
             Raise(nameof(AreCategoriesVisible));
-            // BUG-060: hiding the categories AT a category view used to leave that view's
+            // Hiding the categories AT a category view used to leave that view's
             // status buttons alone, painting the whole list with its own category badge.
             if (_hideCategories && IsCategoryView(CurrentView))
                 SetView("all");
@@ -718,7 +714,7 @@ namespace Alvavan.UI.ViewModels
             bool descending = target == _listView.SortMode
                 ? !_listView.SortDescending
                 // Added/Size share an initial descending (newest/biggest first) —
-                // #162 added Size alongside the pre-existing Added default; Name/Status
+                // Size sits alongside the pre-existing Added default; Name/Status
                 // still default ascending (A-Z / Pause-first respectively).
                 : target is "added" or "size";
             _uiLog.Log(
