@@ -242,7 +242,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     // Category colors — six entry keys: compressed, documents, music,
     // programs, video, pictures.
-    private static IBrush Cat(string hex) => new SolidColorBrush(Color.Parse(hex));
+    private static IBrush CategoryBrush(string hex) => new SolidColorBrush(Color.Parse(hex));
     private void BuildSidebar()
     {
         NavMain.Clear();
@@ -265,32 +265,32 @@ public partial class MainWindowViewModel : ViewModelBase
         NavCats.Clear();
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "compressed", Label = T.Compressed, Dot = Cat("#e0902a"),
+            Key = "compressed", Label = T.Compressed, Dot = CategoryBrush("#e0902a"),
             IconData = "M6,3 H18 V21 H6 Z M10,3 L10,5 L14,5 M10,7 H14 M10,9 H14 M10,11 H14 M10,13 H14 M10.4,15 H13.6 V19 H10.4 Z"
         });
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "documents", Label = T.Documents, Dot = Cat("#e2483b"),
+            Key = "documents", Label = T.Documents, Dot = CategoryBrush("#e2483b"),
             IconData = "M13,3 H7 A1.5,1.5 0 0 0 5.5,4.5 V19.5 A1.5,1.5 0 0 0 7,21 H17 A1.5,1.5 0 0 0 18.5,19.5 V8.5 Z M13,3 V8.5 H18.5 M8.5,13 H15.5 M8.5,16.5 H15.5"
         });
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "music", Label = T.Music, Dot = Cat("#16b4c8"),
+            Key = "music", Label = T.Music, Dot = CategoryBrush("#16b4c8"),
             IconData = "M9,18 V6 L19,4 V15 M3.9,18 A2.6,2.6 0 1 0 9.1,18 A2.6,2.6 0 1 0 3.9,18 M13.9,15.5 A2.6,2.6 0 1 0 19.1,15.5 A2.6,2.6 0 1 0 13.9,15.5"
         });
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "programs", Label = T.Programs, Dot = Cat("#3b6ef5"),
+            Key = "programs", Label = T.Programs, Dot = CategoryBrush("#3b6ef5"),
             IconData = "M3.5,5 H20.5 V17 H3.5 Z M8,21 H16 M12,17 L12,21 M7.5,12 L9.5,10 L7.5,8 M11.5,12.5 H14.5"
         });
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "video", Label = T.Video, Dot = Cat("#e23b6e"),
+            Key = "video", Label = T.Video, Dot = CategoryBrush("#e23b6e"),
             IconData = "M3,6 H16 V18 H3 Z M16,10 L21,7.5 V16.5 L16,14 Z"
         });
         NavCats.Add(new SidebarItemViewModel
         {
-            Key = "pictures", Label = T.Pictures, Dot = Cat("#8b5cf6"),
+            Key = "pictures", Label = T.Pictures, Dot = CategoryBrush("#8b5cf6"),
             IconData = "M4,5 H20 V19 H4 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 A1.5,1.5 0 1 0 15.01,8.5"
         });
 
@@ -474,12 +474,12 @@ public partial class MainWindowViewModel : ViewModelBase
                 // The range is taken over the visible rows only, so hidden rows between the anchor
                 // and the clicked row are never selected.
                 var vis = VisibleDownloads;
-                int a = vis.IndexOf(anchor), b = vis.IndexOf(row);
+                int anchorIndex = vis.IndexOf(anchor), rowIndex = vis.IndexOf(row);
                 // If the anchor is no longer visible, the shift-click falls through to a
                 // ctrl-click or a plain click.
-                if (a >= 0 && b >= 0)
+                if (anchorIndex >= 0 && rowIndex >= 0)
                 {
-                    int lo = Math.Min(a, b), hi = Math.Max(a, b);
+                    int lo = Math.Min(anchorIndex, rowIndex), hi = Math.Max(anchorIndex, rowIndex);
                     foreach (var d in Downloads)
                     {
                         d.IsSelected = false;
@@ -709,9 +709,9 @@ public partial class MainWindowViewModel : ViewModelBase
             if (now < _trayErrorUntil) return (TrayIconState.Error, 1.0);
             // Downloading is checked before the completion flash, so the flash appears only once
             // nothing is active.
-            if (ActiveCount > 0) return (TrayIconState.Downloading, QueuePercent("downloading", "queued"));
+            if (ActiveCount > 0) return (TrayIconState.Downloading, QueueProgress("downloading", "queued"));
             if (now < _trayCompleteUntil) return (TrayIconState.Complete, 1.0);
-            if (Downloads.Any(d => d.Status == "paused")) return (TrayIconState.Paused, QueuePercent("paused"));
+            if (Downloads.Any(d => d.Status == "paused")) return (TrayIconState.Paused, QueueProgress("paused"));
             return (TrayIconState.Idle, 0.0);
         }
     }

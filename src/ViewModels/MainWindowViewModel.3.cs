@@ -13,7 +13,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Byte-weighted fraction done across the given statuses. Items with an
     /// unknown or zero total are skipped. No bytes at all -> -1 (indeterminate).
     /// </summary>
-    private double QueuePercent(params string[] statuses) {
+    private double QueueProgress(params string[] statuses) {
         long done = 0, total = 0;
         foreach (DownloadItemViewModel d in Downloads) {
             // Only items in one of the given statuses with a known positive total count; e.g. 50
