@@ -244,7 +244,7 @@ public partial class MainWindowViewModel : ViewModelBase
             var vm = new NotificationItemViewModel(item, DismissNotificationCommand);
             // Newest first, so trimming from the end removes the oldest.
             Notifications.Insert(0, vm);
-            while (Notifications.Count > 4)
+            while (Notifications.Count > MaxNotifications)
                 Notifications.RemoveAt(Notifications.Count - 1);   // drop oldest visible
             Raise(nameof(HasNotifications));
             // Each notification gets its own one-shot timer; a card already trimmed out makes
