@@ -747,7 +747,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     // A proxy that needs credentials gets its own message rather than the
                     // generic failure.
                     SetUpdateStatus(UpdateProxy.Current.NeedsCredentialsWeCannotSupply
-                        ? (Func<UiStrings, string>)(t => t.UpdProxyNeedsPassword)
+                        ? t => t.UpdProxyNeedsPassword
                         : t => t.UpdError);
                     // The failure is recorded on the UI thread together with the status, keeping
                     // the phase and the failure count consistent.
