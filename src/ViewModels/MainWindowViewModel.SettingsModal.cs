@@ -451,11 +451,11 @@ public partial class MainWindowViewModel : ViewModelBase
     // per-key value, the same as clearing the box does. A custom list is upper-cased and trimmed.
     private string? NormalizedCatEdit(string category)
     {
-        if (_catTypeEdits.TryGetValue(category, out var t))
+        if (_catTypeEdits.TryGetValue(category, out var edited))
         {
             // Extensions are tokens separated by spaces. A leading dot is dropped and the token is
             // upper-cased; for example " .zip  rar" becomes "ZIP RAR".
-            var toks = t.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var toks = edited.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var joined = string.Join(' ', toks.Select(x => x.Trim().TrimStart('.').ToUpperInvariant()));
             // An empty result and the stock list both store null, which means "use the category
             // default".
@@ -629,8 +629,8 @@ public partial class MainWindowViewModel : ViewModelBase
                 // as missing.
                 RoutingListsLoaded = domains > 0 && (v4 + v6) > 0;
                 RoutingListSummary = RoutingListsLoaded
-                    ? string.Format(T.StRoutingListFmt, Num(domains.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)),
-                        Num((v4 + v6).ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), Num(date))
+                    ? string.Format(T.StRoutingListFmt, LocalizeDigits(domains.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)),
+                        LocalizeDigits((v4 + v6).ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), LocalizeDigits(date))
                     : "";
             });
         }
@@ -640,18 +640,18 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    private string Num(string latin) => Alvavan.UI.Services.PersianDigits.Localize(latin, _langInfo.UsesPersianDigits);
+    private string LocalizeDigits(string latin) => Alvavan.UI.Services.PersianDigits.Localize(latin, _langInfo.UsesPersianDigits);
 
     private bool ProxyChanged()
     {
         // Nothing was loaded from the daemon (demo mode, load failure, or the modal closed before
         // the answer arrived), so proxy settings are never reported as changed and never validated
         // on save.
-        if (_proxyLoaded is not { } l) return false;
+        if (_proxyLoaded is not { } loaded) return false;
         var now = $"{EditProxyMode}\0{EditProxyUrl.Trim()}\0{EditProxyUser.Trim()}\0{NormalisedBypass()}";
         // A non-null password always counts as a change, even if the other fields match, because
         // the daemon never returns the stored one to compare against.
-        return now != l.Mode || EditProxyPassword != null;
+        return now != loaded.Mode || EditProxyPassword != null;
     }
 
     private string NormalisedBypass()

@@ -40,14 +40,13 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 // The load and save happen in one try, so a failed load also skips the save and
                 // keeps the earlier persisted values.
-                var s = UpdateSettings.Load();
-                var attempted = s with
+                var settings = UpdateSettings.Load();
+                UpdateSettings.Save(settings with
                 {
                     LastAttemptUtc = DateTime.UtcNow.ToString("O"),
                     ConsecutiveCheckFailures =
-                        Math.Min(s.ConsecutiveCheckFailures + 1, 1000),
-                };
-                UpdateSettings.Save(attempted);
+                        Math.Min(settings.ConsecutiveCheckFailures + 1, 1000),
+                });
             }
             catch
             {
@@ -68,14 +67,13 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             try
             {
-                var s = UpdateSettings.Load();
-                var ok = s with
+                var settings = UpdateSettings.Load();
+                UpdateSettings.Save(settings with
                 {
                     LastCheckUtc = DateTime.UtcNow.ToString("O"),
                     LastAttemptUtc = DateTime.UtcNow.ToString("O"),
                     ConsecutiveCheckFailures = 0,
-                };
-                UpdateSettings.Save(ok);
+                });
             }
             catch
             {
