@@ -39,8 +39,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // A non-null import context means the modal came from a text file. Only that path carries
         // a save folder, a subfolder and probed names. The other path sends the bare URLs with the
         // "ui" origin.
-        ImportContext? bi = _batchImport;
-        if (bi != null)
+        ImportContext? import = _batchImport;
+        if (import != null)
         {
             // The probed names the rows already display, keyed by URL.  Unprobed rows contribute
             // nothing and the daemon resolves their names itself.
@@ -49,7 +49,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 .ToDictionary(r => r.Url, r => r.ProbedName!);
             // The subfolder is named after the imported file's stem. For example, "lecture1.txt"
             // gives "lecture1". Null asks for no subfolder.
-            string? folder = BatchMakeFolder ? bi.FileStem : null;
+            string? folder = BatchMakeFolder ? import.FileStem : null;
             // Null leaves the save folder to the daemon's default. A folder is sent only when the
             // user picked one or it was pre-filled from a remembered folder that differs from the
             // default.
@@ -92,18 +92,18 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         get
         {
-            ImportContext? bi = _batchImport;
-            if (bi == null)
+            ImportContext? import = _batchImport;
+            if (import == null)
             {
                 return "";
             }
 
             string main = string.Join(" · ", [
-                Counted(bi.Result.Links.Count, T.BlImportLinksOne, T.BlImportLinksFmt),
-                Counted(bi.Result.Duplicates, T.BlImportDupOne, T.BlImportDupFmt),
-                Counted(bi.Result.LinesWithoutLink, T.BlImportNoLinkOne, T.BlImportNoLinkFmt)]);
+                Counted(import.Result.Links.Count, T.BlImportLinksOne, T.BlImportLinksFmt),
+                Counted(import.Result.Duplicates, T.BlImportDupOne, T.BlImportDupFmt),
+                Counted(import.Result.LinesWithoutLink, T.BlImportNoLinkOne, T.BlImportNoLinkFmt)]);
 
-            if (bi.Result.Truncated)
+            if (import.Result.Truncated)
             {
                 // The truncation note always quotes 500, formatted with the UI's digits. That is
                 // the figure shown to the user whenever the reader reports truncation.
@@ -132,10 +132,10 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         get
         {
-            ImportContext? bi = _batchImport;
+            ImportContext? import = _batchImport;
             // The stem is followed by a direction mark, so a right-to-left or left-to-right file
             // name does not pull the neighbouring translated words out of order.
-            return bi == null ? "" : string.Format(T.BlMakeFolderFmt, Isolate(bi.FileStem));
+            return import == null ? "" : string.Format(T.BlMakeFolderFmt, Isolate(import.FileStem));
         }
     }
 
@@ -186,9 +186,9 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // Both paths are normalised the same way before comparing. For example, "\\?\C:\Dl\" and
         // "c:\dl" compare equal.
-        string A = SettingsSnapshotViewModel.StripExtendedPrefix(a).TrimEnd('\\', '/');
-        string B = SettingsSnapshotViewModel.StripExtendedPrefix(b).TrimEnd('\\', '/');
-        return string.Equals(A, B, StringComparison.OrdinalIgnoreCase);
+        string trimmedA = SettingsSnapshotViewModel.StripExtendedPrefix(a).TrimEnd('\\', '/');
+        string trimmedB = SettingsSnapshotViewModel.StripExtendedPrefix(b).TrimEnd('\\', '/');
+        return string.Equals(trimmedA, trimmedB, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Pops the host's text-file picker; a cancelled pick changes nothing.</summary>
@@ -778,28 +778,28 @@ public partial class MainWindowViewModel : ViewModelBase
 
         try
         {
-            System.Text.Json.JsonElement pol = await _client.GetDownloadRetryPolicyAsync(row.Id).ConfigureAwait(false);
+            System.Text.Json.JsonElement policy = await _client.GetDownloadRetryPolicyAsync(row.Id).ConfigureAwait(false);
             _dispatch(() =>
             {
-                if (pol.TryGetProperty("auto_retry_enabled", out System.Text.Json.JsonElement aen) && (aen.ValueKind == System.Text.Json.JsonValueKind.True || aen.ValueKind == System.Text.Json.JsonValueKind.False))
+                if (policy.TryGetProperty("auto_retry_enabled", out System.Text.Json.JsonElement autoRetry) && (autoRetry.ValueKind == System.Text.Json.JsonValueKind.True || autoRetry.ValueKind == System.Text.Json.JsonValueKind.False))
                 {
-                    RetryPolicyEnabled = aen.GetBoolean();
+                    RetryPolicyEnabled = autoRetry.GetBoolean();
                 }
 
-                if (pol.TryGetProperty("max_retries", out System.Text.Json.JsonElement mr) && mr.ValueKind == System.Text.Json.JsonValueKind.Number)
+                if (policy.TryGetProperty("max_retries", out System.Text.Json.JsonElement maxRetries) && maxRetries.ValueKind == System.Text.Json.JsonValueKind.Number)
                 {
-                    RetryPolicyMaxRetries = mr.GetInt64();
+                    RetryPolicyMaxRetries = maxRetries.GetInt64();
                 }
 
-                if (pol.TryGetProperty("retry_count", out System.Text.Json.JsonElement rc) && rc.ValueKind == System.Text.Json.JsonValueKind.Number)
+                if (policy.TryGetProperty("retry_count", out System.Text.Json.JsonElement retryCount) && retryCount.ValueKind == System.Text.Json.JsonValueKind.Number)
                 {
-                    RetryPolicyRetryCount = rc.GetInt64();
+                    RetryPolicyRetryCount = retryCount.GetInt64();
                 }
 
                 // When the reply has no numeric next-retry time, the field shows an em-dash, even
                 // if the row had a time.
-                RetryPolicyNextRetryStr = pol.TryGetProperty("next_retry_at", out System.Text.Json.JsonElement nr) && nr.ValueKind == System.Text.Json.JsonValueKind.Number
-                    ? LocalizedDate.Format(nr.GetInt64()) : "—";
+                RetryPolicyNextRetryStr = policy.TryGetProperty("next_retry_at", out System.Text.Json.JsonElement nextRetry) && nextRetry.ValueKind == System.Text.Json.JsonValueKind.Number
+                    ? LocalizedDate.Format(nextRetry.GetInt64()) : "—";
             });
         }
         catch (DaemonUnavailableException)
