@@ -107,7 +107,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 // The truncation note always quotes 500, formatted with the UI's digits. That is
                 // the figure shown to the user whenever the reader reports truncation.
-                return main + "  ·  " + string.Format(T.BlImportTruncatedFmt, UiCulture.Digits(500.ToString()));
+                return main + "  ·  " + string.Format(T.BlImportTruncatedFmt, UiCulture.Digits(LinkFileReader.MaxLinks.ToString()));
             }
             return main;
         }
@@ -216,7 +216,7 @@ public partial class MainWindowViewModel : ViewModelBase
             FileInfo info = new FileInfo(path);
             // Files over 1 MiB (1,048,576 bytes) are refused before reading. A missing file throws
             // here and is reported as unreadable by the catch below.
-            if (info.Length > 1024 * 1024)
+            if (info.Length > LinkFileReader.MaxBytes)
             {
                 _dispatch(() => SetActionError(t => t.BlImportTooLarge));
                 return;

@@ -364,7 +364,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// The counter uses trimmed length, matching the limits checked elsewhere.
     /// </summary>
-    public string FeedbackCountText => UiCulture.Digits($"{FeedbackLength} / 2000");
+    public string FeedbackCountText => UiCulture.Digits($"{FeedbackLength} / {AppFeedbackService.MaxMessageLength}");
 
     public bool IsFeedbackSending
     {
