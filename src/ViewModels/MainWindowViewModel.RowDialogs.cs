@@ -10,7 +10,7 @@ namespace Alvavan.UI.ViewModels;
 
 public partial class MainWindowViewModel : ViewModelBase
 {
-    // --- Bug report modal (bug-report-modal.ts, bug-report.ts) ---
+    // --- Bug report modal ---
     private async Task BeginBugReportAsync()
     {
         var (version, osVersion) = BugReportSummaries();
@@ -48,7 +48,7 @@ public partial class MainWindowViewModel : ViewModelBase
             destination = await _fileSaver.SaveAsync(name, zip).ConfigureAwait(false);
             _dispatch(() =>
             {
-                // Confirmation only after SaveAsync resolved (MVP‑SOLL 2.5);
+                // Confirmation only after SaveAsync resolved;
                 // Cancel leaves the modal open.
                 if (destination is null)
                     return;
@@ -111,8 +111,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool CanDeleteFile => string.Equals(RemoveTarget?.Status, "completed", StringComparison.Ordinal);
 
     // RemoveShowsFileOptions / RemoveShowsFilename: false during a QUEUE
-    // removal (ef12380; application/src/ui/main-window.ts:229-237
-    // syncRemoveDialogKind) — the file options and the filename detail don't
+    // removal — the file options and the filename detail don't
     // apply.
     public bool RemoveShowsFileOptions => !_removeFromQueue;
 
@@ -127,7 +126,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (row is null)
             return;
 
-        // Defense in depth (D3/D6): downloading rows hide remove at the trigger,
+        // Defense in depth: downloading rows hide remove at the trigger,
         // but gate here too in case the state changed between render and click.
         if (row.Status == "downloading")
         {
@@ -136,7 +135,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         _removeFromQueue = fromQueue;
-        Raise(nameof(RemoveShowsFileOptions)); // origin toggles [hidden] like this (main-window.ts:229-237)
+        Raise(nameof(RemoveShowsFileOptions)); // origin toggles [hidden] like this
         Raise(nameof(RemoveShowsFilename));
         RemoveTarget = row;
         // Each removal starts from an unchecked, trash-mode default, so a permanent choice from an
@@ -266,8 +265,8 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
-    // --- Verify hash (Vorschlag C; VM is the DOM; consistency 2026-09 mirrors
-    // the §4a rename/remove dialog pattern: modal is the single source of
+    // --- Verify hash (VM is the DOM; mirrors
+    // the rename/remove dialog pattern: modal is the single source of
     // truth, small dependents are Raise()d, enabled=false stays as
     // defense-in-depth only) ---
 
@@ -319,7 +318,7 @@ public partial class MainWindowViewModel : ViewModelBase
         private set => Set(ref _hashAlgorithmLabel, value);
     }
 
-    // "", "match" or "mismatch" — the compare result state (Vorschlag C4).
+    // "", "match" or "mismatch" — the compare result state.
     public string HashVerdict
     {
         get => _hashVerdict;
@@ -343,9 +342,9 @@ public partial class MainWindowViewModel : ViewModelBase
         private set => Set(ref _isHashComputing, value);
     }
 
-    // Dialog-local error (Vorschlag C3): shown inside the dialog, never
+    // Dialog-local error: shown inside the dialog, never
     // SetActionError — the dialog stays open for a retry, so the main
-    // banner would only duplicate it (consistency findings 2026-09).
+    // banner would only duplicate it.
     public string? HashDialogError
     {
         get => _hashDialogError;
@@ -382,10 +381,10 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     // "Mit ALVAVAN prüfen": interrogate the daemon, never an in-process hasher
-    // (Vorschlag §4). At most ONE algorithm is ever requested per job — the
+    // At most ONE algorithm is ever requested per job — the
     // algorithm is picked from what the user pasted; nothing is computed
     // preventively. While IsHashComputing is set, a double click cannot fire
-    // a second hash_download_file (Vorschlag §4c).
+    // a second hash_download_file.
     private async Task ComputeHashAsync()
     {
         var row = HashTarget;
@@ -497,7 +496,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     // Mirrors origin's busy flag: while checking, the confirm label flips to
-    // "Checking link…" and the button is disabled (α7).
+    // "Checking link…" and the button is disabled.
     public bool IsRenewLinkBusy
     {
         get => _isRenewLinkBusy;
@@ -540,7 +539,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public string RenewLinkHeading => RenewLinkTarget?.Filename ?? "";
 
     // Client-side plausibility only; the daemon's download_engine validation
-    // is the ground truth (same relaxation as theirs, per the FE-9 policy —
+    // is the ground truth (same relaxation as theirs —
     // IDNA punycode and userinfo URLs pass here even though the engine may
     // reject them: never a guaranteed false positive).
     public bool IsRenewLinkValid => UrlValidation.IsDownloadableUrl(RenewLinkText!.Trim());
@@ -552,7 +551,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var row = Resolve(parameter);
         if (row is null || BlockedByMultiSelect())
             return;
-        // Defense in depth (α3): the trigger only shows when the row state has
+        // Defense in depth: the trigger only shows when the row state has
         // a stale concept, but guard here too in case state changed since.
         if (!row.CanRenewLink)
             return;
@@ -606,8 +605,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             _dispatch(() =>
             {
-                // Category only for the log — never the URL or filename
-                // (REGEL 2 / 3).
+                // Category only for the log — never the URL or filename.
                 var cat = e.Message?.StartsWith("renewal_refused:", StringComparison.Ordinal) == true
                         ? e.Message
                         : "daemon_error";
@@ -623,7 +621,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             _dispatch(() =>
             {
-                // REGEL 3: the new URL never leaves the UI — only the error
+                // The new URL never leaves the UI — only the error
                 // category lands in the UI log, the message in the dialog.
                 _uiLog.Log("renew_link_submitted", "daemon_unavailable");
                 // A lambda that ignores the strings keeps the exception text as it is, even across
@@ -637,7 +635,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // --- Site password (β1: per-site archive password) ---
+    // --- Site password (per-site archive password) ---
     public string? SitePassHost
     {
         get => _sitePassHost;
@@ -961,8 +959,8 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     // --- Check: content checkbox column (deluge/utorrent data column — a
-    // property of the ROW, never an action on every checked row; commit-local
-    // e064d8c). Display-only: a downloads/list reply can land mid-delete, so
+    // property of the ROW, never an action on every checked row).
+    // Display-only: a downloads/list reply can land mid-delete, so
     // the computed props access Downloads directly like the origin's
     // _checkedIds.
     public IReadOnlyList<DownloadItemViewModel> SelectedRows => Downloads.Where(d => d.IsSelected).ToList();
@@ -981,8 +979,8 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public string CheckedCountBadge => UiCulture.Digits(CheckedCount.ToString(CultureInfo.InvariantCulture));
 
-    // Toolbar count mirrors the origin's "Sel: N" badge styling (commit
-    // c238f34) without changing the English "2 Selected" wording.
+    // Toolbar count mirrors the origin's "Sel: N" badge styling
+    // without changing the English "2 Selected" wording.
     public string SelectedCountText => string.Format(CultureInfo.InvariantCulture, T.SelectedCountFmt, SelectedCount);
 
     public string SelectedCountBadge => UiCulture.Digits(SelectedCount.ToString(CultureInfo.InvariantCulture));

@@ -49,7 +49,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // once.
         _schedViewLoaded = true;
         _schedEnabled = _uiSettings.SchedulerEnabled;
-        // Unknown stored values fall back to "schedule", and line 53 likewise falls back to
+        // Unknown stored values fall back to "schedule", and _schedWhenDone likewise falls back to
         // "nothing". This keeps the string comparisons elsewhere limited to known values.
         _schedMode = _uiSettings.SchedulerMode == "now" ? "now" : "schedule";
         // Minutes past midnight stay in 0..1439, which FormatClock and NextOccurrenceUnixMs rely
