@@ -434,10 +434,10 @@ public partial class MainWindowViewModel : ViewModelBase
         _uiLog.Log($"hash_verify_requested algo={algorithm}");
         try
         {
-            var r = await _client.HashDownloadFileAsync(row.Id, algorithm).ConfigureAwait(false);
+            var reply = await _client.HashDownloadFileAsync(row.Id, algorithm).ConfigureAwait(false);
             // A reply without a string "hash" property produces an empty hash. With an expected
             // value, that becomes a mismatch verdict.
-            var hash = r.TryGetProperty("hash", out var hashProp) ? hashProp.GetString() ?? "" : "";
+            var hash = reply.TryGetProperty("hash", out var hashProp) ? hashProp.GetString() ?? "" : "";
             _dispatch(() =>
             {
                 HashComputedText = hash;
@@ -769,12 +769,12 @@ public partial class MainWindowViewModel : ViewModelBase
             }
 
             // No cover captured — fall back to the guess.
-            var g = GuessArchivePassword(host);
+            var guess = GuessArchivePassword(host);
             _dispatch(() =>
             {
-                ClipboardRequested?.Invoke(g);
+                ClipboardRequested?.Invoke(guess);
                 _uiLog.Log("site_password_guess_copied_on_open");
-                SetActionError(t => string.Format(CultureInfo.InvariantCulture, t.SpGuessCopiedFmt, g));
+                SetActionError(t => string.Format(CultureInfo.InvariantCulture, t.SpGuessCopiedFmt, guess));
             });
         }
         catch (DaemonErrorException) { /* no auto-copy on error */ }
