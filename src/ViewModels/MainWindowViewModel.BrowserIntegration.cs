@@ -320,19 +320,19 @@ public partial class MainWindowViewModel : ViewModelBase
     public event Action? FirstRunWizardRequested;
 
     public RelayCommand RunSetupWizardCommand =>
-        _runSetupWizard ??= new RelayCommand(_ => FirstRunWizardRequested?.Invoke());
+        _runSetupWizardCommand ??= new RelayCommand(_ => FirstRunWizardRequested?.Invoke());
 
     public bool ShowOnboardingBanner => ShouldShowFirstRun && !IsDemoMode;
 
     public RelayCommand OnboardingSetupCommand =>
-        _onbSetup ??= new RelayCommand(_ =>
+        _onboardingSetupCommand ??= new RelayCommand(_ =>
         {
             _uiLog.Log("onboarding_banner_setup_clicked");
             FirstRunWizardRequested?.Invoke();
         });
 
     public RelayCommand OnboardingDismissCommand =>
-        _onbDismiss ??= new RelayCommand(_ =>
+        _onboardingDismissCommand ??= new RelayCommand(_ =>
         {
             _uiLog.Log("onboarding_banner_dismissed");
             MarkFirstRunCompleted();
@@ -546,12 +546,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void ApplyReport(BrowserIntegrationReport report)
     {
-        _lastReport = report;
+        _lastBrowserReport = report;
         BrowserRows.Clear();
         foreach (BrowserRegistrationStatus row in report.Browsers)
         {
             // Rows are copied with translated detail text. The raw codes remain only in
-            // _lastReport.
+            // _lastBrowserReport.
             BrowserRows.Add(row with { Detail = BrowserRowDetail(row.Detail) });
         }
         // A report's extension id fills the field only while the field is blank, so an id the user
@@ -640,7 +640,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public string BuildBrowserDiagnostics()
     {
-        BrowserIntegrationReport? report = _lastReport;
+        BrowserIntegrationReport? report = _lastBrowserReport;
         var sb = new StringBuilder();
         sb.AppendLine("ALVAVAN browser integration diagnostics");
         // A blank id prints "unknown", so the diagnostics always have an extension_id line.

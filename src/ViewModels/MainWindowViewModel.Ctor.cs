@@ -115,7 +115,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // One download.
         ResumeSelectedCommand = RelayCommand.FromAsync(ResumeDownloadAsync, CanResume);
-        AdvanceSelectedCommand = RelayCommand.FromAsync(AdvanceSelectedAsync, CanStartOrMoveQueue);
+        AdvanceSelectedCommand = RelayCommand.FromAsync(AdvanceSelectedAsync, CanAdvanceTarget);
         PauseSelectedCommand = RelayCommand.FromAsync(PauseDownloadAsync, CanPause);
         StartSelectedCommand = RelayCommand.FromAsync(StartDownloadAsync);
         CancelSelectedCommand = RelayCommand.FromAsync(CancelDownloadAsync);
@@ -124,7 +124,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ShowDetailsCommand = RelayCommand.FromAsync(ShowDetailsAsync);
         ShowPropertiesCommand = new RelayCommand(ShowProperties);
         ClosePropsCommand = new RelayCommand(ClosePropertiesWindow);
-        RemoveSelectedCommand = new RelayCommand(BeginRemove, CanPauseRow);
+        RemoveSelectedCommand = new RelayCommand(BeginRemove, CanRemoveRow);
         ConfirmRemoveCommand = RelayCommand.FromAsync(ConfirmRemoveAsync);
         OpenFileCommand = RelayCommand.FromAsync(OpenFileAsync);
         RetryNowCommand = RelayCommand.FromAsync(RetryNowAsync);
@@ -135,10 +135,10 @@ public partial class MainWindowViewModel : ViewModelBase
         ConfirmRenameCommand = RelayCommand.FromAsync(ConfirmRenameAsync);
         VerifyHashCommand = new RelayCommand(BeginVerifyHash);
         ComputeHashCommand = RelayCommand.FromAsync(ComputeHashAsync);
-        CopyComputedHashCommand = new RelayCommand(CopyHashRow);
+        CopyComputedHashCommand = new RelayCommand(CopyComputedHash);
         RenewLinkCommand = new RelayCommand(BeginRenewLink);
         ConfirmRenewLinkCommand = RelayCommand.FromAsync(RenewLinkConfirmAsync);
-        RenewAsNewCommand = RelayCommand.FromAsync(RenewLinkPurchaseAsync);
+        RenewAsNewCommand = RelayCommand.FromAsync(RenewLinkAsNewAsync);
         SitePasswordCommand = new RelayCommand(BeginSitePassword);
         ConfirmSitePasswordCommand = RelayCommand.FromAsync(ConfirmSitePasswordAsync);
         CopySitePasswordCommand = new RelayCommand(CopySitePassword);
@@ -175,7 +175,7 @@ public partial class MainWindowViewModel : ViewModelBase
         OpenSettingsCommand = new RelayCommand(OpenSettings);
         SaveSettingsCommand = RelayCommand.FromAsync(SaveSettingsAsync);
         ResetCaptureFileTypesCommand = new RelayCommand(ResetEditExtensionsDefaults);
-        ResetCaptureSiteExclusionsCommand = new RelayCommand(ResetEditHostsDefaults);
+        ResetCaptureSiteExclusionsCommand = new RelayCommand(ResetEditSiteExclusionsDefaults);
         AddFolderCommand = RelayCommand.FromAsync(AddFolderAsync);
         RemoveFolderCommand = RelayCommand.FromAsync(RemoveFolderAsync);
         CheckBrowserIntegrationCommand = RelayCommand.FromAsync(CheckBrowserIntegrationAsync);
@@ -213,8 +213,8 @@ public partial class MainWindowViewModel : ViewModelBase
             OnCheckMissingFilesRequested();
             UsageChanged();
         };
-        store.DownloadProgressed += Notify;
-        store.ActiveCaptureChanged += OnStateChanged;
+        store.DownloadProgressed += OnDownloadProgressed;
+        store.ActiveCaptureChanged += OnActiveCaptureChanged;
         store.BatchLinksCaptured += OnBatchLinks;
         store.DownloadCompleted += OnRowCompleted;
         store.DownloadFailed += OnRowFailed;
@@ -231,7 +231,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // The sparkline starts flat: SampleSpeed drops one sample per tick and appends one.
         for (var i = 0; i < SpeedSamples; i++) _speedHistory.Add(0);
         _graphTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _graphTimer.Tick += OnTrayTick;
+        _graphTimer.Tick += OnGraphTimerTick;
         if (useTimers) _graphTimer.Start();
     }
 

@@ -46,7 +46,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private NotificationStrings CurrentNotificationStrings() => NotificationTemplates();
 
-    private void Notify() => Raise(nameof(TrayIcon));
+    private void OnDownloadProgressed() => Raise(nameof(TrayIcon));
 
     private void UsageChanged()
     {
@@ -71,7 +71,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (!IsDemoMode) BeginBatchLinks(dto);
     }
 
-    private void OnStateChanged()
+    private void OnActiveCaptureChanged()
     {
         Raise(nameof(HasCapture));
         Raise(nameof(HasInlineCapture));
@@ -142,7 +142,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (!IsDemoMode) _notifications.ShowDownloadFailed(row.Filename, row.ErrorCodeToast, row.ErrorMessageToast);
     }
 
-    private void OnTrayTick(object? sender, EventArgs e) => SampleSpeed();
+    private void OnGraphTimerTick(object? sender, EventArgs e) => SampleSpeed();
 
     private void ShowAddUrlModal()
     {
@@ -223,18 +223,18 @@ public partial class MainWindowViewModel : ViewModelBase
     private bool CanGlobalResumeQueue() => CanResumeQueue;
 
     /// <summary>Toolbar guard: Start/Resume becomes available only when the target row can advance.</summary>
-    private bool CanStartOrMoveQueue(object? parameter) => CanAdvance(ActionTarget(parameter));
+    private bool CanAdvanceTarget(object? parameter) => CanAdvance(ActionTarget(parameter));
 
     /// <summary>
     /// This guard is true for any row that is not downloading, which is the opposite of CanPause;
     /// the two are not interchangeable.
     /// </summary>
-    private bool CanPauseRow(object? parameter) =>
+    private bool CanRemoveRow(object? parameter) =>
         ActionTarget(parameter) is { } r && r.Status != "downloading";
 
     private bool CanRetryRow() => AnySelected(r => r.CanRetry);
 
-    private void CopyHashRow()
+    private void CopyComputedHash()
     {
         // An empty hash text copies nothing, so the clipboard is not cleared by an empty string.
         if (HashComputedText.Length > 0) ClipboardRequested?.Invoke(HashComputedText);
@@ -243,7 +243,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>Renew Link behind the confirmation dialog; the second variant downloads the new link as a new file.</summary>
     private Task RenewLinkConfirmAsync() => ConfirmRenewLinkAsync(downloadAsNew: false);
 
-    private Task RenewLinkPurchaseAsync() => ConfirmRenewLinkAsync(downloadAsNew: true);
+    private Task RenewLinkAsNewAsync() => ConfirmRenewLinkAsync(downloadAsNew: true);
 
     private Task BulkPauseAsync() => BulkAsync(CanBulkPause, r => _client.PauseDownloadAsync(r.Id));
 
@@ -277,7 +277,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void ResetEditExtensionsDefaults() => EditCaptureFileTypes = DefaultCaptureFileTypes;
 
-    private void ResetEditHostsDefaults() => EditCaptureSiteExclusions = DefaultCaptureSiteExclusions;
+    private void ResetEditSiteExclusionsDefaults() => EditCaptureSiteExclusions = DefaultCaptureSiteExclusions;
 
     /// <summary>
     /// A hidden toolbar is revealed first, then the search box takes focus.

@@ -651,7 +651,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var now = $"{EditProxyMode}\0{EditProxyUrl.Trim()}\0{EditProxyUser.Trim()}\0{NormalisedBypass()}";
         // A non-null password always counts as a change, even if the other fields match, because
         // the daemon never returns the stored one to compare against.
-        return now != loaded.Mode || EditProxyPassword != null;
+        return now != loaded.Key || EditProxyPassword != null;
     }
 
     private string NormalisedBypass()

@@ -87,10 +87,9 @@ public partial class MainWindowViewModel
                 {
                     SetUpdatePhase(UpdateState.Failed);
                     // When the proxy needs credentials the app cannot supply, a specific message
-                    // is shown instead of the generic error. The cast gives the conditional
-                    // expression a common delegate type.
+                    // is shown instead of the generic error.
                     SetUpdateStatus(UpdateProxy.Current.NeedsCredentialsWeCannotSupply
-                        ? (Func<UiStrings, string>)(t => t.UpdProxyNeedsPassword)
+                        ? t => t.UpdProxyNeedsPassword
                         : t => t.UpdError);
                     RecordFailedCheck();
                     ShowOutcomeIfManual();

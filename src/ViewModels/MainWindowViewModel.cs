@@ -281,7 +281,7 @@ namespace Alvavan.UI.ViewModels
         /// their config outside the snapshot — domestic routing from get_session_intelligence,
         /// the proxy config from get_network_config. Null before any resolution.</remarks>
         private bool? _routingLoaded;
-        private (string Mode, bool HasPassword)? _proxyLoaded;
+        private (string Key, bool HasPassword)? _proxyLoaded;
         // The bug-report dialog's capture, taken when it opens and frozen until Close. Never
         // repopulated — no UI is wired to a live source, so the dialog is a view of that snapshot.
         private string _bugReportPreview = "";
@@ -418,9 +418,9 @@ namespace Alvavan.UI.ViewModels
         private bool _browserHealthy;
         private string _browserStatusLabel = "";
         private string _browserSummary = "";
-        private RelayCommand? _runSetupWizard;
-        private RelayCommand? _onbSetup;
-        private RelayCommand? _onbDismiss;
+        private RelayCommand? _runSetupWizardCommand;
+        private RelayCommand? _onboardingSetupCommand;
+        private RelayCommand? _onboardingDismissCommand;
         /// <remarks>A localization-resource KEY resolved against <see cref="T"/> at display time, not
         /// the resolved string itself. A VM property is set once per state change and stored; calling T here
         /// at assignment time would freeze that moment's language forever — every other status label in this
@@ -429,7 +429,7 @@ namespace Alvavan.UI.ViewModels
         private RecommendedFix? _browserFix;
         private bool _canRegisterUser;
         private bool _requiresAdminFix;
-        private BrowserIntegrationReport? _lastReport;
+        private BrowserIntegrationReport? _lastBrowserReport;
         private bool _browserSnapPermissionMissing;
         /// <remarks>Scheduler card: 2-hour presets + custom HH:mm, orphan-process cleanup on startup</remarks>
         private string _scheduleTimeText = "";
