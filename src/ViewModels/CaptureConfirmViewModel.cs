@@ -12,20 +12,20 @@ using Alvavan.UI.Services;
 namespace Alvavan.UI.ViewModels;
 
 /// <summary>
-/// The browser-capture confirm dialog (`docs/browser-capture.md` §8): the
+/// The browser-capture confirm dialog: the
 /// filename (editable), the auto-probed size, the category the name picked (or a manual
 /// override), the destination folder, and the three actions — Start now / Later / Cancel.
-/// State lives in the daemon until an action lands (§8.1, §12.1); the dialog is a thin
+/// State lives in the daemon until an action lands; the dialog is a thin
 /// view over the pending capture.
 /// </summary>
 public sealed class CaptureConfirmViewModel : ViewModelBase
 {
     /// <summary>Saved-download categories offered in the dropdown, in display order
-    /// (`docs/downloads.md` §4) — the wire keys are fixed (Auto has none); only the labels localize.</summary>
+    /// — the wire keys are fixed (Auto has none); only the labels localize.</summary>
     private static readonly string?[] CategoryKeys = [null, "compressed", "documents", "music", "programs", "video", "pictures"];
 
     /// <summary>Sites whose pages are ambiguous (a long post, a gallery) and so need the
-    /// probe to confirm a real media URL (`docs/media.md` §7.1).</summary>
+    /// probe to confirm a real media URL.</summary>
     private static readonly string[] MediaHosts =
     [
         "youtube.com", "youtu.be", "music.youtube.com", "vimeo.com", "dailymotion.com",
@@ -50,11 +50,11 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     private bool _categoryChosenByUser;
     private bool _folderPickedByUser;
     private bool _folderRemembered;
-    /// <summary>The file's served Content-Type from the size probe (`docs/media.md` §11),
+    /// <summary>The file's served Content-Type from the size probe,
     /// the content signal for a stream without a filename extension; null if not yet known.</summary>
     private string? _probedContentType;
-    /// <summary>The earlier download of the same file, if one exists (`docs/downloads.md`
-    /// §6.1 / `docs/lifecycle.md` §13.1); null = none found. Drives the inline "previous
+    /// <summary>The earlier download of the same file, if one exists;
+    /// null = none found. Drives the inline "previous
     /// download" row.</summary>
     private PreviousDownloadDto? _previous;
     /// <summary>Generation guard for the async <see cref="CheckPreviousAsync"/> lookup:
@@ -78,7 +78,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     private string? _preselectLabel;
 
     /// <summary>The stable daemon error for a media request the operator switched off
-    /// (`docs/media.md` §9.1) — see <see cref="MediaDownloadDisabled"/>.</summary>
+    /// — see <see cref="MediaDownloadDisabled"/>.</summary>
     public const string DownloadDisabledCode = "media_refused:download_disabled";
 
     private bool _mediaDownloadDisabled;
@@ -217,7 +217,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         Raise(nameof(ShowSizeRow));
     }
 
-    /// <summary>The capture URL, query redacted; full URL is in the tooltip (§8.1).</summary>
+    /// <summary>The capture URL, query redacted; full URL is in the tooltip.</summary>
     public string UrlDisplay
     {
         get => _urlDisplay;
@@ -225,7 +225,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>The saved-download category dropdown labels, coded order
-    /// (`docs/downloads.md` §4.3) — localized here; <see cref="CategoryKeys"/> maps a
+    /// — localized here; <see cref="CategoryKeys"/> maps a
     /// chosen label back to its wire key.</summary>
     public IReadOnlyList<string> Categories { get; private set; }
 
@@ -252,7 +252,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Programmatic (non-override) category token. Callers outside 37.12's
+    /// <summary>Programmatic (non-override) category token. Callers outside the destination
     /// preview path also use this only when `_categoryChosenByUser` is false; it is
     /// not a general second write API.</summary>
     private void PreselectCategory(string label)
@@ -266,7 +266,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
 
     /// <summary>The user's category override as the wire key, or null when the dropdown is on
     /// Auto — an unchanged dropdown sends null so the daemon's own categorization rules
-    /// apply (`docs/downloads.md` §4.3); a changed one is an override for this confirm.</summary>
+    /// apply; a changed one is an override for this confirm.</summary>
     public string? ExplicitCategoryKey
     {
         get
@@ -289,15 +289,15 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>The explicit save folder, or null to let the daemon decide: native/seeded
-    /// folders and the pH8.2a remembered capture folder send {@code save_dir}; the Auto
+    /// folders and the remembered capture folder send {@code save_dir}; the Auto
     /// placeholder path does NOT — {@link PreviewDestinationAsync} relays it as its
-    /// folder suggestion (37.12), so Start-now resolves to the SAME per-category folder
-    /// the Folder line showed, never silently root (`docs/downloads.md` §4.3/§14). The
+    /// folder suggestion, so Start-now resolves to the SAME per-category folder
+    /// the Folder line showed, never silently root. The
     /// effective folder is still the daemon's call and reported back after the start.</summary>
     public string? ExplicitSaveDir =>
         _folderPickedByUser || _folderRemembered ? NullIfEmpty(SaveDir) : null;
 
-    /// <summary>The daemon-composed <c>why</c> sentence for the dialog (Phase 28.6): the
+    /// <summary>The daemon-composed <c>why</c> sentence for the dialog: the
     /// category preview's reason translated via {@link DownloadItemViewModel.CategoryReasonTextFor}
     /// — the same builders the download detail shows, so the wording never forks. Set by
     /// <see cref="RefreshDestinationAsync"/> from <c>/downloads/destination/preview</c>'s
@@ -315,7 +315,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     /// </summary>
     public bool HasWhy => _whyText.Length > 0;
 
-    // --- "Previous download" row (docs/downloads.md §6.1 / docs/lifecycle.md §13.1).
+    // --- "Previous download" row.
     //     Autonomous, NON-BLOCKING: it never gates Start/Later/Cancel.
 
     public RelayCommand ShowPreviousCommand { get; }
@@ -385,7 +385,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         // Example: lookup 1 from SetCapture and lookup 2 after the size probe; if lookup 1 returns
         // last, seq is 1 against _previousSeq 2 and its answer is dropped.
         var seq = ++_previousSeq;
-        // Finds the known list of earlier copies (`docs/downloads.md` §6.1) —
+        // Finds the known list of earlier copies —
         // the row surfaces the newest; nothing else consumes the rest here.
         PreviousDownloadDto? first = null;
         try
@@ -440,9 +440,9 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }
     }
 
-    /// <summary>37.9/37.12: ask the daemon for the CATEGORY-aware destination preview
+    /// <summary>Ask the daemon for the CATEGORY-aware destination preview
     /// and install WHOLLY daemon-owned answers for the folder and category — relayed
-    /// verbatim (`docs/downloads.md` §4.3/§14). The UI invents NO folder or category:
+    /// verbatim. The UI invents NO folder or category:
     /// the folder field shows the daemon's category folder (with a MATERIALIZED
     /// Programs/<host> layout only when the user's chosen root exposes one — a
     /// non-materialized root bent by host is a ghost folder, so the preview shows the
@@ -474,7 +474,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }
         catch (Exception ex) when (ex is DaemonErrorException or DaemonUnavailableException)
         {
-            // No preview signal: keep the seeded folder (the default or the pH8.2a
+            // No preview signal: keep the seeded folder (the default or the
             // remembered capture location).
         }
 
@@ -514,13 +514,13 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>The password-manager-style "Save as" path preview: the folder and the
-    /// (editable) filename combined (`docs/downloads.md` §4.3 / §14) — the destination line
+    /// (editable) filename combined — the destination line
     /// reads "Save as: <this>" so the user sees exactly where the file will land.</summary>
     public string SavePathDisplay => string.IsNullOrEmpty(SaveDir)
         ? Filename
         : Path.Combine(SaveDir, Filename);
 
-    /// <summary>Remember this location for this kind of download (pH8.2a): opt-in, off by
+    /// <summary>Remember this location for this kind of download: opt-in, off by
     /// default. When checked and the download is confirmed, the chosen folder is stored as
     /// the remembered capture folder; when off, the remembered folder is cleared.
     /// The per-capture folder Change/Browse stays exactly as-is — this only controls persistence.</summary>
@@ -547,7 +547,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>True when the URL is a social-video page: the dialog then shows the media-format
-    /// selector and hides the size row (`docs/media.md` §9.1) — never a raw `.mp4` that would
+    /// selector and hides the size row — never a raw `.mp4` that would
     /// archive only the muted video-only part of a muxed stream.</summary>
     public bool IsMedia
     {
@@ -559,7 +559,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     public bool ShowSizeRow => !IsMedia;
 
     /// <summary>The resolved title of a media page (YouTube/Vimeo/...) — the "what am I downloading" row.
-    /// Empty until the probe returns, which leaves the row hidden (`docs/media.md` §9.1).</summary>
+    /// Empty until the probe returns, which leaves the row hidden.</summary>
     public string? MediaTitle
     {
         get => _mediaTitle;
@@ -583,8 +583,8 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         private set => Set(ref _mediaFormats, value);
     }
 
-    /// <summary>True when the operator has switched media downloads off (`docs/media.md`
-    /// §9.1): the dialog shows the explanation and disables both confirm actions — the
+    /// <summary>True when the operator has switched media downloads off:
+    /// the dialog shows the explanation and disables both confirm actions — the
     /// daemon would refuse them anyway, and Cancel discards the pending capture.</summary>
     public bool MediaDownloadDisabled
     {
@@ -608,7 +608,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>(Re)load this dialog for a pending capture: filename, auto-probed size, category,
-    /// destination folder (`docs/browser-capture.md` §8.1, §8.3).</summary>
+    /// destination folder.</summary>
     public void SetCapture(BrowserCaptureDto capture, string defaultSaveDir)
     {
         // Showing the same capture again is a no-op, so any in-flight probe answers and the user's
@@ -634,7 +634,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         // download's own destination preview refines it later.
         PreselectCategory(CategoryFor(Filename));
 
-        // A remembered CAPTURE folder (pH8.2a) pre-fills; otherwise standard B(cat).
+        // A remembered CAPTURE folder pre-fills; otherwise the default folder.
         var remembered = _settingsStore.Load().CaptureSaveDir;
         // A blank or whitespace-only setting counts as none remembered.
         _folderRemembered = !string.IsNullOrWhiteSpace(remembered);
@@ -653,9 +653,9 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         // + total, or the URL) drives the real lookup. Never blocks the dialog.
         _ = CheckPreviousAsync(capture.Id, capture.Url, null, null, null, null);
 
-        // Media (docs/media.md §8): a social-media URL shows a quality selector instead of a
+        // Media: a social-media URL shows a quality selector instead of a
         // size, offering the site's own resolutions (the probe's numbers). The
-        // browser add-on can classify media itself (43.1, `media.md` §8.1):
+        // browser add-on can classify media itself:
         // its capture carries the media flag and its OWN metadata, shown at once
         // instead of blanking until the yt-dlp probe returns — the probe still runs,
         // and still chooses when the browser sent no reliable metadata.
@@ -678,10 +678,10 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         else
             _ = ProbeSizeAsync(capture.Id);
 
-        // The destination preview (37.9/37.12): the category preview — the daemon
+        // The destination preview: the category preview — the daemon
         // computes the consensus category (save-as, Content-Type, extension, else Auto)
         // without creating a Downloads row, and the Folder line appears WITH that
-        // resolution (docs/downloads.md §4.2/§4.3): no working-folder flash followed
+        // resolution: no working-folder flash followed
         // by a switch. The media chips ride along so the PREVIEW's
         // verdict matches the SELECTED format's rendition.
         _ = RefreshDestinationAsync(capture.Id);
@@ -704,7 +704,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         string? contentType = null;
         // The URL that was actually probed, for the history lookup below: its
         // redirect-followed final URL and the server-reported name matter for the
-        // "already downloaded" check (docs/downloads.md §6.1 keys a captured download on
+        // "already downloaded" check (the history lookup keys a captured download on
         // its REQUESTED final URL), and UrlDisplay is the redacted display form, not the
         // probed one.
         var probedUrl = _probeUrl;
@@ -713,14 +713,14 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             var response = await _client.ProbeUrlAsync(_probeUrl).ConfigureAwait(false);
             if (response.TryGetProperty("total_size", out var t) && t.ValueKind == JsonValueKind.Number)
                 total = t.GetInt64();
-            // The File-probe result, for "previous download" detection (docs/downloads.md §6.1)
+            // The File-probe result, for "previous download" detection
             // — the ETag for a strong match, the FINAL (redirect-followed) URL and the
             // server-reported filename as the URL-based keys. File content only, like the size.
             etag = StringField(response, "etag");
             finalUrl = StringField(response, "final_url");
             serverName = StringField(response, "suggested_filename");
             // Served Content-Type — the content signal for a stream without an extension
-            // (docs/media.md §11); relayed with the confirm so the dispatch sees what was shown.
+            // and relayed with the confirm so the dispatch sees what was shown.
             if (response.TryGetProperty("content_type", out var ct) &&
                 ct.ValueKind == JsonValueKind.String &&
                 !string.IsNullOrWhiteSpace(ct.GetString()))
@@ -739,7 +739,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             _log.Log("capture_size_known", total is not null ? "yes" : "no");
             // A known size is the first content signal: re-check "previous download"
             // with it — the ETag, the redirect-followed final URL, and the server
-            // name (docs/downloads.md §6.1). A stale answer for a superseded capture is
+            // name. A stale answer for a superseded capture is
             // dropped inside, by the same generation guard.
             if (total is not null || etag is not null || finalUrl is not null)
                 _ = CheckPreviousAsync(forCaptureId, probedUrl, finalUrl, serverName ?? Filename, total, etag);
@@ -782,7 +782,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }
         catch (DaemonErrorException ex) when (ex.Message == DownloadDisabledCode)
         {
-            // The operator switched media downloads off (docs/media.md §9.1): the
+            // The operator switched media downloads off: the
             // dialog explains that instead of offering a doomed quality choice.
             downloadDisabled = true;
         }
@@ -874,7 +874,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>Infer a filename from the capture URL: last non-empty path segment (decoded),
-    /// or "download" when the path has none (`docs/browser-capture.md` §8.3).</summary>
+    /// or "download" when the path has none.</summary>
     public static string FilenameFromUrl(string url)
     {
         // The name is taken from the redacted URL; the path segments come before the query.
@@ -968,7 +968,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             _log.Log("browser_capture_dialog_confirmed", null);
             // When the confirm created the download the reply carries the Downloads
             // row's {download_id}, and Start-now means NOW — start that row explicitly
-            // and log its outcome code (docs/browser-capture.md §5.4). A reply with a
+            // and log its outcome code. A reply with a
             // download id then has the host open that download's progress dialog.
             ulong? downloadId = null;
             if (response.TryGetProperty("download_id", out var idProp) &&
@@ -1000,8 +1000,8 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         }).ConfigureAwait(false);
     }
 
-    /// <summary>The stable code set for the explicit-start chain (`docs/browser-capture.md`
-    /// §5.4) — derived from the daemon's answer, never caller-private.</summary>
+    /// <summary>The stable code set for the explicit-start chain
+    /// — derived from the daemon's answer, never caller-private.</summary>
     public static string StartResultCode(JsonElement start)
     {
         // GetString throws when "status" holds a non-string JSON value.
@@ -1072,8 +1072,8 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
             _settingsStore.Save(updated);
     }
 
-    /// <summary>The (quality, media, title) chips to send with the confirm (`docs/media.md`
-    /// §9.1): a preset's quality id for curated rows, the site's own format id for the listed ones,
+    /// <summary>The (quality, media, title) chips to send with the confirm:
+    /// a preset's quality id for curated rows, the site's own format id for the listed ones,
     /// (media, title) for every media capture, and nothing for non-media captures.</summary>
     private (string? Quality, string? Media, string? Title) MediaSelection()
     {
