@@ -878,9 +878,9 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     public static string FilenameFromUrl(string url)
     {
         // The name is taken from the redacted URL; the path segments come before the query.
-        var deRedacted = MainWindowViewModel.RedactQuery(url);
-        var schemeEnd = deRedacted.IndexOf("://", StringComparison.Ordinal);
-        var rest = schemeEnd >= 0 ? deRedacted[(schemeEnd + 3)..] : deRedacted;
+        var redacted = MainWindowViewModel.RedactQuery(url);
+        var schemeEnd = redacted.IndexOf("://", StringComparison.Ordinal);
+        var rest = schemeEnd >= 0 ? redacted[(schemeEnd + 3)..] : redacted;
         var pathStart = rest.IndexOf('/');
         if (pathStart < 0)
             return "download";
