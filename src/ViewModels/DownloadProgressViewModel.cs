@@ -197,8 +197,7 @@ public sealed class DownloadProgressViewModel : ViewModelBase
             {
                 return "";
             }
-            var raw = $"{t.DownloadedFragments} / {t.TotalFragments}";
-            return UiCulture.Digits(raw);
+            return UiCulture.Digits($"{t.DownloadedFragments} / {t.TotalFragments}");
         }
     }
 
