@@ -8,8 +8,8 @@ namespace Alvavan.UI.ViewModels;
 /// the largest-first categories with the 120px share bars, and the CSV export.</summary>
 public sealed class UsageReportViewModel : ViewModelBase
 {
-    private const double MaxBarHeight = 148.0;   // desktop-report.css .chart (height: 148px)
-    private const double CategoryBarWidth = 120.0; // desktop-report.css .cat .bar (width: 120px)
+    private const double MaxBarHeight = 148.0;
+    private const double CategoryBarWidth = 120.0;
 
     private readonly AppStateStore _store;
     private readonly IUiSettingsStore _uiSettings;
@@ -88,7 +88,7 @@ public sealed class UsageReportViewModel : ViewModelBase
             Period, Now(), Jalali);
     }
 
-    /// <summary>Value + unit halves of a formatted magnitude (design's owner/num split):
+    /// <summary>Value + unit halves of a formatted magnitude:
     /// "29.0 GB" → ("29.0","GB") on EN; Persian "۲۹٫۰ گیگابایت" → ("۲۹٫۰","گیگابایت").
     /// Splits on U+0020 (culture separators are ٫/\u066C, never ASCII space).</summary>
     private static (string Value, string Unit) Split(string formatted)
@@ -99,7 +99,7 @@ public sealed class UsageReportViewModel : ViewModelBase
         return i > 0 ? (formatted[..i], formatted[(i + 1)..]) : (formatted, "");
     }
 
-    // ---- totals grid (desktop-report design: number + unit as two halves) ----
+    // ---- totals grid (number + unit as two halves) ----
 
     public string TotalValueStr => Services.UiCulture.Digits(
         Split(Formatting.Bytes(_data.TotalBytes)).Value);
@@ -155,7 +155,7 @@ public sealed class UsageReportViewModel : ViewModelBase
         : "";
 
     /// <summary>Chart bars with precomputed heights: the peak bar is dimmed mono grey, the
-    /// today bar teal; height = max(2, bytes * 148 / peak) exactly as the Rust/design formula.</summary>
+    /// today bar teal; height = max(2, bytes * 148 / peak).</summary>
     public IReadOnlyList<ReportBarViewModel> Bars =>
         _data.Bars.Select(b => new ReportBarViewModel(
                 _data.PeakBarBytes > 0 ? Math.Max(2.0, b.Bytes * MaxBarHeight / _data.PeakBarBytes) : 2.0,
@@ -171,7 +171,7 @@ public sealed class UsageReportViewModel : ViewModelBase
     public string AxisMidStr => Services.UiCulture.Digits((_data.Bars.Count / 2).ToString());
     public string AxisEndStr => Services.UiCulture.Digits(_data.Bars.Count.ToString());
 
-    /// <summary>Largest-first category rows (desktop-report .cat): share % number + a 120px
+    /// <summary>Largest-first category rows: share % number + a 120px
     /// bar whose width is the share % of the 120px track.</summary>
     public IReadOnlyList<ReportCategoryViewModel> Categories =>
         _data.Categories.Select(c => new ReportCategoryViewModel(
