@@ -628,7 +628,7 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
 
     /// <summary>Re-raise every localized or formatted binding, e.g. after the UI
     /// language changed.</summary>
-    public void RefreshLocalizedDates()
+    public void RefreshLocalizedTexts()
     {
         Raise(nameof(FailureCategoryDisplay)); Raise(nameof(ErrorMessageDisplay));
         Raise(nameof(CategoryReasonText)); Raise(nameof(DisguisedTip));

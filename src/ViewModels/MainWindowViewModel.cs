@@ -523,7 +523,7 @@ namespace Alvavan.UI.ViewModels
             // sends finished_at pre-formatted in one language). A language change is rare,
             // so a full pass over the list is acceptable.
             foreach (var download in Downloads)
-                download.RefreshLocalizedDates();
+                download.RefreshLocalizedTexts();
             // Sidebar counts/totals likewise carry one language each.
             foreach (var nav in NavMain.Concat(NavCats))
                 nav.RefreshLocalizedCount();
