@@ -165,9 +165,9 @@ public static class LinuxInstallLayout
         // "/opt/alvavan/versions/2.3.0/host/x" becomes "/opt/alvavan/current/host/x". The trailing slash
         // keeps a sibling such as "2.3.01" from matching, and the bare version directory passes
         // through unchanged.
-        var versionedUi = install.VersionDir(install.RunningVersion) + "/";
-        return path.StartsWith(versionedUi, StringComparison.Ordinal)
-            ? install.CurrentLink + "/" + path[versionedUi.Length..]
+        var runningVersionDir = install.VersionDir(install.RunningVersion) + "/";
+        return path.StartsWith(runningVersionDir, StringComparison.Ordinal)
+            ? install.CurrentLink + "/" + path[runningVersionDir.Length..]
             : path;
     }
 
