@@ -53,10 +53,10 @@ public static class LinuxOsRelease
         };
         foreach (var path in Paths)
         {
-            var n = PrettyName(readFile(path));
+            var name = PrettyName(readFile(path));
             // The fallback file is read only when the first yields no name, including when it
             // exists but is empty.
-            if (n != null) return n;
+            if (name != null) return name;
         }
         return null;
     }
@@ -78,8 +78,8 @@ public static class LinuxOsRelease
         var chars = s.Trim().ToCharArray();
         for (var i = 0; i < chars.Length; i++)
             if (char.IsControl(chars[i])) chars[i] = ' ';
-        var t = new string(chars).Trim();
+        var cleaned = new string(chars).Trim();
         // The name is cut to 64 characters after trimming, so the cut can leave a trailing space.
-        return t.Length > 64 ? t[..64] : t;
+        return cleaned.Length > 64 ? cleaned[..64] : cleaned;
     }
 }

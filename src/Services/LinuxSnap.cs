@@ -83,8 +83,8 @@ public static class LinuxSnap
         // The launcher check runs only when the path does not exist as a file, because the
         // launcher may not be visible from inside the snap.
         if (exists(path!)) return true;
-        var c = Detect(env);
-        return c is not null && path == c.NativeHostLauncher;
+        var ctx = Detect(env);
+        return ctx is not null && path == ctx.NativeHostLauncher;
     }
 
     /// <summary>
