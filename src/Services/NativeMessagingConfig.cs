@@ -3,20 +3,20 @@ namespace Alvavan.UI.Services;
 /// <summary>
 /// Single source of truth for every native-messaging constant the UI uses: the host
 /// name, the protocol version, the extension ids, the manifest file names, and the
-/// per-browser registry key roots (plan task [4.2]).
+/// per-browser registry key roots.
 ///
 /// <para>
 /// <see cref="ValidateForRelease"/> lets release code refuse to proceed while
-/// development IDs or placeholder values are still in place (task [14.3]).
+/// development IDs or placeholder values are still in place.
 /// </para>
 ///
 /// <para>
-/// The Chrome and Edge production extension IDs are held separately (task [14.2]),
+/// The Chrome and Edge production extension IDs are held separately,
 /// and each browser's <c>allowed_origins</c> list is built from its own ID.
 /// </para>
 ///
 /// <para>
-/// Firefox is separate again (task [14.4]). It identifies an extension by a Gecko
+/// Firefox is separate again. It identifies an extension by a Gecko
 /// Add-on id and uses its own manifest file and registry key roots. The Firefox
 /// Add-on id is validated as a Gecko id and used for the <c>allowed_extensions</c> list.
 /// </para>
