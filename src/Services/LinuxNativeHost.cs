@@ -263,7 +263,7 @@ public static class LinuxNativeHost
             var manifest = NativeHostSelfHeal.TryParseManifest(fs.ReadFileText(path) ?? "");
             // Only a file that parses and names this host is deleted. An unreadable, unparseable
             // or foreign file under the same name stays.
-            if (manifest?.Item1 == cfg.HostName) fs.DeleteFile(path);
+            if (manifest?.name == cfg.HostName) fs.DeleteFile(path);
         }
     }
 }
