@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 
 namespace Alvavan.UI.Services;
 
-/// <summary>Result of a manual "Réparer les liaisons" attempt — the (outcome, detail) pair callers used to destructure.</summary>
+/// <summary>Result of a manual browser-integration repair attempt — the (outcome, detail) pair callers used to destructure.</summary>
 public readonly record struct RepairReport(RepairOutcome Outcome, NativeHostSelfHealResult Detail);
 
 /// <summary>One browser's final state from the per-browser repair — a (browser, state) pair.</summary>
@@ -21,7 +21,7 @@ public static class NativeHostRepairService
 {
     private static bool RunningOnLinux => OperatingSystem.IsLinux();
 
-    /// <summary>The release gate every native repair/unregister goes through: only the <see cref="DistributionKind.Test"/>
+    /// <summary>The release gate every native repair/unregister goes through: only the <see cref="DistributionKind.MicrosoftStore"/>
     /// distribution keeps native-messaging off; every other kind may register.</summary>
     public static bool IsAvailable(DistributionKind distribution)
         => NativeHostSelfHeal.ShouldRun(distribution);
@@ -130,8 +130,8 @@ public static class NativeHostRepairService
         })).ToArray();
     }
 
-    /// <summary>"Ne plus me connecter" seam: removes the per-user host registration and every browser
-    /// liaison for the distribution. Only the Test distribution keeps unregister off. On Linux the
+    /// <summary>Unregister seam: removes the per-user host registration and every browser
+    /// registration for the distribution. Only the Store distribution keeps unregister off. On Linux the
     /// default seam is <see cref="LinuxNativeHost.Unregister"/>.</summary>
     public static void Unregister(
         DistributionKind distribution,
