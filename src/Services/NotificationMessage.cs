@@ -1,7 +1,7 @@
 namespace Alvavan.UI.Services;
 
 /// <summary>
-/// What the notification sink is asked to surface (plan task [5.7]).
+/// What the notification sink is asked to surface.
 /// </summary>
 public enum NotificationKind
 {
@@ -23,7 +23,7 @@ public enum NotificationKind
 
 /// <summary>
 /// One notification, with both the short form an in-window banner wants and the longer
-/// form an OS notification wants (plan task [5.7]).
+/// form an OS notification wants.
 /// </summary>
 /// <param name="Kind">What happened.</param>
 /// <param name="Title">Short headline.</param>

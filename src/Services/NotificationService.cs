@@ -29,9 +29,9 @@ public readonly record struct NotificationStrings(
     string DisconnectBody);
 
 /// <summary>
-/// Local user notification surface (Design §3.15). Every method is
+/// Local user notification surface. Every method is
 /// fire-and-forget: never throws, never retries, never starts work,
-/// never writes state (REQ-40). Best-effort, no delivery/action tracking.
+/// never writes state. Best-effort, no delivery/action tracking.
 /// </summary>
 public interface INotificationService
 {
@@ -44,7 +44,7 @@ public interface INotificationService
 }
 
 /// <summary>
-/// Production <see cref="INotificationService"/> (Design §3.15). Filters
+/// Production <see cref="INotificationService"/>. Filters
 /// by <see cref="Settings"/>, applies the daemon-disconnect cooldown,
 /// redacts sensitive text, and hands deliverable items to the injectable
 /// <c>sink</c>.
@@ -172,7 +172,7 @@ public sealed class NotificationService : INotificationService
     /// <summary>
     /// Drops tokens that look like a URL, a query string, a filesystem
     /// path, or a drive-qualified name. Caps the result at 160 characters.
-    /// Used for all notification text (REQ-40).
+    /// Used for all notification text.
     /// </summary>
     private static string Redact(string? text)
     {
@@ -206,7 +206,7 @@ public sealed class NotificationService : INotificationService
     /// <summary>
     /// Defensive formatting: tolerates a template with an off-shape number of
     /// placeholders. Returns the template literal on <see cref="FormatException"/>
-    /// rather than crashing the producing flow (REQ-40).
+    /// rather than crashing the producing flow.
     /// </summary>
     private static string Format(string template, params object[] args)
     {

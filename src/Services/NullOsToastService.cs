@@ -3,8 +3,8 @@ namespace Alvavan.UI.Services;
 /// <summary>
 /// Explicit opt-out no-op: never attempts delivery, so
 /// <see cref="NotificationService"/> remains safe in tests, headless
-/// contexts, and test-constructed <see cref="AppState"/> instances
-/// (Design §3.15). Returns false — in-app is the only surface.
+/// contexts, and test-constructed <see cref="AppState"/> instances.
+/// Returns false — in-app is the only surface.
 /// </summary>
 public sealed class NullOsToastService : IOsToastService
 {

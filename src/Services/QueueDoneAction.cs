@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Alvavan.UI.Services;
 
-/// <summary>Conformance stand-in: deliberately performs no action.</summary>
+/// <summary>Deliberately performs no action: the default in demo mode and on platforms other than Windows and Linux.</summary>
 public sealed class NullQueueDoneAction : IQueueDoneAction
 {
     public void Run(string kind) { }

@@ -1,7 +1,7 @@
 namespace Alvavan.UI.Services;
 
 /// <summary>Parsed command-line options. Pure (no I/O, no Avalonia state) so
-/// the conformance tests drive it without starting the app.</summary>
+/// the tests drive it without starting the app.</summary>
 public readonly record struct StartupOptions(
     bool Demo,
     bool Minimized,

@@ -10,7 +10,7 @@ namespace Alvavan.UI.Services;
 /// <c>RoActivateInstance</c> and explicit COM vtable calls — no WinRT
 /// projection assembly. Wraps <see cref="WinRtToast"/>, which throws on any
 /// WinRT failure; this service returns <c>false</c> instead so the
-/// notification path never throws (Design §3.15).
+/// notification path never throws.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class WindowsToastService : IOsToastService
@@ -188,7 +188,7 @@ public sealed class WindowsToastService : IOsToastService
 /// COM vtable calls — no WinRT projection assembly. Throws on a COM
 /// failure; <see cref="WindowsToastService"/> converts that to
 /// <c>false</c>. Uses the AUMID-specific notifier when an AUMID is given
-/// (Design §3.15 — packaged apps pass null).
+/// (packaged apps pass null).
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal static class WinRtToast
