@@ -194,8 +194,8 @@ public sealed class ScrollBarTrackPaging
         if (thumb.TranslatePoint(default, bar) is not { } thumbLocal) return false;
 
         var vertical = bar.Orientation == Orientation.Vertical;
-        var sv = scroll.Offset;
-        var current = vertical ? sv.Y : sv.X;
+        var offset = scroll.Offset;
+        var current = vertical ? offset.Y : offset.X;
         // The thumb position is in bar coordinates, the same space as the saved press point.
         var thumbStart = vertical ? thumbLocal.Y : thumbLocal.X;
         var thumbLength = vertical ? thumb.Bounds.Height : thumb.Bounds.Width;
@@ -213,8 +213,8 @@ public sealed class ScrollBarTrackPaging
 
         // The other axis keeps its offset.
         scroll.Offset = vertical
-            ? new Vector(sv.X, next)
-            : new Vector(next, sv.Y);
+            ? new Vector(offset.X, next)
+            : new Vector(next, offset.Y);
         return true;
     }
 

@@ -206,8 +206,8 @@ internal static class WinRtToast
     /// must release.
     /// </summary>
     private delegate int Fn0In1Out(nint @this, out nint result);
-    private delegate int Fn1In(nint @this, nint a);
-    private delegate int Fn1In1Out(nint @this, nint a, out nint result);
+    private delegate int Fn1In(nint @this, nint arg);
+    private delegate int Fn1In1Out(nint @this, nint arg, out nint result);
 
     [DllImport("combase.dll")]
     private static extern int RoInitialize(int initType);
@@ -282,9 +282,9 @@ internal static class WinRtToast
     /// <summary>
     /// ThrowExceptionForHR does nothing for zero or positive HRESULTs, so only failures throw.
     /// </summary>
-    private static void Invoke1In(nint obj, int slot, nint a) =>
+    private static void Invoke1In(nint obj, int slot, nint arg) =>
         Marshal.ThrowExceptionForHR(
-            Marshal.GetDelegateForFunctionPointer<Fn1In>(Vtbl(obj, slot))(obj, a));
+            Marshal.GetDelegateForFunctionPointer<Fn1In>(Vtbl(obj, slot))(obj, arg));
 
     private static nint Invoke0In1Out(nint obj, int slot)
     {
@@ -293,10 +293,10 @@ internal static class WinRtToast
         return result;
     }
 
-    private static nint Invoke1In1Out(nint obj, int slot, nint a)
+    private static nint Invoke1In1Out(nint obj, int slot, nint arg)
     {
         Marshal.ThrowExceptionForHR(
-            Marshal.GetDelegateForFunctionPointer<Fn1In1Out>(Vtbl(obj, slot))(obj, a, out var result));
+            Marshal.GetDelegateForFunctionPointer<Fn1In1Out>(Vtbl(obj, slot))(obj, arg, out var result));
         return result;
     }
 
