@@ -10,7 +10,7 @@ public enum PlaylistLinkKind
 /// <summary>
 /// Whether an add-download URL points at a whole playlist/channel/setlist (rendered as a workflow
 /// choice) rather than a single downloadable item. Classification is hostname + known path shape —
-/// never HTTP or yt-dlp per keystroke (Design §3.16).
+/// never HTTP or yt-dlp per keystroke.
 /// </summary>
 public static class PlaylistUrl
 {
@@ -45,7 +45,7 @@ public static class PlaylistUrl
                 return list.Length > 0 && !list.StartsWith("RD", StringComparison.Ordinal)
                     ? PlaylistLinkKind.VideoInPlaylist
                     : PlaylistLinkKind.None;
-            // Channel hubs and their videos/shorts/streams/playlists tabs are channel feeds (Design §5.9).
+            // Channel hubs and their videos/shorts/streams/playlists tabs are channel feeds.
             var isChannelHub = First().StartsWith('@') || First() is "channel" or "c" or "user";
             // A handle hub is one segment ("/@name"); a channel, c or user hub is two
             // ("/channel/ID"). One more segment is allowed only for the videos, shorts, streams or
@@ -72,7 +72,7 @@ public static class PlaylistUrl
     }
 
     /// <summary>The playlist a YouTube watch-in-playlist URL belongs to, so the Jump action can
-    /// expand "the playlist you came from" without a second page read (Design §5.9).</summary>
+    /// expand "the playlist you came from" without a second page read.</summary>
     public static string? PlaylistOf(string url)
     {
         if (Classify(url) != PlaylistLinkKind.VideoInPlaylist
@@ -89,7 +89,7 @@ public static class PlaylistUrl
     }
 
     /// <summary>The lowercased, www-stripped host of a URL, or "" when it isn't an absolute one — the
-    /// source-site label on Windows toast notifications (Design §3.15).</summary>
+    /// source-site label on Windows toast notifications.</summary>
     public static string HostOf(string? url)
     {
         if (!Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri))
