@@ -72,10 +72,10 @@ public static class UsageReport
             .Where(r => r.Status == "completed" && r.CompletedAt is { } ca && InRange(ca, start, end))
             .ToList();
         // Credit in-flight downloads' bytes into the current bucket + totals when the period contains "now", but don't count them as "completed".
-        var bucketsActive = nowLocal >= start && nowLocal < end
+        var activeRows = nowLocal >= start && nowLocal < end
             ? rows.Where(r => r.Status == "downloading").ToList()
             : new List<UsageRow>();
-        var activeBytes = bucketsActive.Sum(r => r.DownloadedBytes);
+        var activeBytes = activeRows.Sum(r => r.DownloadedBytes);
 
         // Active bytes raise the current total, but the previous total counts completed rows only.
         var total = completed.Sum(r => r.DownloadedBytes) + activeBytes;
@@ -97,7 +97,7 @@ public static class UsageReport
             PeakFileCompletedAt = peakAt,
             Bars = bars,
             PeakBarBytes = bars.Count == 0 ? 0 : bars.Max(b => b.Bytes),
-            Categories = BuildCategories(completed, bucketsActive),
+            Categories = BuildCategories(completed, activeRows),
             TopFiles = completed.OrderByDescending(r => r.DownloadedBytes).Take(5)
                 .Select((r, i) => new UsageTopFile(i + 1, r.Filename, r.DownloadedBytes, r.CompletedAt ?? 0)).ToList(),
         };
@@ -151,8 +151,8 @@ public static class UsageReport
             totalBytes += r.DownloadedBytes;
             totalMs += c - s;
             // Per-file speed in bytes per second: 10,000,000 bytes over 4,000 ms gives 2,500,000.
-            var si = r.DownloadedBytes * 1000.0 / (c - s);
-            if (si > peak) { peak = si; peakAt = c; }
+            var speed = r.DownloadedBytes * 1000.0 / (c - s);
+            if (speed > peak) { peak = speed; peakAt = c; }
         }
         // The average is total bytes over total time, weighting long downloads more than a mean of
         // per-file speeds; no usable rows gives 0.
