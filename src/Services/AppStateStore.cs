@@ -274,9 +274,9 @@ public sealed class AppStateStore
                     return;
                 }
                 row.SpeedBps = 0;
-                if (payload.TryGetProperty("failure_category", out var fc2) && fc2.ValueKind == JsonValueKind.String)
+                if (payload.TryGetProperty("failure_category", out var fc) && fc.ValueKind == JsonValueKind.String)
                 {
-                    row.FailureCategory = fc2.GetString();
+                    row.FailureCategory = fc.GetString();
                 }
                 if (payload.TryGetProperty("retry_count", out var rc) && rc.ValueKind == JsonValueKind.Number)
                 {
