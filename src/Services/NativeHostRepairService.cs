@@ -131,7 +131,7 @@ public static class NativeHostRepairService
     }
 
     /// <summary>Unregister seam: removes the per-user host registration and every browser
-    /// registration for the distribution. Only the Store distribution keeps unregister off. On Linux the
+    /// registration for the distribution. Only the MicrosoftStore distribution keeps unregister off. On Linux the
     /// default seam is <see cref="LinuxNativeHost.Unregister"/>.</summary>
     public static void Unregister(
         DistributionKind distribution,
