@@ -17,13 +17,13 @@ namespace Alvavan.UI
             Alvavan.UI.ViewModels.IFileSaver, 
             Alvavan.UI.ViewModels.ITextFileOpener
     {
-        private partial class XamlClosure_5
+        private partial class NotificationCard
         {
             /// <summary>
             /// Builds one notice card. Bindings are relative to the item's data context, which must
             /// expose Accent, Title, Message, HasMessage and DismissCommand.
             /// </summary>
-            public static object Build_40(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 // ClipToBounds with the 12-pixel corner radius keeps the square accent strip from
                 // poking past the rounded corners.
