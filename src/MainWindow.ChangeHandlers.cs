@@ -26,21 +26,21 @@ public partial class MainWindow : Window
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is MainWindowViewModel vmFocus)
+        if (DataContext is MainWindowViewModel vm)
         {
-            vmFocus.FocusSearchRequested += () =>
+            vm.FocusSearchRequested += () =>
             {
                 SearchBox.Focus();
             };
             // ??= keeps any opener or reader already assigned to the view model.
-            vmFocus.TextFileOpener ??= this;
+            vm.TextFileOpener ??= this;
             // Without a clipboard the reader yields null text rather than failing.
-            vmFocus.ClipboardReader ??= () => Clipboard is { } cb
+            vm.ClipboardReader ??= () => Clipboard is { } cb
                 ? cb.GetTextAsync()
                 : Task.FromResult<string?>(null);
             // Posted at Input priority so focus and selection run after the modal's visibility and
             // text updates settle; if the box is hidden by then, nothing happens.
-            vmFocus.AddUrlPrefilledFromClipboard += () => Dispatcher.UIThread.Post(() =>
+            vm.AddUrlPrefilledFromClipboard += () => Dispatcher.UIThread.Post(() =>
             {
                 if (AddUrlModalTextBox.IsVisible)
                 {

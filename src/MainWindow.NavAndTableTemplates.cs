@@ -145,7 +145,7 @@ public partial class MainWindow : Window,
     /// The ItemsControl finds its presenter by the name "PART_ItemsPresenter", so that name must be
     /// registered in the template scope, or the rows get no host.
     /// </summary>
-    private static Control CreateDownloadTableScroll(ItemsControl _, INameScope scope)
+    private static Control CreateDownloadTableScroll(ItemsControl list, INameScope scope)
     {
         var scroll = new ScrollViewer { Name = "DownloadTableScroll" };
         scope.Register("DownloadTableScroll", scroll);
@@ -164,7 +164,7 @@ public partial class MainWindow : Window,
         scope.Register("PART_ItemsPresenter", presenter);
         // Bound at template priority to the control's ItemsPanel, so the presenter uses the
         // VirtualizingStackPanel from DownloadTableItemsPanel and only rows in view are realized.
-        presenter.Bind(ItemsPresenter.ItemsPanelProperty, _.GetObservable(ItemsControl.ItemsPanelProperty), BindingPriority.Template);
+        presenter.Bind(ItemsPresenter.ItemsPanelProperty, list.GetObservable(ItemsControl.ItemsPanelProperty), BindingPriority.Template);
 
         return scroll;
     }
