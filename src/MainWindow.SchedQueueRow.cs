@@ -46,7 +46,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         if (danger)
             btn.Classes.Add("danger");
         btn.Bind(InputElement.IsEnabledProperty, new Binding(canProperty));
-        btn.Bind(Button.CommandProperty, WindowBinding("" + commandName));
+        btn.Bind(Button.CommandProperty, WindowBinding(commandName));
         // An empty binding passes the row's DataContext itself, so the command receives the entry
         // to move or drop.
         btn.Bind(Button.CommandParameterProperty, new Binding());
