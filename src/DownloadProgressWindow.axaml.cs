@@ -10,7 +10,7 @@ public partial class DownloadProgressWindow : Window
     public DownloadProgressWindow()
     {
         InitializeComponent();
-        // Panels and item templates of DownloadProgressWindow.2.axaml.cs for the two lists.
+        // Panels and item templates of DownloadProgressWindow.Templates.cs for the two lists.
         ChunksList.ItemsPanel = SegmentsPanelTemplate;
         ChunksList.ItemTemplate = SegmentTemplate;
         ConnectionsList.ItemsPanel = ConnectionsPanelTemplate;
