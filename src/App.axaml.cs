@@ -353,7 +353,7 @@ public class App : Application
         var browserLocations = BrowserDetector.Detect();
         // Re-inspects the registration on a worker thread. Platforms other than Linux and Windows
         // always report RepairNeeded.
-        Func<Task<RegistrationInspection>> fixingInspect = () => Task.Run(() =>
+        Func<Task<RegistrationInspection>> inspect = () => Task.Run(() =>
         {
             if (OperatingSystem.IsLinux())
                 return NativeHostRepairService.InspectLinux(distribution, AppContext.BaseDirectory);
@@ -377,7 +377,6 @@ public class App : Application
                 .CheckAsync(new BrowserIntegrationSignals()).ConfigureAwait(false);
             return outcome.Signals.DaemonConnected;
         }
-        Func<Task<bool>> probe = probeAsync;
         // Only a Succeeded outcome counts as fixed.
         Func<Task<bool>> fix = () => Task.Run(() =>
             NativeHostRepairService.Repair(distribution, AppContext.BaseDirectory).Outcome
@@ -387,7 +386,7 @@ public class App : Application
         var isPersian = UiCulture.IsPersian;
         IUiLogService log = new UiLogService();
 
-        var vm = new FirstRunViewModel(browserLocations, fixingInspect, selfTest, probe, fix, complete,
+        var vm = new FirstRunViewModel(browserLocations, inspect, selfTest, probeAsync, fix, complete,
                                        postToUi, isPersian, null, log);
         var window = new FirstRunWindow { DataContext = vm };
         vm.CloseRequested += () => Dispatcher.UIThread.Post(window.Close);
