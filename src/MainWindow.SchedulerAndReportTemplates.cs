@@ -12,7 +12,7 @@ namespace Alvavan.UI;
 
 public partial class MainWindow : Window, IWindowController, IFolderPicker, IFileSaver, ITextFileOpener
 {
-    // ---------- 任务调度：预设胶囊 ----------
+    // ---------- Scheduler: preset chips ----------
     internal static readonly FuncTemplate<Panel?> SchedPresetPanel = new(() => new StackPanel
     {
         Orientation = Orientation.Horizontal,
@@ -37,7 +37,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return btn;
     });
 
-    // ---------- 任务调度：星期开关（一行 7 格）----------
+    // ---------- Scheduler: weekday toggles (one row of 7) ----------
     internal static readonly FuncTemplate<Panel?> SchedDayPanel = new(() => new UniformGrid
     {
         Rows = 1,
@@ -61,7 +61,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return btn;
     });
 
-    // ---------- 日报：柱状图 ----------
+    // ---------- Daily report: bar chart ----------
     internal static readonly FuncTemplate<Panel?> ReportBarPanel = new(() => new UniformGrid
     {
         Rows = 1,
@@ -84,7 +84,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return bar;
     });
 
-    // ---------- 占比条：横向分段 ----------
+    // ---------- Share bar: horizontal segments ----------
     internal static readonly FuncTemplate<Panel?> ShareBarPanel = new(() => new StackPanel
     {
         Orientation = Orientation.Horizontal,
@@ -103,7 +103,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return seg;
     });
 
-    // ---------- 占比条：图例（色块 + 名称 + 大小，右侧百分比）----------
+    // ---------- Share bar: legend (swatch + name + size, percentage on the right) ----------
     internal static readonly FuncTemplate<Panel?> ShareLegendPanel = new(() => new StackPanel
     {
         Spacing = 9,
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         Spacing = 6,
     });
 
-    /// <summary>模板内按钮的命令取自窗口 DataContext。</summary>
+    /// <summary>Buttons inside the templates take their commands from the window's DataContext.</summary>
     private static Binding WindowCommand(string command) => new("DataContext." + command)
     {
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },

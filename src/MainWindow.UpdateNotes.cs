@@ -13,7 +13,7 @@ namespace Alvavan.UI;
 
 public partial class MainWindow : Window, IWindowController, IFolderPicker, IFileSaver, ITextFileOpener
 {
-    /// <summary>更新说明的类别样式：按 IsNew/IsImp/IsFix/IsSec/IsAi 切换 new/imp/fix/sec/ai 类。</summary>
+    /// <summary>Kind styles of an update note: IsNew/IsImp/IsFix/IsSec/IsAi toggle the new/imp/fix/sec/ai classes.</summary>
     private static void BindUpdKindClasses(StyledElement target)
     {
         // Each flag maps to its own class, so an item with several flags set gets several kind
@@ -25,7 +25,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         target.BindClass("ai", new Binding("IsAi"), null);
     }
 
-    /// <summary>更新说明的分类小标签：圆点 + 数量文字，点击交给 UpdNoteChipTapped。</summary>
+    /// <summary>Kind chip of the update notes: a dot and a count; a tap goes to UpdNoteChipTapped.</summary>
     private Control BuildUpdChip()
     {
         var chip = new Border
@@ -65,7 +65,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return chip;
     }
 
-    /// <summary>更新说明的一个分组：左侧圆点 + 竖线作时间线，右侧是分组标签和逐条说明。</summary>
+    /// <summary>One group of update notes: a dot and a vertical line on the left form the timeline, the group label and its notes on the right.</summary>
     private Control BuildUpdGroup()
     {
         // The 12-wide middle column stays empty as the gap between rail and body.
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, IWindowController, IFolderPicker, IFil
         return grid;
     }
 
-    /// <summary>更新说明的单条文字。</summary>
+    /// <summary>The text of one update note.</summary>
     private static Control BuildUpdNote()
     {
         var note = new Border
