@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Alvavan.UI.Models;
-using global::Alvavan.UI.Services;
+using Alvavan.UI.Services;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -64,7 +64,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // --- Remove (origin's remove-confirm modal) ---
+    // --- Remove (remove-confirm modal) ---
     public DownloadItemViewModel? RemoveTarget { get => _removeTarget; private set => Set(ref _removeTarget, value); }
 
     public bool DeleteFileChecked
@@ -107,7 +107,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool ShowPermanentWarning => DeleteFileChecked && DeletePermanent;
 
-    // Mirrors origin's enableRemoveConfirmDeleteButton "completed" gate.
+    // The delete-file option is offered for completed downloads only.
     public bool CanDeleteFile => string.Equals(RemoveTarget?.Status, "completed", StringComparison.Ordinal);
 
     // RemoveShowsFileOptions / RemoveShowsFilename: false during a QUEUE
@@ -117,7 +117,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public bool RemoveShowsFilename => !_removeFromQueue;
 
-    // --- Remove confirm (origin's remove-confirm modal) ---
+    // --- Remove confirm (remove-confirm modal) ---
     private void BeginRemove(object? parameter) => BeginRemove(parameter, fromQueue: false);
 
     private void BeginRemove(object? parameter, bool fromQueue)
@@ -135,7 +135,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         _removeFromQueue = fromQueue;
-        Raise(nameof(RemoveShowsFileOptions)); // origin toggles [hidden] like this
+        Raise(nameof(RemoveShowsFileOptions));
         Raise(nameof(RemoveShowsFilename));
         RemoveTarget = row;
         // Each removal starts from an unchecked, trash-mode default, so a permanent choice from an
@@ -192,7 +192,7 @@ public partial class MainWindowViewModel : ViewModelBase
         });
     }
 
-    // --- Rename completed-file archive (origin's prompt()+rename_download_file) ---
+    // --- Rename completed-file archive (rename_download_file) ---
     public DownloadItemViewModel? RenameTarget { get => _renameTarget; private set => Set(ref _renameTarget, value); }
 
     public string? RenameText
@@ -205,8 +205,8 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // Manual rename (origin keeps promptForDownloadFilename's trim check plus a
-    // pre-check for '/' or '\\').
+    // Manual rename: a trim check plus a
+    // pre-check for '/' or '\\'.
     public bool IsRenameValid
     {
         get
@@ -469,7 +469,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // --- Renew dialog (origin's renew-link modal + renewDialogLabels) ---
+    // --- Renew dialog (renew-link modal) ---
     public DownloadItemViewModel? RenewLinkTarget
     {
         get => _renewLinkTarget;
@@ -495,7 +495,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // Mirrors origin's busy flag: while checking, the confirm label flips to
+    // Busy flag: while checking, the confirm label flips to
     // "Checking link…" and the button is disabled.
     public bool IsRenewLinkBusy
     {
@@ -961,8 +961,7 @@ public partial class MainWindowViewModel : ViewModelBase
     // --- Check: content checkbox column (deluge/utorrent data column — a
     // property of the ROW, never an action on every checked row).
     // Display-only: a downloads/list reply can land mid-delete, so
-    // the computed props access Downloads directly like the origin's
-    // _checkedIds.
+    // the computed props access Downloads directly.
     public IReadOnlyList<DownloadItemViewModel> SelectedRows => Downloads.Where(d => d.IsSelected).ToList();
 
     /// <summary>
@@ -979,7 +978,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public string CheckedCountBadge => UiCulture.Digits(CheckedCount.ToString(CultureInfo.InvariantCulture));
 
-    // Toolbar count mirrors the origin's "Sel: N" badge styling
+    // Toolbar count in the "Sel: N" badge styling
     // without changing the English "2 Selected" wording.
     public string SelectedCountText => string.Format(CultureInfo.InvariantCulture, T.SelectedCountFmt, SelectedCount);
 
