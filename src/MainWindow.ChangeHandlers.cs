@@ -1,19 +1,21 @@
 using System;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Threading;
 using Alvavan.UI.ViewModels;
 
 namespace Alvavan.UI;
 
 /// <summary>
-/// Code-behind keeps File/Folder picker UI in the view layer.
+/// Handlers for the download table's applied template, a new data context and the settings card's visibility.
 /// </summary>
 public partial class MainWindow : Window
         , IWindowController
         , IFolderPicker, IFileSaver, ITextFileOpener
 {
-    private void OnDownloadsListTemplateApplied(global::System.Object? sender, global::Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
+    private void OnDownloadsListTemplateApplied(object? sender, TemplateAppliedEventArgs e)
     {
         ScrollViewer? sv = e.NameScope.Find<ScrollViewer>("DownloadTableScroll");
         // Templates can reapply with the same ScrollViewer; skipping it avoids subscribing
@@ -51,10 +53,10 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnSettingsCardPropertyChanged(object? sender, global::Avalonia.AvaloniaPropertyChangedEventArgs e)
+    private void OnSettingsCardPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         // Only a change to visible resets the offset; hiding leaves it untouched.
-        if (e.Property == global::Avalonia.Visual.IsVisibleProperty && e.NewValue is true
+        if (e.Property == Visual.IsVisibleProperty && e.NewValue is true
             && SettingsOffset is { } st)
         {
             // Reset to the open position for every fresh presentation.

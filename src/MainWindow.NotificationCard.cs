@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-#pragma warning disable 414
 using System;
 using Avalonia;
 using Avalonia.Controls;
@@ -23,7 +21,7 @@ namespace Alvavan.UI
             /// Builds one notice card. Bindings are relative to the item's data context, which must
             /// expose Accent, Title, Message, HasMessage and DismissCommand.
             /// </summary>
-            public static object Build(IServiceProvider serviceProvider)
+            public static Control Build()
             {
                 // ClipToBounds with the 12-pixel corner radius keeps the square accent strip from
                 // poking past the rounded corners.
