@@ -289,8 +289,8 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
     }
 
     /// <summary>The explicit save folder, or null to let the daemon decide: native/seeded
-    /// folders and the remembered capture folder send {@code save_dir}; the Auto
-    /// placeholder path does NOT — {@link PreviewDestinationAsync} relays it as its
+    /// folders and the remembered capture folder send <c>save_dir</c>; the Auto
+    /// placeholder path does NOT — <see cref="DaemonClient.PreviewDestinationAsync"/> relays it as its
     /// folder suggestion, so Start-now resolves to the SAME per-category folder
     /// the Folder line showed, never silently root. The
     /// effective folder is still the daemon's call and reported back after the start.</summary>
@@ -298,7 +298,7 @@ public sealed class CaptureConfirmViewModel : ViewModelBase
         _folderPickedByUser || _folderRemembered ? NullIfEmpty(SaveDir) : null;
 
     /// <summary>The daemon-composed <c>why</c> sentence for the dialog: the
-    /// category preview's reason translated via {@link DownloadItemViewModel.CategoryReasonTextFor}
+    /// category preview's reason translated via <see cref="DownloadItemViewModel.CategoryReasonTextFor"/>
     /// — the same builders the download detail shows, so the wording never forks. Set by
     /// <see cref="RefreshDestinationAsync"/> from <c>/downloads/destination/preview</c>'s
     /// reason plus the two dialog-only sentences; shown as the tooltip AND the always-visible
