@@ -337,7 +337,7 @@ namespace Alvavan.UI.ViewModels
 
         // --- Help → Feedback & support ------------------------------------------------
         /// <remarks>Every user-visible string the feature shows goes through
-        /// <see cref="UiStrings"/> and reaches all 10 tables.</remarks>
+        /// <see cref="UiStrings"/> and reaches every language table.</remarks>
         private readonly AppFeedbackService _feedback = new();
         private FeedbackKind _feedbackKind = FeedbackKind.Idea;
         private RelayCommand? _setFeedbackKindCommand;
